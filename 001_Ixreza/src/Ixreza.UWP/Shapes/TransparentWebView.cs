@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace Ixreza
+{
+    public class TransparentWebView : WebView
+    {
+        public TransparentWebView()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Ixreza
+{
+    public class OnUpdateMessagesEventArgs : EventArgs
+    {
+        public int count;
+    }
+}

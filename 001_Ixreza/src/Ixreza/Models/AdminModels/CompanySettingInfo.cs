@@ -1,0 +1,8 @@
+namespace Ixreza.Models
+{
+    public class CompanySettingInfo
+    {
+        public string name;
+        public string value;
+    }
+}

@@ -1,0 +1,23 @@
+#pragma warning disable 1591
+
+namespace Ixreza.Droid {
+	
+	
+	/// <summary>
+	/// Class containing all compile time constants and variables found in resource files included with your project.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.99")]
+	public partial class Resource {
+		
+		public partial class Style {
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591
