@@ -1,6 +1,6 @@
 using System;
 using Xamarin.Forms;
-using Base;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -21,11 +21,11 @@ namespace Ixreza.Views
             Content = m_mainLayout;
 
             //Add background image
-            var bckImage = new Image { Aspect = Aspect.AspectFill, Source = Base.Utils.GetPath("fondo_ancho.png") };
+            var bckImage = new Image { Aspect = Aspect.AspectFill, Source = Base.GetPath("fondo_ancho.png") };
             m_mainLayout.Children.Add(bckImage, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
             //Add  main logo
-            var mainLogo = new Image { Aspect = Aspect.AspectFit, Source = Base.Utils.GetPath("logo.png") };
+            var mainLogo = new Image { Aspect = Aspect.AspectFit, Source = Base.GetPath("logo.png") };
             m_mainLayout.Children.Add(mainLogo, new Rectangle(0.5, 0, 0.4, 0.3), AbsoluteLayoutFlags.All);
 
             //We need this sublayout because we need to center the text both vertically and horizontally
@@ -142,12 +142,12 @@ namespace Ixreza.Views
                 //We dont need the request anymore
                 m_bRequestInProcess = false;
                 SetLoadingVisible(false);
-                if (value == (int)DataManager.NatErrors.NO_ERRORS)
+                if (value == (int)ErrorCode.OK)
                 {
                     //Send the code was OK
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Switch:EnterCodePage");
                 }
-                else if (value == (int)DataManager.NatErrors.OPERATION_FAIL)
+                else if (value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     ShowErrorPopup("Error", "Los datos introducidos no son válidos");
                 }

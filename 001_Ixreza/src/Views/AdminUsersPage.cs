@@ -57,7 +57,7 @@ namespace Ixreza.Views
 
             double heightMargin = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false), 1.0);
 
-            m_grid = new ComplexDataGrid(this as IWebQueryCallable, m_vTableWidths,
+            m_grid = new ComplexDataGrid(this, m_vTableWidths,
                 "Filtro", null, false);
             m_grid.SetListMode(true);
             m_grid.RefreshOrientation(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false));

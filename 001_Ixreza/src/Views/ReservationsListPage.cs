@@ -2,7 +2,7 @@ using Ixreza.Models;
 using Xamarin.Forms;
 using System.Linq;
 using Xamarin.Essentials;
-using Base;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {

@@ -3,7 +3,7 @@ using Ixreza.Models;
 using Xamarin.Forms;
 using System.Linq;
 using Xamarin.Essentials;
-using Base;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -91,10 +91,10 @@ namespace Ixreza.Views
                     }
                 }
 
-                if (m_notification.status == (int)UserNotificationInfo.NotificationStatus.New || m_notification.status == (int)UserNotificationInfo.NotificationStatus.Readed)
+                if (m_notification.status == (int)NotificationStatus.QUEUED || m_notification.status == (int)NotificationStatus.SENT)
                 {
                     // Marcarlo como leído
-                    string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)UserNotificationInfo.NotificationStatus.Verified).ToString() + "}";
+                    string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.READED).ToString() + "}";
                     DataManager.GetInstance.StartRequest("set_notification_readed", request_string, this);
                 }
             }
@@ -123,7 +123,7 @@ namespace Ixreza.Views
             else if (callback == "confirm_delete_notification")
             {
                 SetLoadingVisible(true, "BORRANDO");
-                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)UserNotificationInfo.NotificationStatus.Deleted).ToString() + "}";
+                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
                 DataManager.GetInstance.StartRequest("set_notification_deleted", request_string, this);
             }
         }
@@ -155,7 +155,7 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(false);
 
-                AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)UserNotificationInfo.NotificationStatus.Verified;
+                AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
                 UpdateMessagesCount();
             }
 
@@ -168,7 +168,7 @@ namespace Ixreza.Views
             if (option == "confirm_delete_notification" && param == "accept")
             {
                 SetLoadingVisible(true, "BORRANDO");
-                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)UserNotificationInfo.NotificationStatus.Deleted).ToString() + "}";
+                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
                 DataManager.GetInstance.StartRequest("set_notification_deleted", request_string, this);
             }
         }

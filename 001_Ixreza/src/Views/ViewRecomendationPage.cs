@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Ixreza.Models;
 using Xamarin.Forms;
 using Xamarin.Essentials;
-using Base;
+using static Ixreza.Base;
 using Newtonsoft.Json;
 
 namespace Ixreza.Views

@@ -145,7 +145,7 @@ namespace Ixreza.Views
                 if (value == 0)
                 {
                     AppManager.GetInstance.ApplyTemporalPassword();
-                    AppManager.GetInstance.SetUserData(AppManager.GetInstance.GetUserName(), AppManager.GetInstance.GetUserSurname(), AppManager.GetInstance.GetUserPhone(), (int)LoginElement.AccountState.READY);
+                    AppManager.GetInstance.SetUserData(AppManager.GetInstance.GetUserName(), AppManager.GetInstance.GetUserSurname(), AppManager.GetInstance.GetUserPhone(), (int)Models.EUserStatus.ST_CONFIRMED);
                     AppManager.GetInstance.SaveUserInfo();
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Switch:OptionsPage");
                 } else if (value == -6 || value == -7)

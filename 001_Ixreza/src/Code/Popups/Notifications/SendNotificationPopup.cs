@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
+using static Ixreza.Base;
 using Xamarin.Forms.Xaml;
 using Newtonsoft.Json;
 using Ixreza.Models;

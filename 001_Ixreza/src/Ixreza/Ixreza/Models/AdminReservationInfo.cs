@@ -57,13 +57,13 @@ namespace Ixreza.Models
     {
       switch (iStatus)
       {
-        case (int)ReservationStatus.PENDING: return "Pendiente";
+        case (int)ReservationStatus.PENDING_CONFIRMATION: return "Pendiente";
 
         case (int)ReservationStatus.CONFIRMED: return "Confirmado";
 
-        case (int)ReservationStatus.ATTENDED: return "Completado";
+        case (int)ReservationStatus.PENDING_SURVEY: return "Completado";
 
-        case (int)ReservationStatus.AUTOATTENDED: return "Completado";
+        case (int)ReservationStatus.SURVEY_CONFIRMED: return "Completado";
 
         case (int)ReservationStatus.REJECTED: return "Rechazado";
 
@@ -82,9 +82,9 @@ namespace Ixreza.Models
 
         case (int)ReservationPriority.GENERAL: return "General";
 
-        case (int)ReservationPriority.ORTODONCIA: return "Ortodoncia";
+        case (int)ReservationPriority.ORTHODONTICS: return "Ortodoncia";
 
-        case (int)ReservationPriority.IMPLANTOLOGIA: return "Implantología";
+        case (int)ReservationPriority.IMPLANTOLOGY: return "Implantología";
 
         case (int)ReservationPriority.OTHERS: return "Otros";
       }

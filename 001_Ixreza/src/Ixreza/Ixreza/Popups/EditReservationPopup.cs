@@ -221,9 +221,9 @@ namespace Ixreza.Popups
 
             m_editStatusPicker = new CustomPicker { FontSize = 12, FontFamily = Base.s_defaultFontFamily, TextColor = Color.Black, BackgroundColor = Color.Transparent, VerticalOptions = LayoutOptions.CenterAndExpand };
             PageFactory.GetInstance.GetElementFactory().AddSizeElement(m_editStatusPicker, Base.TextGroup.PopupItem);
-            m_editStatusPicker.AddItem((int)ReservationStatus.PROGRAMMED, ReservationInfo.GetReservationStatusString((int)ReservationStatus.PROGRAMMED));
-            if (!m_isCreatingReservation) m_editStatusPicker.AddItem((int)ReservationStatus.TEMPORARY_RESERVED, ReservationInfo.GetReservationStatusString((int)ReservationStatus.TEMPORARY_RESERVED));
-            m_editStatusPicker.SetSelectedId((int)ReservationStatus.PROGRAMMED);
+            m_editStatusPicker.AddItem((int)ReservationStatus.CONFIRMED, ReservationInfo.GetReservationStatusString((int)ReservationStatus.CONFIRMED));
+            if (!m_isCreatingReservation) m_editStatusPicker.AddItem((int)ReservationStatus.PENDING_CONFIRMATION, ReservationInfo.GetReservationStatusString((int)ReservationStatus.PENDING_CONFIRMATION));
+            m_editStatusPicker.SetSelectedId((int)ReservationStatus.CONFIRMED);
             
             m_grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             m_grid.Children.Add(new FormLabel { Text = "Fecha", VerticalTextAlignment = TextAlignment.End }, 0, iRow++);
@@ -331,7 +331,7 @@ namespace Ixreza.Popups
             }
         }
 
-        public void ShowPopup(AdminReservationInfo info, ClassroomInfo classroomInfo, DateTime? curDate)
+        public void ShowPopup(AdminReservationInfo info, ClassroomInfo classroomInfo = null, DateTime? curDate = null)
         {
             SetMandatoryVisible(false);
 
@@ -340,9 +340,9 @@ namespace Ixreza.Popups
                 m_titleLabel.Text = "Editar Reserva";
 
                 m_currentInfo = new AdminReservationInfo(info);
-                if (m_currentInfo.status == (int)ReservationStatus.RESERVED)
+                if (m_currentInfo.status == (int)ReservationStatus.CONFIRMED)
                 {
-                    m_currentInfo.status = (int)ReservationStatus.PROGRAMMED;
+                    m_currentInfo.status = (int)ReservationStatus.CONFIRMED;
                 }
             }
             else
@@ -376,7 +376,7 @@ namespace Ixreza.Popups
             m_selectedReservationId = m_currentInfo.unique_id;
 
             m_isCreatingReservation = m_selectedReservationId < 0;
-            m_bCanEditReservation = m_currentInfo.date >= DateTime.Now.Date && m_currentInfo.status != (int)ReservationStatus.TEMPORARY_RESERVED;
+            m_bCanEditReservation = m_currentInfo.date >= DateTime.Now.Date && m_currentInfo.status != (int)ReservationStatus.PENDING_CONFIRMATION;
 
             RefreshPopupFields();
 
@@ -516,13 +516,13 @@ namespace Ixreza.Popups
                     m_classroomFrame.SetMandatoryVisible(false);
                 }
 
-                    if (iStatus == (int)ReservationStatus.PROGRAMMED && m_iSelectedClassroom == -1)
+                    if (iStatus == (int)ReservationStatus.CONFIRMED && m_iSelectedClassroom == -1)
                 {
                     if (m_classroomFrame != null) m_classroomFrame.SetMandatoryVisible(true);
                     m_parent.ShowErrorPopup("Error", "Debe elegir una clase para la reserva");
                     bCorrect = false;
                 }
-                        else if (iStatus == (int)ReservationStatus.PROGRAMMED)
+                        else if (iStatus == (int)ReservationStatus.CONFIRMED)
                         {
                             if (selectedSessionId == -1)
                             {
@@ -677,7 +677,7 @@ namespace Ixreza.Popups
                     List<AdminReservationInfo> currentReservationsList = new List<AdminReservationInfo>();
                     if (m_currentClassroomInfo != null)
                     {
-                        currentReservationsList = AppManager.GetInstance.GetAdminReservationList().Where(r => r.date.Date == m_datePicker.Date && r.classroom_id != null && r.classroom_id.Value == m_currentClassroomInfo.unique_id && r.unique_id != m_currentInfo.unique_id && r.status == (int)ReservationStatus.PROGRAMMED).ToList();
+                        currentReservationsList = AppManager.GetInstance.GetAdminReservationList().Where(r => r.date.Date == m_datePicker.Date && r.classroom_id != null && r.classroom_id.Value == m_currentClassroomInfo.unique_id && r.unique_id != m_currentInfo.unique_id && r.status == (int)ReservationStatus.CONFIRMED).ToList();
                     }
                     foreach (ClassroomSessionInfo session in sessionsList)
                     {

@@ -1,10 +1,9 @@
-using Ixreza.Api;
-using Ixreza.DataView;
 using Ixreza.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Popups
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using Ixreza.Models;
 using Ixreza.Popups;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Popups
 {

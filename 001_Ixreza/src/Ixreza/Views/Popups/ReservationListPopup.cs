@@ -185,7 +185,7 @@ namespace Ixreza.Popups
 
 						grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 						grid.Children.Add(new TableLabel("Estado", TextAlignment.Start), 0, labelCount);
-						grid.Children.Add(new TableLabel(ReservationInfo.GetReservationStatusString(resInfo.status), TextAlignment.Start) { TextColor = resInfo.status == (int)ReservationInfo.Status.CANCELED ? Color.Red : Color.Gray }, 1, labelCount++);
+						grid.Children.Add(new TableLabel(ReservationInfo.GetReservationStatusString(resInfo.status), TextAlignment.Start) { TextColor = resInfo.status == (int)ReservationStatus.CANCELLED ? Color.Red : Color.Gray }, 1, labelCount++);
 
 						m_grid.AddBodyRow(reservationN, grid, 0.6 * labelCount);
 					}

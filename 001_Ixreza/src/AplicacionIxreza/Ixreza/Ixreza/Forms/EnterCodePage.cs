@@ -1,6 +1,6 @@
 using System;
 using Xamarin.Forms;
-using Base;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -25,11 +25,11 @@ namespace Ixreza.Views
             Content = m_mainLayout;
 
             //Add background image
-            var bckImage = new Image { Aspect = Aspect.AspectFill, Source = Base.Utils.GetPath("fondo_ancho.png") };
+            var bckImage = new Image { Aspect = Aspect.AspectFill, Source = Base.GetPath("fondo_ancho.png") };
             m_mainLayout.Children.Add(bckImage, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
             //Add  main logo
-            var mainLogo = new Image { Aspect = Aspect.AspectFit, Source = Base.Utils.GetPath("logo.png") };
+            var mainLogo = new Image { Aspect = Aspect.AspectFit, Source = Base.GetPath("logo.png") };
             m_mainLayout.Children.Add(mainLogo, new Rectangle(0.5, 0, 0.4, 0.3), AbsoluteLayoutFlags.All);
 
             m_explanationLabel = new CustomLabel { 
@@ -133,7 +133,7 @@ namespace Ixreza.Views
                     m_bRequestInProcess = true;
                     SetLoadingVisible(true);
                     //Send the code and the new password to the server
-                    String json = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\",\"password\":\"" + Base.Utils.CalculateMD5Hash(m_pass1Entry.Text) + "\", \"code\":\"" + m_codeEntry.Text + "\"}";
+                    String json = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\",\"password\":\"" + Base.CalculateMD5Hash(m_pass1Entry.Text) + "\", \"code\":\"" + m_codeEntry.Text + "\"}";
                     DataManager.GetInstance.StartRequest("confirm_user_code", json, this);
                 }
             }
@@ -177,14 +177,14 @@ namespace Ixreza.Views
                 //We dont need the request anymore
                 m_bRequestInProcess = false;
 
-                if(value == (int)DataManager.NatErrors.NO_ERRORS)
+                if(value == (int)ErrorCode.OK)
                 {
                     //Successfully changed password
                     AppManager.GetInstance.SetUserInfo("", "");
                     //Back to the initial page
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 }
-                else if (value == (int)DataManager.NatErrors.OPERATION_PARAM_NEXT_PAGE || value == (int)DataManager.NatErrors.OPERATION_FAIL)
+                else if (value == (int)ErrorCode.INVALID_CODE || value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     ShowErrorPopup("Error", "Los datos introducidos no son válidos");
                 }

@@ -1,9 +1,9 @@
-using Ixreza.Services;
 using System;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Popups
 {
