@@ -24,7 +24,6 @@ namespace Xamarin.Forms
         public string FontFamily { get { return m_fontFamily; } set { Set(ref m_fontFamily, value); } }
         public FontAttributes FontAttributes { get { return m_fontAttributes; } set { Set(ref m_fontAttributes, value); } }
         public TextDecorations TextDecorations { get { return m_textDecorations; } set { Set(ref m_textDecorations, value); } }
-        public IList<IGestureRecognizer> GestureRecognizers { get; } = new List<IGestureRecognizer>();
     }
 
     public class FormattedString
@@ -39,7 +38,7 @@ namespace Xamarin.Forms
         private string m_text;
         private FormattedString m_formattedText;
         private Color m_textColor = Color.Default;
-        private double m_fontSize = 14, m_lineHeight = -1;
+        private double m_fontSize = 14;
         private string m_fontFamily;
         private FontAttributes m_fontAttributes;
         private TextAlignment m_horizontalTextAlignment, m_verticalTextAlignment;
@@ -59,7 +58,6 @@ namespace Xamarin.Forms
         public LineBreakMode LineBreakMode { get { return m_lineBreakMode; } set { Set(ref m_lineBreakMode, value); } }
         public TextDecorations TextDecorations { get { return m_textDecorations; } set { Set(ref m_textDecorations, value); } }
         public int MaxLines { get { return m_maxLines; } set { Set(ref m_maxLines, value); } }
-        public double LineHeight { get { return m_lineHeight; } set { Set(ref m_lineHeight, value); } }
         public Thickness Padding { get { return m_padding; } set { Set(ref m_padding, value); } }
 
         // Rough text size: a character is half the font size wide, a line 1.2 font sizes high.
@@ -87,12 +85,9 @@ namespace Xamarin.Forms
     public class Button : View
     {
         private string m_text, m_fontFamily;
-        private Color m_textColor = Color.Default, m_borderColor = Color.Default;
-        private double m_fontSize = 14, m_borderWidth = -1;
-        private int m_cornerRadius = -1;
+        private Color m_textColor = Color.Default;
+        private double m_fontSize = 14;
         private FontAttributes m_fontAttributes;
-        private ImageSource m_imageSource;
-        private Thickness m_padding;
 
         public event EventHandler Clicked;
 
@@ -101,11 +96,6 @@ namespace Xamarin.Forms
         public double FontSize { get { return m_fontSize; } set { Set(ref m_fontSize, value); } }
         public string FontFamily { get { return m_fontFamily; } set { Set(ref m_fontFamily, value); } }
         public FontAttributes FontAttributes { get { return m_fontAttributes; } set { Set(ref m_fontAttributes, value); } }
-        public Color BorderColor { get { return m_borderColor; } set { Set(ref m_borderColor, value); } }
-        public double BorderWidth { get { return m_borderWidth; } set { Set(ref m_borderWidth, value); } }
-        public int CornerRadius { get { return m_cornerRadius; } set { Set(ref m_cornerRadius, value); } }
-        public ImageSource ImageSource { get { return m_imageSource; } set { Set(ref m_imageSource, value); } }
-        public Thickness Padding { get { return m_padding; } set { Set(ref m_padding, value); } }
 
         // Host side: a tap on the button.
         public void SendClicked()
@@ -131,7 +121,6 @@ namespace Xamarin.Forms
         public static Keyboard Email { get; } = new Keyboard("Email");
         public static Keyboard Numeric { get; } = new Keyboard("Numeric");
         public static Keyboard Telephone { get; } = new Keyboard("Telephone");
-        public static Keyboard Text { get; } = new Keyboard("Text");
     }
 
     public abstract class InputView : View
@@ -142,7 +131,6 @@ namespace Xamarin.Forms
         private FontAttributes m_fontAttributes;
         private Keyboard m_keyboard = Keyboard.Default;
         private int m_maxLength = int.MaxValue;
-        private bool m_isReadOnly;
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
 
@@ -167,7 +155,6 @@ namespace Xamarin.Forms
         public FontAttributes FontAttributes { get { return m_fontAttributes; } set { Set(ref m_fontAttributes, value); } }
         public Keyboard Keyboard { get { return m_keyboard; } set { Set(ref m_keyboard, value); } }
         public int MaxLength { get { return m_maxLength; } set { Set(ref m_maxLength, value); } }
-        public bool IsReadOnly { get { return m_isReadOnly; } set { Set(ref m_isReadOnly, value); } }
     }
 
     public class Entry : InputView
@@ -190,28 +177,14 @@ namespace Xamarin.Forms
         }
     }
 
-    public enum EditorAutoSizeOption { Disabled, TextChanges }
-
     public class Editor : InputView
     {
-        private EditorAutoSizeOption m_autoSize;
-
-        public event EventHandler Completed;
-
-        public EditorAutoSizeOption AutoSize { get { return m_autoSize; } set { Set(ref m_autoSize, value); } }
-
-        // Host side: editing finished.
-        public void SendCompleted()
-        {
-            Completed?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     public abstract class ImageSource : Element
     {
         public static ImageSource FromFile(string file) { return new FileImageSource { File = file }; }
         public static ImageSource FromUri(Uri uri) { return new UriImageSource { Uri = uri }; }
-        public static ImageSource FromStream(Func<Stream> stream) { return new StreamImageSource { Stream = stream }; }
 
         // Absolute non-file URIs become UriImageSource, anything else a file name.
         public static implicit operator ImageSource(string source)
@@ -225,7 +198,6 @@ namespace Xamarin.Forms
     {
         public string File { get; set; }
         public override string ToString() { return File; }
-        public static implicit operator FileImageSource(string file) { return new FileImageSource { File = file }; }
     }
 
     public class UriImageSource : ImageSource
@@ -236,40 +208,20 @@ namespace Xamarin.Forms
         public override string ToString() { return Uri?.ToString(); }
     }
 
-    public class StreamImageSource : ImageSource
-    {
-        public Func<Stream> Stream { get; set; }
-    }
-
     public class Image : View
     {
         private ImageSource m_source;
         private Aspect m_aspect;
-        private bool m_isOpaque;
 
         public ImageSource Source { get { return m_source; } set { Set(ref m_source, value); } }
         public Aspect Aspect { get { return m_aspect; } set { Set(ref m_aspect, value); } }
-        public bool IsOpaque { get { return m_isOpaque; } set { Set(ref m_isOpaque, value); } }
     }
 
     public class BoxView : View
     {
         private Color m_color = Color.Default;
-        private CornerRadius m_cornerRadius;
 
         public Color Color { get { return m_color; } set { Set(ref m_color, value); } }
-        public CornerRadius CornerRadius { get { return m_cornerRadius; } set { Set(ref m_cornerRadius, value); } }
-    }
-
-    public struct CornerRadius
-    {
-        public double TopLeft { get; }
-        public double TopRight { get; }
-        public double BottomLeft { get; }
-        public double BottomRight { get; }
-        public CornerRadius(double uniform) : this(uniform, uniform, uniform, uniform) { }
-        public CornerRadius(double topLeft, double topRight, double bottomLeft, double bottomRight) { TopLeft = topLeft; TopRight = topRight; BottomLeft = bottomLeft; BottomRight = bottomRight; }
-        public static implicit operator CornerRadius(double uniform) { return new CornerRadius(uniform); }
     }
 
     public class ToggledEventArgs : EventArgs
@@ -299,7 +251,7 @@ namespace Xamarin.Forms
 
     public class DatePicker : View
     {
-        private DateTime m_date = DateTime.Today, m_minimumDate = new DateTime(1900, 1, 1), m_maximumDate = new DateTime(2100, 12, 31);
+        private DateTime m_date = DateTime.Today;
         private string m_format = "d", m_fontFamily;
         private Color m_textColor = Color.Default;
         private double m_fontSize = 14;
@@ -321,8 +273,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public DateTime MinimumDate { get { return m_minimumDate; } set { Set(ref m_minimumDate, value.Date); } }
-        public DateTime MaximumDate { get { return m_maximumDate; } set { Set(ref m_maximumDate, value.Date); } }
         public string Format { get { return m_format; } set { Set(ref m_format, value); } }
         public Color TextColor { get { return m_textColor; } set { Set(ref m_textColor, value); } }
         public double FontSize { get { return m_fontSize; } set { Set(ref m_fontSize, value); } }
@@ -379,7 +329,6 @@ namespace Xamarin.Forms
     public abstract class WebViewSource : BindableObject
     {
         public static implicit operator WebViewSource(string url) { return new UrlWebViewSource { Url = url }; }
-        public static implicit operator WebViewSource(Uri url) { return new UrlWebViewSource { Url = url?.AbsoluteUri }; }
     }
 
     public class UrlWebViewSource : WebViewSource
@@ -390,28 +339,22 @@ namespace Xamarin.Forms
     public class HtmlWebViewSource : WebViewSource
     {
         public string Html { get; set; }
-        public string BaseUrl { get; set; }
     }
 
-    public enum WebNavigationEvent { Back = 1, Forward, NewPage, Refresh }
     public enum WebNavigationResult { Success = 1, Cancel, Timeout, Failure }
 
     public class WebNavigatingEventArgs : EventArgs
     {
-        public WebNavigationEvent NavigationEvent { get; private set; }
-        public WebViewSource Source { get; private set; }
         public string Url { get; private set; }
         public bool Cancel { get; set; }
-        public WebNavigatingEventArgs(WebNavigationEvent navigationEvent, WebViewSource source, string url) { NavigationEvent = navigationEvent; Source = source; Url = url; }
+        public WebNavigatingEventArgs(string url) { Url = url; }
     }
 
     public class WebNavigatedEventArgs : EventArgs
     {
-        public WebNavigationEvent NavigationEvent { get; private set; }
-        public WebViewSource Source { get; private set; }
         public string Url { get; private set; }
         public WebNavigationResult Result { get; private set; }
-        public WebNavigatedEventArgs(WebNavigationEvent navigationEvent, WebViewSource source, string url, WebNavigationResult result) { NavigationEvent = navigationEvent; Source = source; Url = url; Result = result; }
+        public WebNavigatedEventArgs(string url, WebNavigationResult result) { Url = url; Result = result; }
     }
 
     public class WebView : View
@@ -426,14 +369,14 @@ namespace Xamarin.Forms
         // Host side: a page load starts and ends (returns false when the app cancelled it).
         public bool SendNavigating(string url)
         {
-            WebNavigatingEventArgs args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, Source, url);
+            WebNavigatingEventArgs args = new WebNavigatingEventArgs(url);
             Navigating?.Invoke(this, args);
             return !args.Cancel;
         }
 
         public void SendNavigated(string url, WebNavigationResult result)
         {
-            Navigated?.Invoke(this, new WebNavigatedEventArgs(WebNavigationEvent.NewPage, Source, url, result));
+            Navigated?.Invoke(this, new WebNavigatedEventArgs(url, result));
         }
     }
 
@@ -445,23 +388,15 @@ namespace Xamarin.Forms
     {
     }
 
-    public class TappedEventArgs : EventArgs
-    {
-        public object Parameter { get; private set; }
-        public TappedEventArgs(object parameter) { Parameter = parameter; }
-    }
-
     public class TapGestureRecognizer : GestureRecognizer
     {
         public event EventHandler Tapped;
 
-        public int NumberOfTapsRequired { get; set; } = 1;
-        public object CommandParameter { get; set; }
 
         // Host side: the view carrying this recognizer was tapped.
         public void SendTapped(View sender)
         {
-            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
+            Tapped?.Invoke(sender, EventArgs.Empty);
         }
     }
 }

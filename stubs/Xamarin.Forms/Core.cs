@@ -12,32 +12,26 @@ namespace Xamarin.Forms
 
     public delegate void BindingPropertyChangedDelegate(BindableObject bindable, object oldValue, object newValue);
 
-    public delegate bool ValidateValueDelegate(BindableObject bindable, object value);
-
     public sealed class BindableProperty
     {
         public string PropertyName { get; private set; }
-        public Type ReturnType { get; private set; }
-        public Type DeclaringType { get; private set; }
         public object DefaultValue { get; private set; }
         internal BindingPropertyChangedDelegate Changed;
 
         public static BindableProperty Create(string propertyName, Type returnType, Type declaringType, object defaultValue = null,
-            BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
-            BindingPropertyChangedDelegate propertyChanged = null)
+            BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null)
         {
             if (defaultValue == null && returnType.IsValueType)
             {
                 defaultValue = Activator.CreateInstance(returnType);
             }
-            return new BindableProperty { PropertyName = propertyName, ReturnType = returnType, DeclaringType = declaringType, DefaultValue = defaultValue, Changed = propertyChanged };
+            return new BindableProperty { PropertyName = propertyName, DefaultValue = defaultValue, Changed = propertyChanged };
         }
 
         public static BindableProperty CreateAttached(string propertyName, Type returnType, Type declaringType, object defaultValue = null,
-            BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
-            BindingPropertyChangedDelegate propertyChanged = null)
+            BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null)
         {
-            return Create(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, validateValue, propertyChanged);
+            return Create(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, propertyChanged);
         }
     }
 
@@ -49,16 +43,8 @@ namespace Xamarin.Forms
     public abstract class BindableObject : INotifyPropertyChanged
     {
         private readonly Dictionary<BindableProperty, object> m_values = new Dictionary<BindableProperty, object>();
-        private object m_bindingContext;
 
         public event PropertyChangedEventHandler PropertyChanged;
-        public event EventHandler BindingContextChanged;
-
-        public object BindingContext
-        {
-            get { return m_bindingContext; }
-            set { if (Set(ref m_bindingContext, value)) BindingContextChanged?.Invoke(this, EventArgs.Empty); }
-        }
 
         public object GetValue(BindableProperty property)
         {
@@ -103,7 +89,6 @@ namespace Xamarin.Forms
     public class Element : BindableObject, IElementController
     {
         private Element m_parent;
-        private string m_styleId;
 
         public Element Parent
         {
@@ -111,9 +96,7 @@ namespace Xamarin.Forms
             set { if (Set(ref m_parent, value)) OnParentSet(); }
         }
 
-        public string StyleId { get { return m_styleId; } set { Set(ref m_styleId, value); } }
         public string AutomationId { get; set; }
-        public string ClassId { get; set; }
 
         // The children a host walks to see the visible tree, in order.
         public virtual IEnumerable<Element> LogicalChildren { get { yield break; } }
@@ -126,56 +109,36 @@ namespace Xamarin.Forms
     public class SizeRequest
     {
         public Size Request { get; set; }
-        public Size Minimum { get; set; }
-        public SizeRequest(Size request) { Request = request; Minimum = request; }
-    }
-
-    public class FocusEventArgs : EventArgs
-    {
-        public VisualElement VisualElement { get; private set; }
-        public bool IsFocused { get; private set; }
-        public FocusEventArgs(VisualElement visualElement, bool isFocused) { VisualElement = visualElement; IsFocused = isFocused; }
+        public SizeRequest(Size request) { Request = request; }
     }
 
     public class VisualElement : Element
     {
-        public static readonly BindableProperty IsFocusedProperty = BindableProperty.Create(nameof(IsFocused), typeof(bool), typeof(VisualElement), false,
-            propertyChanged: (b, o, n) => ((VisualElement)b).OnFocusChanged((bool)n));
+        public static readonly BindableProperty IsFocusedProperty = BindableProperty.Create(nameof(IsFocused), typeof(bool), typeof(VisualElement), false);
 
         private bool m_isVisible = true, m_inputTransparent, m_isEnabled = true, m_isTabStop = true;
-        private double m_opacity = 1, m_widthRequest = -1, m_heightRequest = -1, m_minimumWidthRequest = -1, m_minimumHeightRequest = -1;
-        private double m_rotation, m_scale = 1, m_translationX, m_translationY, m_x, m_y, m_width = -1, m_height = -1;
+        private double m_opacity = 1, m_widthRequest = -1, m_heightRequest = -1, m_minimumWidthRequest = -1;
+        private double m_rotation, m_x, m_y, m_width = -1, m_height = -1;
         private Color m_backgroundColor = Color.Default;
-        private int m_tabIndex;
-        private ResourceDictionary m_resources;
 
         public event EventHandler SizeChanged;
-        public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
 
         public bool IsVisible { get { return m_isVisible; } set { Set(ref m_isVisible, value); } }
         public bool InputTransparent { get { return m_inputTransparent; } set { Set(ref m_inputTransparent, value); } }
         public bool IsEnabled { get { return m_isEnabled; } set { Set(ref m_isEnabled, value); } }
         public bool IsTabStop { get { return m_isTabStop; } set { Set(ref m_isTabStop, value); } }
-        public int TabIndex { get { return m_tabIndex; } set { Set(ref m_tabIndex, value); } }
         public double Opacity { get { return m_opacity; } set { Set(ref m_opacity, value); } }
         public Color BackgroundColor { get { return m_backgroundColor; } set { Set(ref m_backgroundColor, value); } }
         public double WidthRequest { get { return m_widthRequest; } set { if (Set(ref m_widthRequest, value)) InvalidateParent(); } }
         public double HeightRequest { get { return m_heightRequest; } set { if (Set(ref m_heightRequest, value)) InvalidateParent(); } }
         public double MinimumWidthRequest { get { return m_minimumWidthRequest; } set { Set(ref m_minimumWidthRequest, value); } }
-        public double MinimumHeightRequest { get { return m_minimumHeightRequest; } set { Set(ref m_minimumHeightRequest, value); } }
         public double Rotation { get { return m_rotation; } set { Set(ref m_rotation, value); } }
-        public double Scale { get { return m_scale; } set { Set(ref m_scale, value); } }
-        public double TranslationX { get { return m_translationX; } set { Set(ref m_translationX, value); } }
-        public double TranslationY { get { return m_translationY; } set { Set(ref m_translationY, value); } }
         public bool IsFocused { get { return (bool)GetValue(IsFocusedProperty); } }
-        public ResourceDictionary Resources { get { return m_resources ?? (m_resources = new ResourceDictionary()); } set { m_resources = value; } }
 
         public double X { get { return m_x; } private set { Set(ref m_x, value); } }
         public double Y { get { return m_y; } private set { Set(ref m_y, value); } }
         public double Width { get { return m_width; } private set { Set(ref m_width, value); } }
         public double Height { get { return m_height; } private set { Set(ref m_height, value); } }
-        public Rectangle Bounds { get { return new Rectangle(X, Y, Width, Height); } }
 
         // The INavigation of the NavigationPage this element is shown in.
         public INavigation Navigation
@@ -196,22 +159,6 @@ namespace Xamarin.Forms
                 }
                 return main;
             }
-        }
-
-        public bool Focus()
-        {
-            SetValue(IsFocusedProperty, true);
-            return true;
-        }
-
-        public void Unfocus()
-        {
-            SetValue(IsFocusedProperty, false);
-        }
-
-        private void OnFocusChanged(bool focused)
-        {
-            (focused ? Focused : Unfocused)?.Invoke(this, new FocusEventArgs(this, focused));
         }
 
         // Gives the element its bounds; a changed size reaches OnSizeAllocated, the children and SizeChanged.
@@ -294,25 +241,6 @@ namespace Xamarin.Forms
             view.Rotation = rotation;
             return Task.FromResult(true);
         }
-
-        public static Task<bool> FadeTo(this VisualElement view, double opacity, uint length = 250, Easing easing = null)
-        {
-            view.Opacity = opacity;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> ScaleTo(this VisualElement view, double scale, uint length = 250, Easing easing = null)
-        {
-            view.Scale = scale;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> TranslateTo(this VisualElement view, double x, double y, uint length = 250, Easing easing = null)
-        {
-            view.TranslationX = x;
-            view.TranslationY = y;
-            return Task.FromResult(true);
-        }
     }
 
     public class Easing
@@ -392,8 +320,6 @@ namespace Xamarin.Forms
 
         public static Color FromRgba(double r, double g, double b, double a) { return new Color(r, g, b, a); }
         public static Color FromRgba(int r, int g, int b, int a) { return new Color(r / 255.0, g / 255.0, b / 255.0, a / 255.0); }
-        public static Color FromRgb(double r, double g, double b) { return new Color(r, g, b); }
-        public static Color FromRgb(int r, int g, int b) { return FromRgba(r, g, b, 255); }
 
         // "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB".
         public static Color FromHex(string hex)
@@ -420,8 +346,6 @@ namespace Xamarin.Forms
             return FromRgba(v(2), v(4), v(6), v(0));
         }
 
-        public Color MultiplyAlpha(double alpha) { return new Color(R, G, B, A * alpha); }
-
         public string ToHex()
         {
             int c(double v) => (int)Math.Round(v * 255);
@@ -439,17 +363,10 @@ namespace Xamarin.Forms
         public static readonly Color Transparent = new Color(1, 1, 1, 0);
         public static readonly Color Black = new Color(0, 0, 0);
         public static readonly Color White = new Color(1, 1, 1);
-        public static readonly Color Gray = FromRgb(128, 128, 128);
-        public static readonly Color LightGray = FromRgb(211, 211, 211);
+        public static readonly Color Gray = FromRgba(128, 128, 128, 255);
+        public static readonly Color LightGray = FromRgba(211, 211, 211, 255);
         public static readonly Color Red = new Color(1, 0, 0);
-        public static readonly Color Orange = FromRgb(255, 165, 0);
-    }
-
-    public struct Point
-    {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public Point(double x, double y) { X = x; Y = y; }
+        public static readonly Color Orange = FromRgba(255, 165, 0, 255);
     }
 
     public struct Size
@@ -466,13 +383,6 @@ namespace Xamarin.Forms
         public double Width { get; set; }
         public double Height { get; set; }
         public Rectangle(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
-        public Rectangle(Point location, Size size) : this(location.X, location.Y, size.Width, size.Height) { }
-        public double Left { get { return X; } }
-        public double Top { get { return Y; } }
-        public double Right { get { return X + Width; } }
-        public double Bottom { get { return Y + Height; } }
-        public Size Size { get { return new Size(Width, Height); } }
-        public Point Location { get { return new Point(X, Y); } }
         public override string ToString() { return string.Format("{{X={0} Y={1} Width={2} Height={3}}}", X, Y, Width, Height); }
     }
 
@@ -498,5 +408,4 @@ namespace Xamarin.Forms
     public enum TextDecorations { None = 0, Underline = 1, Strikethrough = 2 }
     public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
     public enum ReturnType { Default, Done, Go, Next, Search, Send }
-    public enum NamedSize { Default, Micro, Small, Medium, Large, Body, Header, Title, Subtitle, Caption }
 }

@@ -70,8 +70,6 @@ namespace Xamarin.Forms
         }
     }
 
-    public enum DependencyFetchTarget { GlobalInstance, NewInstance }
-
     public static class DependencyService
     {
         private static readonly Dictionary<Type, Type> s_types = new Dictionary<Type, Type>();
@@ -91,7 +89,7 @@ namespace Xamarin.Forms
         }
 
         // One shared instance per type: a registered type implementing T, else a [assembly: Dependency] one.
-        public static T Get<T>(DependencyFetchTarget fetchTarget = DependencyFetchTarget.GlobalInstance) where T : class
+        public static T Get<T>() where T : class
         {
             lock (s_types)
             {
@@ -105,10 +103,6 @@ namespace Xamarin.Forms
                 if (impl == null)
                 {
                     return null;
-                }
-                if (fetchTarget == DependencyFetchTarget.NewInstance)
-                {
-                    return (T)Activator.CreateInstance(impl);
                 }
                 object instance;
                 if (!s_instances.TryGetValue(impl, out instance))

@@ -11,17 +11,10 @@ namespace Xamarin.Forms
     public abstract class Layout : View
     {
         private Thickness m_padding;
-        private bool m_isClippedToBounds;
 
         public Thickness Padding { get { return m_padding; } set { if (Set(ref m_padding, value)) ArrangeChildren(); } }
-        public bool IsClippedToBounds { get { return m_isClippedToBounds; } set { Set(ref m_isClippedToBounds, value); } }
 
         public IReadOnlyList<Element> Children { get { return LogicalChildren.ToList(); } }
-
-        public void ForceLayout()
-        {
-            ArrangeChildren();
-        }
 
         // The area inside the padding.
         internal Rectangle Inner
@@ -129,7 +122,6 @@ namespace Xamarin.Forms
     public interface IAbsoluteList<T> : IList<T> where T : View
     {
         void Add(View view, Rectangle bounds, AbsoluteLayoutFlags flags = AbsoluteLayoutFlags.None);
-        void Add(View view, Point position);
     }
 
     public class AbsoluteLayout : Layout<View>
@@ -150,11 +142,6 @@ namespace Xamarin.Forms
                 SetLayoutBounds(view, bounds);
                 SetLayoutFlags(view, flags);
                 Add(view);
-            }
-
-            public void Add(View view, Point position)
-            {
-                Add(view, new Rectangle(position.X, position.Y, AutoSize, AutoSize));
             }
         }
 
@@ -261,8 +248,6 @@ namespace Xamarin.Forms
     {
         void Add(View view, int left, int top);
         void Add(View view, int left, int right, int top, int bottom);
-        void AddHorizontal(View view);
-        void AddVertical(View view);
     }
 
     public class Grid : Layout<View>
@@ -300,16 +285,6 @@ namespace Xamarin.Forms
                 SetColumnSpan(view, Math.Max(1, right - left));
                 SetRowSpan(view, Math.Max(1, bottom - top));
                 Add(view);
-            }
-
-            public void AddHorizontal(View view)
-            {
-                Add(view, this.Select(v => GetColumn(v) + GetColumnSpan(v)).DefaultIfEmpty(0).Max(), 0);
-            }
-
-            public void AddVertical(View view)
-            {
-                Add(view, 0, this.Select(v => GetRow(v) + GetRowSpan(v)).DefaultIfEmpty(0).Max());
             }
         }
 

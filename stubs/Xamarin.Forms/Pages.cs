@@ -22,7 +22,6 @@ namespace Xamarin.Forms
         }
 
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
         public Page MainPage
         {
@@ -72,18 +71,14 @@ namespace Xamarin.Forms
         public static List<Alert> Open { get; } = new List<Alert>();
 
         private readonly TaskCompletionSource<bool> m_result = new TaskCompletionSource<bool>();
-        private readonly TaskCompletionSource<string> m_choice = new TaskCompletionSource<string>();
 
         public Page Page { get; set; }
         public string Title { get; set; }
         public string Message { get; set; }
         public string Accept { get; set; }
         public string Cancel { get; set; }
-        public string Destruction { get; set; }
-        public IList<string> Buttons { get; set; } = new List<string>();
 
         internal Task<bool> Result { get { return m_result.Task; } }
-        internal Task<string> Choice { get { return m_choice.Task; } }
 
         internal static Alert Show(Alert alert)
         {
@@ -97,17 +92,6 @@ namespace Xamarin.Forms
         // Accept (true) or Cancel (false).
         public void Answer(bool accepted)
         {
-            Answer(accepted ? Accept : Cancel, accepted);
-        }
-
-        // An action sheet's chosen button (or Cancel/Destruction).
-        public void Answer(string button)
-        {
-            Answer(button, button != null && button == Accept);
-        }
-
-        private void Answer(string button, bool accepted)
-        {
             lock (Open)
             {
                 if (!Open.Remove(this))
@@ -115,7 +99,6 @@ namespace Xamarin.Forms
                     return;
                 }
             }
-            m_choice.TrySetResult(button);
             m_result.TrySetResult(accepted);
         }
     }
@@ -127,16 +110,12 @@ namespace Xamarin.Forms
 
         private string m_title;
         private Thickness m_padding;
-        private bool m_isBusy;
-        private ImageSource m_backgroundImageSource;
 
         public event EventHandler Appearing;
         public event EventHandler Disappearing;
 
         public string Title { get { return m_title; } set { Set(ref m_title, value); } }
         public Thickness Padding { get { return m_padding; } set { if (Set(ref m_padding, value)) InvalidateSelf(); } }
-        public bool IsBusy { get { return m_isBusy; } set { Set(ref m_isBusy, value); } }
-        public ImageSource BackgroundImageSource { get { return m_backgroundImageSource; } set { Set(ref m_backgroundImageSource, value); } }
 
         protected virtual void OnAppearing() { }
         protected virtual void OnDisappearing() { }
@@ -167,11 +146,6 @@ namespace Xamarin.Forms
             SetBounds(new Rectangle(0, 0, ScreenWidth, ScreenHeight), true);
         }
 
-        public void ForceLayout()
-        {
-            InvalidateSelf();
-        }
-
         public Task DisplayAlert(string title, string message, string cancel)
         {
             return Alert.Show(new Alert { Page = this, Title = title, Message = message, Cancel = cancel }).Result;
@@ -180,11 +154,6 @@ namespace Xamarin.Forms
         public Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
         {
             return Alert.Show(new Alert { Page = this, Title = title, Message = message, Accept = accept, Cancel = cancel }).Result;
-        }
-
-        public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
-        {
-            return Alert.Show(new Alert { Page = this, Title = title, Cancel = cancel, Destruction = destruction, Buttons = buttons.ToList() }).Choice;
         }
 
         public IPlatformElementConfiguration<T, Page> On<T>() where T : IConfigPlatform
@@ -220,24 +189,10 @@ namespace Xamarin.Forms
         void RemovePage(Page page);
     }
 
-    public class NavigationEventArgs : EventArgs
-    {
-        public Page Page { get; private set; }
-        public NavigationEventArgs(Page page) { Page = page; }
-    }
-
     // A real page stack; the top page is the visible one while this is the application's MainPage.
     public class NavigationPage : Page, INavigation
     {
-        public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.CreateAttached("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty HasBackButtonProperty = BindableProperty.CreateAttached("HasBackButton", typeof(bool), typeof(NavigationPage), true);
-
         private readonly List<Page> m_stack = new List<Page>();
-        private Color m_barBackgroundColor = Color.Default, m_barTextColor = Color.Default;
-
-        public event EventHandler<NavigationEventArgs> Pushed;
-        public event EventHandler<NavigationEventArgs> Popped;
-        public event EventHandler<NavigationEventArgs> PoppedToRoot;
 
         public NavigationPage()
         {
@@ -249,16 +204,7 @@ namespace Xamarin.Forms
             root.Parent = this;
         }
 
-        public static void SetHasNavigationBar(BindableObject page, bool value) { page.SetValue(HasNavigationBarProperty, value); }
-        public static bool GetHasNavigationBar(BindableObject page) { return (bool)page.GetValue(HasNavigationBarProperty); }
-        public static void SetHasBackButton(BindableObject page, bool value) { page.SetValue(HasBackButtonProperty, value); }
-        public static bool GetHasBackButton(BindableObject page) { return (bool)page.GetValue(HasBackButtonProperty); }
-
-        public Color BarBackgroundColor { get { return m_barBackgroundColor; } set { Set(ref m_barBackgroundColor, value); } }
-        public Color BarTextColor { get { return m_barTextColor; } set { Set(ref m_barTextColor, value); } }
-
         public Page CurrentPage { get { return m_stack.LastOrDefault(); } }
-        public Page RootPage { get { return m_stack.FirstOrDefault(); } }
         public IReadOnlyList<Page> NavigationStack { get { return m_stack.ToList(); } }
 
         public override IEnumerable<Element> LogicalChildren { get { if (CurrentPage != null) yield return CurrentPage; } }
@@ -332,7 +278,6 @@ namespace Xamarin.Forms
             m_stack.Add(page);
             page.Parent = this;
             ChangeTop(old);
-            Pushed?.Invoke(this, new NavigationEventArgs(page));
             return Task.CompletedTask;
         }
 
@@ -351,7 +296,6 @@ namespace Xamarin.Forms
             m_stack.Remove(old);
             ChangeTop(old);
             old.Parent = null;
-            Popped?.Invoke(this, new NavigationEventArgs(old));
             return Task.FromResult(old);
         }
 
@@ -374,7 +318,6 @@ namespace Xamarin.Forms
             {
                 p.Parent = null;
             }
-            PoppedToRoot?.Invoke(this, new NavigationEventArgs(old));
             return Task.CompletedTask;
         }
 
