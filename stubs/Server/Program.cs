@@ -174,7 +174,7 @@ namespace IxrezaServer
             }
             if (Verbose)
             {
-                Console.WriteLine("[server] " + (action ?? "?") + " -> " + value);
+                Console.WriteLine("[server] " + (string.IsNullOrEmpty(action) ? "?" : action) + " -> " + value);
             }
             // DataManager.LoadItemsThread decrypts the "config" reply with pass2; every other reply uses pass1.
             string key = Reverse(action == "config" ? data.pass2 : data.pass1);
