@@ -437,7 +437,12 @@ namespace Ixreza.Views
 
 			} else if (option == "confirm_update_schedule") {
 
-				m_editPopup.UpdateClassroom();
+				if (param == "accept") {
+
+					m_editPopup.UpdateClassroom();
+				}
+
+				HideConfirmPopup();
 
 			} else if (option == "confirm_delete_schedule") {
 
