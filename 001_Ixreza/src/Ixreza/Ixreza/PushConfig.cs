@@ -1,0 +1,8 @@
+namespace Ixreza
+{
+    // Push notifications registration (AppManager.GetPushConfig, UpdatePushConfig)
+    public class PushConfig
+    {
+        public string token = "";
+    }
+}

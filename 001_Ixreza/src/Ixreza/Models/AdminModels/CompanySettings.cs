@@ -1,0 +1,22 @@
+namespace Ixreza
+{
+    // Names of the company settings (CompanySettingInfo.name) the app checks
+    public static class CompanySettings
+    {
+        public const string CALENDAR_SHOW_MONTHLY_EMPTY = "CALENDAR_SHOW_MONTHLY_EMPTY";
+        public const string CALENDAR_SHOW_MONTHLY_PENDING = "CALENDAR_SHOW_MONTHLY_PENDING";
+        public const string CALENDAR_SHOW_MONTHLY_RESERVATIONS = "CALENDAR_SHOW_MONTHLY_RESERVATIONS";
+        public const string CLASSROOMS_MANAGE_ONLY_ONE = "CLASSROOMS_MANAGE_ONLY_ONE";
+        public const string MULTI_CLASSROOMS_MODE = "MULTI_CLASSROOMS_MODE";
+        public const string RESERVATIONS_CHECK_COLLISIONS = "RESERVATIONS_CHECK_COLLISIONS";
+        public const string RESERVATION_AMOUNT_MANAGEMENT = "RESERVATION_AMOUNT_MANAGEMENT";
+        public const string SEND_NOTIFICATIONS_CLASSROOMS = "SEND_NOTIFICATIONS_CLASSROOMS";
+        public const string SEND_NOTIFICATIONS_GLOBAL = "SEND_NOTIFICATIONS_GLOBAL";
+        public const string SEND_NOTIFICATIONS_SESSIONS = "SEND_NOTIFICATIONS_SESSIONS";
+        public const string SEND_NOTIFICATIONS_USERS = "SEND_NOTIFICATIONS_USERS";
+        public const string SETTINGS_COMPANY_CONTACT = "SETTINGS_COMPANY_CONTACT";
+        public const string SHOW_RESERVATION_DURATION = "SHOW_RESERVATION_DURATION";
+        public const string SHOW_SEND_NOTIFICATIONS_EMAIL = "SHOW_SEND_NOTIFICATIONS_EMAIL";
+        public const string SHOW_SEND_NOTIFICATIONS_NOTIF = "SHOW_SEND_NOTIFICATIONS_NOTIF";
+    }
+}
