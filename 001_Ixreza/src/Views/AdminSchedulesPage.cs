@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using System.Runtime.CompilerServices;
 using Ixreza.Models;
 using Ixreza.Popups;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -435,7 +436,7 @@ namespace Ixreza.Views
 
 				RefreshSchedulesTable();
 
-			} else if (option == "confirm_update_schedule") {
+			} else if (option == "confirm_update_schedule" && param == "accept") {
 
 				m_editPopup.UpdateClassroom();
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixreza.Popups;
+using static Ixreza.Base;
 using Xamarin.Forms;
 
 namespace Ixreza.Views
