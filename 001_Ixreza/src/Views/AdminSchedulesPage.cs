@@ -436,7 +436,7 @@ namespace Ixreza.Views
 
 				RefreshSchedulesTable();
 
-			} else if (option == "confirm_update_schedule" && param == "accept") {
+			} else if (option == "confirm_update_schedule") {
 
 				if (param == "accept") {
 
