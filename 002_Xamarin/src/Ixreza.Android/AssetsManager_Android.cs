@@ -15,7 +15,7 @@ namespace Ixreza.Droid
 
         public string LoadTextFile(string sFilename)
         {
-            AssetManager assets = Application.Context.Assets;
+            AssetManager assets = Android.App.Application.Context.Assets;
             StreamReader input = new StreamReader(assets.Open(sFilename));
             return input.ReadToEnd();
         }

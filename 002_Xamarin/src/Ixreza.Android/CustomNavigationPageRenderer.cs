@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Android.Content;
+using Ixreza;
 using Ixreza.Droid;
 using Xamarin.Forms.Platform.Android.AppCompat;
 using Xamarin.Forms;

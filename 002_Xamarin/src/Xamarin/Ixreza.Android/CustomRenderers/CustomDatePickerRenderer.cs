@@ -1,6 +1,7 @@
 using Android.Content;
 using Android.Graphics.Drawables;
 using Android.Views;
+using Ixreza;
 using Ixreza.Droid;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;

@@ -2,6 +2,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Graphics.Drawables;
 using Color = Android.Graphics.Color;
+using Ixreza;
 using Ixreza.Droid;
 
 [assembly: ExportRenderer(typeof(CustomEditor), typeof(CustomEditorRenderer))]
