@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -382,7 +383,7 @@ namespace Ixreza.Views
             }
         }
 
-        public override void OptionsCallback(String option, String param, int id)
+        public override void OptionsCallback(String option, String param, int id = -1)
         {
             base.OptionsCallback(option, param, id);
 

@@ -2,15 +2,10 @@ using Xamarin.Forms;
 
 namespace Ixreza
 {
-    // Editor without the platform underline unless UnderLine; Completed moves the focus to NextField
+    // Editor without the platform underline unless UnderLine; NextField is the field that follows
     public class CustomEditor : Editor
     {
         public bool UnderLine { get; set; } = true;
         public View NextField { get; set; }
-
-        public CustomEditor()
-        {
-            Completed += (sender, e) => NextField?.Focus();
-        }
     }
 }

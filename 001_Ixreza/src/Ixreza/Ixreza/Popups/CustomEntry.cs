@@ -2,16 +2,11 @@ using Xamarin.Forms;
 
 namespace Ixreza
 {
-    // Entry without the platform underline unless UnderLine; Completed moves the focus to NextField
+    // Entry without the platform underline unless UnderLine; NextField is the field that follows
     public class CustomEntry : Entry
     {
         public bool UnderLine { get; set; } = true;
         public bool ResetPadding { get; set; }
         public View NextField { get; set; }
-
-        public CustomEntry()
-        {
-            Completed += (sender, e) => NextField?.Focus();
-        }
     }
 }
