@@ -404,7 +404,10 @@ namespace Ixreza.Views
             }
             else if (option == "datagrid_refresh")
             {
-                RefreshUsersTable();
+                if (param == "notif_fav_grid")
+                    m_notificationPopup.RefreshFavoritesList();
+                else
+                    RefreshUsersTable();
             }
             else if (option == "confirm_delete_note")
             {

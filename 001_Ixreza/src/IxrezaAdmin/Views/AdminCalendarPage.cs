@@ -1163,6 +1163,11 @@ namespace Ixreza.Views
             {
                 OptionsCallback(@"edit_reservation", "", int.Parse(param));
             }
+            else if(callback == @"ToggleViewMode")
+            {
+                m_iViewMode = m_iViewMode == EViewMode.Monthly_View ? EViewMode.Weekly_view : EViewMode.Monthly_View;
+                RefreshCalendarView();
+            }
         }
 
         protected override bool OnBackButtonPressed()

@@ -185,6 +185,15 @@ namespace Ixreza.Popups
 			m_selectUserButtonLayout = new FramedLayout(m_selectUserButton);
 			m_selectUserButtonLayout.GestureRecognizers.Add(tapSelectUserGesture);
 
+			m_selectImageButton = new FormLabel { Text = "SELECCIONAR IMAGEN", FontSize = 12, FontFamily = Base.s_defaultFontFamily, TextColor = Color.Black, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, ResizeGroup = TextGroup.PopupItem, CheckSize = false };
+			var tapSelectImageGesture = new TapGestureRecognizer();
+			tapSelectImageGesture.Tapped += SelectImageButton_Clicked;
+			m_selectImageButtonLayout = new FramedLayout(m_selectImageButton);
+			m_selectImageButtonLayout.GestureRecognizers.Add(tapSelectImageGesture);
+			m_imageDestiny = new Image { Aspect = Aspect.AspectFit };
+			m_selectedImageGrid = new Grid();
+			m_selectedImageGrid.Children.Add(m_imageDestiny);
+
 			m_destinyEntry = new CustomEntry {FontSize = 12, FontFamily = Base.s_defaultFontFamily, TextColor = Color.Gray, BackgroundColor = Color.Transparent, InputTransparent = true, VerticalOptions = LayoutOptions.CenterAndExpand, UnderLine = false};
 			PageFactory.GetInstance.GetElementFactory().AddSizeElement(m_destinyEntry, TextGroup.PopupItem);
 			m_destinyEntryLayout = new FramedLayout(m_destinyEntry){Padding = new Thickness(10, 0, 0, 0)};
@@ -299,6 +308,7 @@ namespace Ixreza.Popups
 		public void RefreshSelectedUsers()
 		{
 			m_selectedUsersList = m_selectUserPopup.GetSelectedUsers();
+			m_usersList = new List<int>(m_selectedUsersList);
 			m_destinyEntry.Text = "";
 			foreach (int id in m_selectedUsersList)
 			{
@@ -417,6 +427,7 @@ namespace Ixreza.Popups
 			m_timePicker.Time = DateTime.Now.TimeOfDay;
 			m_emailSwitch.IsToggled = true;
 			m_notificationSwitch.IsToggled = true;
+			SetNotificationImage("");
 			m_typePicker.TextColor = Color.Black;
 			m_typePicker.InputTransparent = false;
 
@@ -532,6 +543,7 @@ namespace Ixreza.Popups
 				SendNotificationInfo sendInfo = new SendNotificationInfo {
 					title = m_titleEntry.Text,
 					message = m_messageEditor.Text.Replace("\r", @"\r").Replace("\n", @"\n"),
+					html = m_selectedImagePath ?? "",
 					date = m_datePicker.Date + m_timePicker.Time,
 					email = m_emailSwitch.IsToggled,
 					notification = m_notificationSwitch.IsToggled
@@ -665,6 +677,14 @@ namespace Ixreza.Popups
 			m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(4.5, GridUnitType.Star) });
 			m_grid.Children.Add(m_messageEditorLayout, 0, 2, i, i + 1);
 			i++;
+
+			m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1.5, GridUnitType.Star) });
+			m_grid.Children.Add(m_selectImageButtonLayout, 0, 2, i, i + 1);
+			i++;
+
+			m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(4.5, GridUnitType.Star) });
+			m_grid.Children.Add(m_selectedImageGrid, 0, 2, i, i + 1);
+			m_selectImageRow = i++;
 
 			//fecha de envio
 			m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });

@@ -269,6 +269,9 @@ namespace Ixreza.Views
                     gridContent.Children.Add(new TableLabel("Pendientes", TextAlignment.Start), 0, elementIndex);
                     gridContent.Children.Add(new TableLabel(row.devices_pending.ToString(), TextAlignment.Start), 1, elementIndex++);
 
+                    gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
+                    gridContent.Children.Add(new FramedButton("Reenviar", AppManager.GetInstance.GetAppConfig().buttonColor, ResendNotification_Clicked, Base.TextGroup.Buttons) { CustomId = row.unique_id }, 1, elementIndex++);
+
                     m_grid.AddBodyRow(iRow, gridContent, 0.6 * elementIndex);
 
                     iRow++;
@@ -301,6 +304,8 @@ namespace Ixreza.Views
             {
                 if (param == "select_user_grid")
                     m_sendPopup.RefreshSelectedUsersPopup();
+                else if (param == "notif_fav_grid")
+                    m_sendPopup.RefreshFavoritesList();
                 else
                     RefresNotificationsTable();
             }
