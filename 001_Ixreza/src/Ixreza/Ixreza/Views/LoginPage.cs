@@ -241,6 +241,8 @@ namespace Ixreza.Views
             base.OnDisappearing ();
             AppManager.GetInstance.RemoveCaller (this);
             m_loadingImage.IsVisible = false;
+            m_bRequestInProcess = false;
+            InputTransparent = false;
             m_mailEntry.Text = AppManager.GetInstance.IsRememberEnabled () && !string.IsNullOrEmpty (AppManager.GetInstance.GetUserId ()) ? AppManager.GetInstance.GetUserId () : "";
             m_passEntry.Text = AppManager.GetInstance.IsRememberEnabled () && !string.IsNullOrEmpty (AppManager.GetInstance.GetUserPass ()) ? AppManager.GetInstance.GetUserPass () : "";
             m_bUserLogged = false;
