@@ -233,13 +233,14 @@ namespace Xamarin.Forms
         public Thickness Margin { get { return m_margin; } set { Set(ref m_margin, value); } }
     }
 
-    // Animations complete at once.
+    // Animations jump to their end value and finish after their length (a loop of them does not spin).
     public static class ViewExtensions
     {
-        public static Task<bool> RotateTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null)
+        public static async Task<bool> RotateTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null)
         {
             view.Rotation = rotation;
-            return Task.FromResult(true);
+            await Task.Delay((int)length);
+            return true;
         }
     }
 
