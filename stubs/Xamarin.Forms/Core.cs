@@ -93,22 +93,18 @@ namespace Xamarin.Forms
         public Element Parent
         {
             get { return m_parent; }
-            set { if (Set(ref m_parent, value)) OnParentSet(); }
+            set { Set(ref m_parent, value); }
         }
 
         public string AutomationId { get; set; }
 
         // The children a host walks to see the visible tree, in order.
         public virtual IEnumerable<Element> LogicalChildren { get { yield break; } }
-
-        protected virtual void OnParentSet()
-        {
-        }
     }
 
-    public class SizeRequest
+    public struct SizeRequest
     {
-        public Size Request { get; set; }
+        public Size Request { get; }
         public SizeRequest(Size request) { Request = request; }
     }
 
@@ -119,11 +115,12 @@ namespace Xamarin.Forms
         private bool m_isVisible = true, m_inputTransparent, m_isEnabled = true, m_isTabStop = true;
         private double m_opacity = 1, m_widthRequest = -1, m_heightRequest = -1, m_minimumWidthRequest = -1;
         private double m_rotation, m_x, m_y, m_width = -1, m_height = -1;
+        private bool m_arranging, m_arrangeAgain;
         private Color m_backgroundColor = Color.Default;
 
         public event EventHandler SizeChanged;
 
-        public bool IsVisible { get { return m_isVisible; } set { Set(ref m_isVisible, value); } }
+        public bool IsVisible { get { return m_isVisible; } set { if (Set(ref m_isVisible, value)) InvalidateParent(); } }
         public bool InputTransparent { get { return m_inputTransparent; } set { Set(ref m_inputTransparent, value); } }
         public bool IsEnabled { get { return m_isEnabled; } set { Set(ref m_isEnabled, value); } }
         public bool IsTabStop { get { return m_isTabStop; } set { Set(ref m_isTabStop, value); } }
@@ -177,7 +174,7 @@ namespace Xamarin.Forms
                 Width = bounds.Width;
                 Height = bounds.Height;
                 OnSizeAllocated(bounds.Width, bounds.Height);
-                ArrangeChildren();
+                InvalidateSelf();
                 if (changed)
                 {
                     SizeChanged?.Invoke(this, EventArgs.Empty);
@@ -194,21 +191,41 @@ namespace Xamarin.Forms
         {
         }
 
+        // Lays the children out again once this element has a size; a change made meanwhile (by a
+        // SizeChanged handler) gives another pass instead of a nested one.
         internal void InvalidateSelf()
         {
-            if (Width >= 0)
+            if (Width < 0)
             {
-                ArrangeChildren();
+                return;
+            }
+            if (m_arranging)
+            {
+                m_arrangeAgain = true;
+                return;
+            }
+            m_arranging = true;
+            try
+            {
+                for (int pass = 0; pass < 5; pass++)
+                {
+                    m_arrangeAgain = false;
+                    ArrangeChildren();
+                    if (!m_arrangeAgain)
+                    {
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                m_arranging = false;
             }
         }
 
         internal void InvalidateParent()
         {
-            VisualElement parent = Parent as VisualElement;
-            if (parent != null && parent.Width >= 0)
-            {
-                parent.ArrangeChildren();
-            }
+            (Parent as VisualElement)?.InvalidateSelf();
         }
 
         public SizeRequest Measure(double widthConstraint, double heightConstraint)
@@ -356,8 +373,17 @@ namespace Xamarin.Forms
 
         public static bool operator ==(Color a, Color b) { return a.Equals(b); }
         public static bool operator !=(Color a, Color b) { return !a.Equals(b); }
-        public override bool Equals(object obj) { return obj is Color && ((Color)obj).m_isSet == m_isSet && ((Color)obj).ToHex() == ToHex(); }
-        public override int GetHashCode() { return ToHex().GetHashCode(); }
+        public override bool Equals(object obj)
+        {
+            if (!(obj is Color))
+            {
+                return false;
+            }
+            Color c = (Color)obj;
+            return c.m_isSet == m_isSet && c.R == R && c.G == G && c.B == B && c.A == A;
+        }
+
+        public override int GetHashCode() { return (R, G, B, A).GetHashCode(); }
 
         public static readonly Color Default = default(Color);
         public static readonly Color Transparent = new Color(1, 1, 1, 0);

@@ -12,7 +12,7 @@ namespace Xamarin.Forms
     {
         private Thickness m_padding;
 
-        public Thickness Padding { get { return m_padding; } set { if (Set(ref m_padding, value)) ArrangeChildren(); } }
+        public Thickness Padding { get { return m_padding; } set { if (Set(ref m_padding, value)) InvalidateSelf(); } }
 
         public IReadOnlyList<Element> Children { get { return LogicalChildren.ToList(); } }
 
@@ -181,8 +181,8 @@ namespace Xamarin.Forms
         private StackOrientation m_orientation;
         private double m_spacing = 6;
 
-        public StackOrientation Orientation { get { return m_orientation; } set { if (Set(ref m_orientation, value)) ArrangeChildren(); } }
-        public double Spacing { get { return m_spacing; } set { if (Set(ref m_spacing, value)) ArrangeChildren(); } }
+        public StackOrientation Orientation { get { return m_orientation; } set { if (Set(ref m_orientation, value)) InvalidateSelf(); } }
+        public double Spacing { get { return m_spacing; } set { if (Set(ref m_spacing, value)) InvalidateSelf(); } }
 
         // Children with a size request get it; the others share what is left.
         internal override void ArrangeChildren()
@@ -266,8 +266,8 @@ namespace Xamarin.Forms
 
         public RowDefinitionCollection RowDefinitions { get; set; } = new RowDefinitionCollection();
         public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new ColumnDefinitionCollection();
-        public double RowSpacing { get { return m_rowSpacing; } set { if (Set(ref m_rowSpacing, value)) ArrangeChildren(); } }
-        public double ColumnSpacing { get { return m_columnSpacing; } set { if (Set(ref m_columnSpacing, value)) ArrangeChildren(); } }
+        public double RowSpacing { get { return m_rowSpacing; } set { if (Set(ref m_rowSpacing, value)) InvalidateSelf(); } }
+        public double ColumnSpacing { get { return m_columnSpacing; } set { if (Set(ref m_columnSpacing, value)) InvalidateSelf(); } }
 
         private class GridList : ElementCollection<View>, IGridList<View>
         {
