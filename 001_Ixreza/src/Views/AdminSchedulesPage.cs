@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using System.Runtime.CompilerServices;
 using Ixreza.Models;
 using Ixreza.Popups;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -437,7 +438,12 @@ namespace Ixreza.Views
 
 			} else if (option == "confirm_update_schedule") {
 
-				m_editPopup.UpdateClassroom();
+				if (param == "accept") {
+
+					m_editPopup.UpdateClassroom();
+				}
+
+				HideConfirmPopup();
 
 			} else if (option == "confirm_delete_schedule") {
 
