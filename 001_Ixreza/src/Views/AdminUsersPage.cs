@@ -1,5 +1,6 @@
 using Ixreza.Models;
 using Ixreza.Popups;
+using static Ixreza.Base;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

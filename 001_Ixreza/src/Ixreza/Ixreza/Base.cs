@@ -26,7 +26,8 @@ namespace Ixreza
             AdminCalendar = 9,
             AdminPageButton = 10,
             ReservationInfo = 11,
-            Arrows = 12
+            Arrows = 12,
+            Calendar2 = 13
         }
 
         public static string s_defaultFontFamily = "sans-serif";
