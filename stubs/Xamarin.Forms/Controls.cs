@@ -133,6 +133,7 @@ namespace Xamarin.Forms
         private int m_maxLength = int.MaxValue;
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
+        public event EventHandler Completed;
 
         public string Text
         {
@@ -155,6 +156,12 @@ namespace Xamarin.Forms
         public FontAttributes FontAttributes { get { return m_fontAttributes; } set { Set(ref m_fontAttributes, value); } }
         public Keyboard Keyboard { get { return m_keyboard; } set { Set(ref m_keyboard, value); } }
         public int MaxLength { get { return m_maxLength; } set { Set(ref m_maxLength, value); } }
+
+        // Host side: the return key was pressed (editing finished).
+        public void SendCompleted()
+        {
+            Completed?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public class Entry : InputView
@@ -163,18 +170,10 @@ namespace Xamarin.Forms
         private ReturnType m_returnType;
         private TextAlignment m_horizontalTextAlignment, m_verticalTextAlignment = TextAlignment.Center;
 
-        public event EventHandler Completed;
-
         public bool IsPassword { get { return m_isPassword; } set { Set(ref m_isPassword, value); } }
         public ReturnType ReturnType { get { return m_returnType; } set { Set(ref m_returnType, value); } }
         public TextAlignment HorizontalTextAlignment { get { return m_horizontalTextAlignment; } set { Set(ref m_horizontalTextAlignment, value); } }
         public TextAlignment VerticalTextAlignment { get { return m_verticalTextAlignment; } set { Set(ref m_verticalTextAlignment, value); } }
-
-        // Host side: the return key was pressed.
-        public void SendCompleted()
-        {
-            Completed?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     public class Editor : InputView

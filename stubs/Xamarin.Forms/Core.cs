@@ -158,6 +158,20 @@ namespace Xamarin.Forms
             }
         }
 
+        private static VisualElement s_focused;
+
+        // The element takes the focus from the one that had it.
+        public bool Focus()
+        {
+            if (s_focused != null && s_focused != this)
+            {
+                s_focused.SetValue(IsFocusedProperty, false);
+            }
+            s_focused = this;
+            SetValue(IsFocusedProperty, true);
+            return true;
+        }
+
         // Gives the element its bounds; a changed size reaches OnSizeAllocated, the children and SizeChanged.
         public void Layout(Rectangle bounds)
         {
