@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Ixreza;
 using Ixreza.Models;
+using Ixreza.Views;
 using IxrezaServer;
 using Newtonsoft.Json;
 using Xamarin.Forms;
