@@ -87,7 +87,7 @@ namespace Ixreza
                     m_bRemember = data.remember;
                     m_userId = data.email ?? "";
                     m_userPass = data.password ?? "";
-                    m_pushConfig.token = data.token ?? "";
+                    m_pushConfig.token = string.IsNullOrEmpty(m_pushConfig.token) ? data.token ?? "" : m_pushConfig.token;
                 }
             }
             catch (Exception)
