@@ -1,10 +1,12 @@
 using Ixreza.Models;
 using Ixreza.Popups;
+using static Ixreza.Base;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -57,7 +59,7 @@ namespace Ixreza.Views
 
             double heightMargin = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false), 1.0);
 
-            m_grid = new ComplexDataGrid(this as IWebQueryCallable, m_vTableWidths,
+            m_grid = new ComplexDataGrid(this, m_vTableWidths,
                 "Filtro", null, false);
             m_grid.SetListMode(true);
             m_grid.RefreshOrientation(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false));
@@ -382,7 +384,7 @@ namespace Ixreza.Views
             }
         }
 
-        public override void OptionsCallback(String option, String param, int id)
+        public override void OptionsCallback(String option, String param, int id = -1)
         {
             base.OptionsCallback(option, param, id);
 
@@ -403,7 +405,10 @@ namespace Ixreza.Views
             }
             else if (option == "datagrid_refresh")
             {
-                RefreshUsersTable();
+                if (param == "notif_fav_grid")
+                    m_notificationPopup.RefreshFavoritesList();
+                else
+                    RefreshUsersTable();
             }
             else if (option == "confirm_delete_note")
             {
