@@ -3,6 +3,7 @@
 // through the public Perform* entry points. A shown AlertDialog waits in AlertDialog.Current for the device to answer.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
@@ -42,9 +43,10 @@ namespace Android.App
         {
         }
 
-        // Device side: what Android calls.
+        // Device side: what Android calls, on the thread that then runs the UI queue (it gets the UI SyncContext).
         public void PerformCreate(Bundle savedInstanceState)
         {
+            SynchronizationContext.SetSynchronizationContext(new SyncContext());
             OnCreate(savedInstanceState);
         }
 
@@ -58,6 +60,25 @@ namespace Android.App
             PendingRequestCode = -1;
             PendingRequest = null;
             OnActivityResult(requestCode, resultCode, data);
+        }
+    }
+
+    // The UI thread's context: what follows an await comes back through Xamarin.Forms.Device's UI queue.
+    public class SyncContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => d(state));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            d(state);
+        }
+
+        public override SynchronizationContext CreateCopy()
+        {
+            return this;
         }
     }
 
