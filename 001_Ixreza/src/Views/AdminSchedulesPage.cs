@@ -436,9 +436,14 @@ namespace Ixreza.Views
 
 				RefreshSchedulesTable();
 
-			} else if (option == "confirm_update_schedule" && param == "accept") {
+			} else if (option == "confirm_update_schedule") {
 
-				m_editPopup.UpdateClassroom();
+				if (param == "accept") {
+
+					m_editPopup.UpdateClassroom();
+				}
+
+				HideConfirmPopup();
 
 			} else if (option == "confirm_delete_schedule") {
 

@@ -1,10 +1,12 @@
 using Ixreza.Models;
 using Ixreza.Popups;
+using static Ixreza.Base;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
+using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
@@ -382,7 +384,7 @@ namespace Ixreza.Views
             }
         }
 
-        public override void OptionsCallback(String option, String param, int id)
+        public override void OptionsCallback(String option, String param, int id = -1)
         {
             base.OptionsCallback(option, param, id);
 
@@ -403,7 +405,10 @@ namespace Ixreza.Views
             }
             else if (option == "datagrid_refresh")
             {
-                RefreshUsersTable();
+                if (param == "notif_fav_grid")
+                    m_notificationPopup.RefreshFavoritesList();
+                else
+                    RefreshUsersTable();
             }
             else if (option == "confirm_delete_note")
             {
