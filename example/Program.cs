@@ -330,7 +330,7 @@ namespace Example
         {
             foreach (Element child in element.LogicalChildren.Where(c => !(c is VisualElement v) || v.IsVisible))
             {
-                string text = (child as Label)?.Text ?? (child as Button)?.Text;
+                string text = (child as Label)?.Text ?? (child as Button)?.Text ?? Source((child as Image)?.Source);
                 if (!string.IsNullOrEmpty(text))
                 {
                     yield return text;
