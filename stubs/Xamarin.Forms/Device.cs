@@ -122,7 +122,8 @@ namespace Xamarin.Forms
         public DependencyAttribute(Type implementor) { Implementor = implementor; }
     }
 
-    // Names the renderer (Handler) a platform uses for an element type (Target).
+    // Pairs an element type with its platform renderer; as in Xamarin.Forms, Handler is the element type
+    // (the first argument) and Target the renderer type (the second).
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public class ExportRendererAttribute : Attribute
     {

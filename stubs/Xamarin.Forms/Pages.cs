@@ -54,18 +54,9 @@ namespace Xamarin.Forms
             NavigationPage nav = page as NavigationPage;
             PageShown?.Invoke(nav != null && nav.CurrentPage != null ? nav.CurrentPage : page);
         }
-
-        protected virtual void OnStart() { }
-        protected virtual void OnSleep() { }
-        protected virtual void OnResume() { }
-
-        // Host side: the app's lifecycle.
-        public void SendStart() { OnStart(); }
-        public void SendSleep() { OnSleep(); }
-        public void SendResume() { OnResume(); }
     }
 
-    // An alert shown by Page.DisplayAlert / DisplayActionSheet, kept until the host answers it.
+    // An alert shown by Page.DisplayAlert, kept in Open until the host answers it.
     public class Alert
     {
         public static List<Alert> Open { get; } = new List<Alert>();
@@ -111,9 +102,6 @@ namespace Xamarin.Forms
         private string m_title;
         private Thickness m_padding;
 
-        public event EventHandler Appearing;
-        public event EventHandler Disappearing;
-
         public string Title { get { return m_title; } set { Set(ref m_title, value); } }
         public Thickness Padding { get { return m_padding; } set { if (Set(ref m_padding, value)) InvalidateSelf(); } }
 
@@ -121,16 +109,14 @@ namespace Xamarin.Forms
         protected virtual void OnDisappearing() { }
         protected virtual bool OnBackButtonPressed() { return false; }
 
-        public virtual void SendAppearing()
+        internal void SendAppearing()
         {
             OnAppearing();
-            Appearing?.Invoke(this, EventArgs.Empty);
         }
 
-        public virtual void SendDisappearing()
+        internal virtual void SendDisappearing()
         {
             OnDisappearing();
-            Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
         // Host side: the device's back key.
@@ -158,7 +144,7 @@ namespace Xamarin.Forms
 
         public IPlatformElementConfiguration<T, Page> On<T>() where T : IConfigPlatform
         {
-            return new PlatformElementConfiguration<T, Page>(this);
+            return new PlatformElementConfiguration<T, Page>();
         }
     }
 
@@ -218,7 +204,7 @@ namespace Xamarin.Forms
             SetBounds(new Rectangle(0, 0, ScreenWidth, ScreenHeight), true);
         }
 
-        public override void SendDisappearing()
+        internal override void SendDisappearing()
         {
             CurrentPage?.SendDisappearing();
             base.SendDisappearing();
@@ -262,7 +248,10 @@ namespace Xamarin.Forms
                 if (top != null)
                 {
                     top.SendShown();
-                    Application.RaisePageShown(top);
+                    if (CurrentPage == top)
+                    {
+                        Application.RaisePageShown(top);
+                    }
                 }
             }
         }
@@ -347,26 +336,18 @@ namespace Xamarin.Forms
     // Platform-specific configuration, as far as the pages ask for iOS safe-area insets.
     public interface IConfigPlatform { }
 
-    public interface IConfigElement<out T> where T : Element
-    {
-        T Element { get; }
-    }
-
-    public interface IPlatformElementConfiguration<out TConsumer, out TElement> : IConfigElement<TElement> where TConsumer : IConfigPlatform where TElement : Element
+    public interface IPlatformElementConfiguration<out TConsumer, out TElement> where TConsumer : IConfigPlatform where TElement : Element
     {
     }
 
     internal class PlatformElementConfiguration<TConsumer, TElement> : IPlatformElementConfiguration<TConsumer, TElement> where TConsumer : IConfigPlatform where TElement : Element
     {
-        public PlatformElementConfiguration(TElement element) { Element = element; }
-        public TElement Element { get; private set; }
     }
 }
 
 namespace Xamarin.Forms.PlatformConfiguration
 {
     public sealed class iOS : IConfigPlatform { }
-    public sealed class Android : IConfigPlatform { }
 }
 
 namespace Xamarin.Forms.PlatformConfiguration.iOSSpecific
