@@ -242,6 +242,12 @@ namespace Xamarin.Forms
             (Parent as VisualElement)?.InvalidateSelf();
         }
 
+        // Non-public as in Xamarin.Forms; pages call it by reflection.
+        protected void InvalidateMeasure()
+        {
+            InvalidateParent();
+        }
+
         public SizeRequest Measure(double widthConstraint, double heightConstraint)
         {
             return OnMeasure(widthConstraint, heightConstraint);

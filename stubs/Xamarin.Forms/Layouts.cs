@@ -51,8 +51,19 @@ namespace Xamarin.Forms
             m_owner = owner;
         }
 
+        // A view has one place: added again, here or in another layout, it moves.
         protected override void InsertItem(int index, T item)
         {
+            int old = IndexOf(item);
+            if (old >= 0)
+            {
+                base.RemoveItem(old);
+                index -= old < index ? 1 : 0;
+            }
+            else if (item.Parent is Layout<View> other)
+            {
+                other.Children.Remove(item);
+            }
             base.InsertItem(index, item);
             item.Parent = m_owner;
             m_owner.InvalidateSelf();
