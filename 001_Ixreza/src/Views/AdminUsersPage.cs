@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
-using static Ixreza.Base;
 
 namespace Ixreza.Views
 {
