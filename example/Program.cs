@@ -39,18 +39,7 @@ namespace Example
         public static void Main(string[] args)
         {
             Console.OutputEncoding = Encoding.UTF8;
-            if (args.Length > 0)
-            {
-                Environment.SetEnvironmentVariable("IXREZA_SERVER", args[0]);
-            }
-            s_activity = new MainActivity();
-            Run(() =>
-            {
-                s_activity.PerformCreate(null);
-                s_activity.PerformStart();
-                new MyFirebaseMessagingService().OnNewToken("example-fcm-token");
-            });
-            Show();
+            Start(args.Length > 0 ? args[0] : null);
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -64,10 +53,33 @@ namespace Example
                 {
                     break;
                 }
-                Run(() => Command(line));
-                Show();
+                Step(line);
             }
             Environment.Exit(0);
+        }
+
+        // Starts the app as Android does and prints its first screen.
+        public static void Start(string server)
+        {
+            if (server != null)
+            {
+                Environment.SetEnvironmentVariable("IXREZA_SERVER", server);
+            }
+            s_activity = new MainActivity();
+            Run(() =>
+            {
+                s_activity.PerformCreate(null);
+                s_activity.PerformStart();
+                new MyFirebaseMessagingService().OnNewToken("example-fcm-token");
+            });
+            Show();
+        }
+
+        // Carries out one command and prints the screen it leads to.
+        public static void Step(string line)
+        {
+            Run(() => Command(line));
+            Show();
         }
 
         // Does the action on the UI thread, then runs the UI queue until no reply is pending and nothing ran for 400 ms.

@@ -16,21 +16,25 @@ using Xunit;
 
 namespace Ixreza.Tests
 {
-    public class ServerFixture : IDisposable
+    // One server stand-in for the whole run, on a free loopback port, with the app pointed at it
+    public class ServerFixture
     {
+        static ServerHost s_host;
         public ServerHost Host;
 
         public ServerFixture()
         {
-            Environment.SetEnvironmentVariable("IXREZA_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixreza-tests-" + Guid.NewGuid().ToString("N")));
-            Host = ServerHost.Start("http://127.0.0.1:0/");
-            AppManager.GetInstance.GetGlobalConfig().server = Host.Url;
-            AppManager.GetInstance.Init("test-device", "android");
-        }
-
-        public void Dispose()
-        {
-            Host.Stop();
+            if (s_host == null)
+            {
+                Environment.SetEnvironmentVariable("IXREZA_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixreza-tests-" + Guid.NewGuid().ToString("N")));
+                s_host = ServerHost.Start("http://127.0.0.1:0/");
+                Environment.SetEnvironmentVariable("IXREZA_SERVER", s_host.Url);
+                Environment.SetEnvironmentVariable("IXREZA_IMAGES_SERVER", s_host.Url + "images/");
+                AppManager.GetInstance.GetGlobalConfig().server = s_host.Url;
+                AppManager.GetInstance.GetGlobalConfig().images_server = s_host.Url + "images/";
+                AppManager.GetInstance.Init("test-device", "android");
+            }
+            Host = s_host;
         }
     }
 
