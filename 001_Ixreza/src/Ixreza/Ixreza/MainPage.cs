@@ -36,7 +36,7 @@ namespace Ixreza
 
         public bool IsTapEnabled()
         {
-            return !(m_confirmPopup != null && m_confirmPopup.IsVisible) && !(m_errorPopup != null && m_errorPopup.IsVisible);
+            return !(m_confirmPopup != null && m_confirmPopup.IsVisible);
         }
 
         protected override void OnAppearing()
