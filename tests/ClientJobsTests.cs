@@ -1,11 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Ixreza.Droid;
+using IxrezaServer;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixreza.Tests
 {
     public class ClientJobsTests : Phone
     {
+        static int s_ids = 900000;
+
         public ClientJobsTests(ServerFixture server) : base(server)
         {
+        }
+
+        Store Store { get { return m_server.Host.Store; } }
+
+        // A client added straight to the server's store (status 2: confirmed, 1: not yet)
+        User NewClient(string pass, int status = 2)
+        {
+            User user = new User { unique_id = Interlocked.Increment(ref s_ids), name = "Prueba", surname = "Cliente", phone = "600000000", email = "c" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@ixreza.test", md5 = Store.Md5(pass), status = status };
+            lock (Store.Lock)
+            {
+                Store.Data.users.Add(user);
+            }
+            return user;
+        }
+
+        (int, string) Request(string action, JObject q)
+        {
+            q["action"] = action;
+            q["app"] = Store.Data.appName;
+            q["pass"] = Store.Data.pass1;
+            return Store.Handle(q);
+        }
+
+        string LastCode(string email)
+        {
+            lock (m_server.Host.Mails)
+            {
+                return m_server.Host.Mails.Last(m => m.StartsWith("[mail] to " + email + ":")).Split(' ').Last();
+            }
+        }
+
+        string Menu(string email, string pass)
+        {
+            string screen = Login(email, pass);
+            Assert.Contains("== OptionsPage", screen);
+            return screen;
         }
 
         [Fact]
@@ -16,6 +64,241 @@ namespace Ixreza.Tests
             Assert.Contains("Los datos introducidos no son válidos", Login("cliente@ixreza.test", "mala"));
             Tap("Aceptar");
             Assert.Contains("== OptionsPage", Login("cliente@ixreza.test", "cliente123"));
+        }
+
+        [Fact]
+        public void RecordarmeKeepsTheLoginAcrossARestart()
+        {
+            Type("(Correo electrónico)", "cliente@ixreza.test");
+            Type("(Contraseña)", "cliente123");
+            Assert.Contains("Switch on", Tap("Recordarme"));
+            Assert.Contains("== OptionsPage", Tap("Iniciar Sesión"));
+            Restart();
+            Assert.Contains("Entry \"cliente@ixreza.test\" (Correo electrónico)", m_screen);
+            Assert.Contains("Entry \"cliente123\" (Contraseña)", m_screen);
+            Assert.Contains("== OptionsPage", Tap("Iniciar Sesión"));
+            Tap("Cerrar sesión");
+            Assert.Contains("Switch off", Tap("Recordarme"));
+            Assert.Contains("== OptionsPage", Tap("Iniciar Sesión"));
+            Restart();
+            Assert.Contains("Entry \"\" (Correo electrónico)", m_screen);
+        }
+
+        [Fact]
+        public void RegisterChecksItsFieldsThenConfirmsWithTheMailedCode()
+        {
+            string email = "r" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@ixreza.test";
+            Tap("Registrarse");
+            Type("(Nombre)", "Ana");
+            Type("(Apellidos)", "Ruiz Gil");
+            Type("(Teléfono)", "600111222");
+            Type("(Contraseña)", "clave1");
+            Type("(Repite la contraseña)", "clave2");
+            Type("(Email)", "cliente@ixreza.test");
+            Assert.Contains("Las contraseñas no coinciden", Tap("Aceptar"));
+            Tap("Aceptar", 1);
+            Type("(Repite la contraseña)", "clave1");
+            Assert.Contains("Ya existe un usuario con ese email.", Tap("Aceptar"));
+            Tap("Aceptar", 1);
+            Type("(Email)", email);
+            Assert.Contains("== ConfirmAccountPage", Tap("Aceptar"));
+            Type("(Código)", "000000");
+            Assert.Contains("El código introducido no es correcto. Hemos enviado un nuevo código a tu email.", Tap("Enviar"));
+            Tap("Aceptar");
+            Type("(Código)", LastCode(email));
+            Assert.Contains("== OptionsPage", Tap("Enviar"));
+        }
+
+        [Fact]
+        public void UnconfirmedLoginLeadsToConfirmAccountAndBackLeavesLoginUsable()
+        {
+            User user = NewClient("clave9", 1);
+            Assert.Contains("== ConfirmAccountPage", Login(user.email, "clave9"));
+            Assert.Contains("== LoginPage", Tap("Volver"));
+            Menu("cliente@ixreza.test", "cliente123");
+        }
+
+        [Fact]
+        public void ForgottenPasswordSetsANewOneThroughTheMailedCode()
+        {
+            User user = NewClient("vieja1");
+            Tap("He olvidado");
+            Type("(Correo electrónico)", user.email);
+            Assert.Contains("== EnterCodePage", Tap("Enviar"));
+            Type("(Código)", LastCode(user.email));
+            Type("(Nueva Contraseña)", "nueva1");
+            Type("(Repite la contraseña)", "nueva2");
+            Assert.Contains("Las contraseñas no coinciden", Tap("Aceptar"));
+            Tap("Aceptar", 1);
+            Type("(Repite la contraseña)", "nueva1");
+            Assert.Contains("== LoginPage", Tap("Aceptar"));
+            Menu(user.email, "nueva1");
+        }
+
+        [Fact]
+        public void ChangePasswordRefusesAWrongCurrentOne()
+        {
+            User user = NewClient("actual1");
+            Menu(user.email, "actual1");
+            Tap("Cambiar contraseña");
+            Type("(Contraseña actual)", "mala");
+            Type("(Nueva contraseña)", "nueva1");
+            Type("(Repetir contraseña)", "nueva1");
+            Assert.Contains("Los contraseña actual no es válida", Tap("Aceptar"));
+            Tap("Aceptar", 1);
+            Type("(Contraseña actual)", "actual1");
+            Assert.Contains("== LoginPage", Tap("Aceptar"));
+            Menu(user.email, "nueva1");
+        }
+
+        [Fact]
+        public void ContactOpensPhoneMailAndMap()
+        {
+            Menu("cliente@ixreza.test", "cliente123");
+            Assert.Contains("CustomLabel \"912345678\"", Tap("Contacto"));
+            Assert.Contains("OPENED tel:+34912345678", Tap("Llamar"));
+            Assert.Contains("OPENED mailto:info@ixreza.test", Tap("Enviar correo"));
+            Assert.Contains("OPENED http://maps.google.com/?q=Calle", Tap("Ver en el mapa"));
+        }
+
+        [Fact]
+        public void RecommendationsListOpensTheTextAndLegalNoticeIsEntry100()
+        {
+            Menu("cliente@ixreza.test", "cliente123");
+            string list = Tap("Recomendaciones");
+            Assert.Equal(4, Regex.Matches(list, "FramedButton").Count);
+            Assert.DoesNotContain("Aviso Legal", list);
+            Assert.Contains("La kinesiología utiliza el test muscular", Tap("Kinesiología"));
+            Tap("< Volver");
+            Tap("< Volver");
+            Assert.Contains("Información sobre protección de datos", Tap("Aviso legal"));
+        }
+
+        [Fact]
+        public void MessagesMarkReadShowImagesAndDeleteAfterConfirmation()
+        {
+            User user = NewClient("m1");
+            User admin = Store.Data.users.Find(u => !string.IsNullOrEmpty(u.em_name));
+            lock (Store.Lock)
+            {
+                admin.em_codes.Add("tests");
+            }
+            foreach (string[] m in new[] { new[] { "Horario", "Cerramos el lunes.", "" }, new[] { "Nueva sala", "Mire la foto.", m_server.Host.Url + "images/bienvenida.png" } })
+            {
+                string info = JsonConvert.SerializeObject(new SendInfo { title = m[0], message = m[1], html = m[2], type = 1, users = new List<int> { user.unique_id } }, Store.Json);
+                Assert.Equal(0, Request("send_notification", new JObject { ["identification"] = admin.em_name, ["session"] = "tests", ["notification"] = info }).Item1);
+            }
+            Assert.Contains("Mensajes (2 sin leer)", Menu(user.email, "m1"));
+            Assert.Equal(2, Regex.Matches(Tap("Mensajes"), "ic_mensaje_nuevo.png").Count);
+            Assert.Contains("Cerramos el lunes.", Tap("Horario"));
+            Assert.Contains("ic_mensaje_abierto.png Horario", Tap("< Volver"));
+            Assert.Contains("Mensajes (1 sin leer)", Tap("< Volver"));
+            Tap("Mensajes");
+            Assert.Contains("Image " + m_server.Host.Url + "images/bienvenida.png", Tap("Nueva sala"));
+            Assert.Contains("¿ Estás seguro de borrar este mensaje ?", Tap("Borrar mensaje"));
+            Assert.Contains("== ViewMessagePage", Tap("No, Volver"));
+            Tap("Borrar mensaje");
+            string list = Tap("Si, Borrar");
+            Assert.Contains("== MessagesListPage", list);
+            Assert.DoesNotContain("Nueva sala", list);
+            Assert.Contains("Horario", list);
+        }
+
+        [Fact]
+        public void MyReservationsListDetailsAndCancelAFutureOne()
+        {
+            User user = NewClient("r1");
+            int classroom = Store.Data.classrooms[0].unique_id;
+            List<DateTime> booked = new List<DateTime>();
+            for (DateTime d = DateTime.Today.AddDays(40).AddHours(10); booked.Count < 2; d = d.AddDays(1))
+            {
+                JObject q = new JObject { ["email"] = user.email, ["password"] = user.md5, ["class_id"] = classroom, ["date"] = d.ToString("yyyy-MM-dd HH:mm:ss"), ["duration"] = 0, ["amount"] = 1, ["comments"] = "Cita " + booked.Count };
+                if (Request("user_reserve_session_reg", q).Item1 == 0)
+                {
+                    booked.Add(d);
+                }
+            }
+            Menu(user.email, "r1");
+            string list = Tap("Mis citas");
+            string first = booked[0].ToString("dd-MM-yyyy HH:mm"), second = booked[1].ToString("dd-MM-yyyy HH:mm");
+            Assert.True(list.IndexOf(first) < list.IndexOf(second), list);
+            string details = Tap(second);
+            Assert.Contains("Cita 1", details);
+            Assert.Contains("¿ Estás seguro de cancelar esta cita ?", Tap("Cancelar cita"));
+            Assert.Contains(second + " Cancelada", Tap("Si, Confirmar"));
+            Assert.Contains(first + " Confirmada", m_screen);
+            Assert.Equal(8, Store.Reservations.Find(r => r.user_id == user.unique_id && r.date == booked[1]).status);
+        }
+
+        [Fact]
+        public void BookASessionFromTheCalendarAndAFullSlotShowsTaken()
+        {
+            User user = NewClient("b1"), other = NewClient("b2");
+            Menu(user.email, "b1");
+            Assert.Contains(Base.s_MonthNames[DateTime.Today.Month - 1] + " DE " + DateTime.Today.Year, Tap("Pedir cita"));
+            DateTime next = DateTime.Today.AddMonths(1);
+            Assert.Contains(Base.s_MonthNames[next.Month - 1] + " DE " + next.Year, Tap("ic_flecha_cal_next.png"));
+            Match day = Regex.Match(m_screen, "CustomAbsoluteLayout \" (\\d\\d)  ([2-9]) H\"");
+            Assert.True(day.Success, m_screen);
+            string ask = Tap(day.Value);
+            Assert.Contains("Fecha: " + day.Groups[1].Value + "/" + next.ToString("MM/yyyy"), ask);
+            Assert.Contains("Es necesario seleccionar la hora de la cita.", Tap("Aceptar"));
+            Tap("Aceptar", 1);
+            string slot = Regex.Match(ask, "\"(\\d\\d:\\d\\d) - ").Groups[1].Value;
+            DateTime date = DateTime.ParseExact(day.Groups[1].Value + next.ToString("/MM/yyyy ") + slot, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+            JObject q = new JObject { ["email"] = other.email, ["password"] = other.md5, ["class_id"] = Store.Data.classrooms[0].unique_id, ["date"] = date.ToString("yyyy-MM-dd HH:mm:ss"), ["duration"] = 0, ["amount"] = 1 };
+            Assert.Equal(0, Request("user_reserve_session_reg", q).Item1);
+            Tap(slot + " - ");
+            Assert.Contains("La sesión seleccionada ha sido reservada por otro usuario.", Tap("Aceptar"));
+            string calendar = Tap("Aceptar", 1);
+            Assert.Contains("== CalendarPage", calendar);
+            Assert.Contains(" " + day.Groups[1].Value + "  " + (int.Parse(day.Groups[2].Value) - 1) + " H\"", calendar);
+            ask = Tap(" " + day.Groups[1].Value + "  ");
+            Assert.DoesNotContain(slot + " - ", ask);
+            string free = Regex.Match(ask, "\"(\\d\\d:\\d\\d) - ").Groups[1].Value;
+            Tap(free + " - ");
+            Type("(Añadir Comentarios)", "Primera visita");
+            Assert.Contains("== OptionsPage", Tap("Aceptar"));
+            Assert.Contains(date.ToString("dd-MM-yyyy ") + free + " Confirmada", Tap("Mis citas"));
+        }
+
+        [Fact]
+        public void PushTokenIsSentAtLoginAndAMessageBecomesANotification()
+        {
+            string token = "token-" + Guid.NewGuid().ToString("N");
+            new MyFirebaseMessagingService().OnNewToken(token);
+            Menu("cliente@ixreza.test", "cliente123");
+            Assert.Equal(token, Store.Data.users.Find(u => u.email == "cliente@ixreza.test").notification_token);
+            Assert.Contains("NOTIFICATION \"FCM Message\" \"Su cita está confirmada\"", Do("push Su cita está confirmada"));
+        }
+
+        [Fact]
+        public void NoConnectionAndAnExpiredSessionLeaveTheUserOnLogin()
+        {
+            GlobalConfig config = AppManager.GetInstance.GetGlobalConfig();
+            string server = config.server;
+            config.server = "http://127.0.0.1:1/";
+            try
+            {
+                Assert.Contains("Ha ocurrido un error, por favor inténtalo de nuevo.", Login("cliente@ixreza.test", "cliente123"));
+            }
+            finally
+            {
+                config.server = server;
+            }
+            Tap("Aceptar");
+            Assert.Contains("== OptionsPage", Tap("Iniciar Sesión"));
+            Tap("Cerrar sesión");
+            Menu("admin@ixreza.test", "admin123");
+            lock (Store.Lock)
+            {
+                Store.Data.users.Find(u => u.email == "admin@ixreza.test").em_codes.Clear();
+            }
+            AppManager.GetInstance.ForceUpdate(AppManager.GET_CLASSROOMS);
+            string login = Tap("Administración");
+            Assert.Contains("== LoginPage", login);
+            Assert.Contains("ALERT \"Sesión Cerrada por inactividad\"", login);
+            Do("ok 1");
         }
     }
 }

@@ -37,6 +37,12 @@ namespace Ixreza.Tests
             return m_screen;
         }
 
+        // Starts the app again, as after closing it
+        protected string Restart()
+        {
+            return Capture(() => Program.Start(null));
+        }
+
         protected string Do(string command)
         {
             return Capture(() => Program.Step(command));
