@@ -69,22 +69,7 @@ namespace Ixreza
             }
             if (color.StartsWith("#"))
             {
-                string hex = color.Substring(1);
-                if (hex.Length == 3 || hex.Length == 4)
-                {
-                    string full = "";
-                    foreach (char c in hex)
-                    {
-                        full += new string(c, 2);
-                    }
-                    hex = full;
-                }
-                if (hex.Length == 6)
-                {
-                    hex = "FF" + hex;
-                }
-                uint argb = Convert.ToUInt32(hex, 16);
-                return new Color(((argb >> 16) & 0xFF) / 255.0, ((argb >> 8) & 0xFF) / 255.0, (argb & 0xFF) / 255.0, (argb >> 24) / 255.0);
+                return Color.FromHex(color);
             }
             BindingFlags flags = BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase;
             FieldInfo field = typeof(Color).GetField(color, flags);
