@@ -82,7 +82,7 @@ namespace Example
             Show();
         }
 
-        // Does the action on the UI thread, then runs the UI queue until no reply is pending and nothing ran for 400 ms.
+        // Does the action on the UI thread, then runs the UI queue until no reply is pending and nothing ran for 600 ms (CalendarPage polls a busy DataManager every 500 ms).
         static void Run(Action action)
         {
             try
@@ -94,7 +94,7 @@ namespace Example
                 Console.WriteLine("[error] " + e);
             }
             Stopwatch quiet = Stopwatch.StartNew(), total = Stopwatch.StartNew();
-            while (quiet.ElapsedMilliseconds < 400 && total.ElapsedMilliseconds < 60000)
+            while (quiet.ElapsedMilliseconds < 600 && total.ElapsedMilliseconds < 60000)
             {
                 bool ran;
                 try
