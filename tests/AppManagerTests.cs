@@ -119,6 +119,7 @@ namespace Ixreza.Tests
             Assert.True(AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_CLASSROOMS));
             Pump(() => !AppManager.GetInstance.AreTherePendingRequests());
             AppManager.GetInstance.RemoveCaller(page);
+            AppManager.GetInstance.ForceUpdate(AppManager.GET_USER_CLASSROOMS);
 
             Assert.Equal(new[] { "get_user_classrooms:0:done", "get_user_classrooms:0:done" }, page.replies);
         }
