@@ -10,5 +10,5 @@ dotnet build example/Example.csproj -nologo -v q >/dev/null
 dotnet stubs/Server/bin/Debug/net10.0/IxrezaServer.dll "$url" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-until curl -s -o /dev/null "${IXREZA_IMAGES_SERVER}images.dict"; do sleep 0.2; done
+for i in $(seq 50); do curl -s -o /dev/null "${IXREZA_IMAGES_SERVER}images.dict" && break; sleep 0.2; done
 dotnet example/bin/Debug/net10.0/Example.dll "$url"
