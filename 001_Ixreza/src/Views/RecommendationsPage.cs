@@ -5,7 +5,7 @@ using Ixreza.Models;
 
 namespace Ixreza.Views
 {
-    public class RecommendationsPage : MainPage, IWebQueryCallable
+    public class RecommendationsPage : MainPage
     {
         protected StackLayout m_layout = null;
 
@@ -31,26 +31,12 @@ namespace Ixreza.Views
                     m_layout.Children.Add(button);
                 }
             }
-
-            AppManager.GetInstance.AddCaller(this);
         }
 
         private void Recomendation_Clicked(object sender, EventArgs e)
         {
             AppManager.GetInstance.SetRecomendationId((sender as FramedButton).CustomId);
             PageFactory.GetInstance.TapManagement(this, "Navigate:CustomPush:ViewRecomendationPage");
-        }
-
-        protected override void OnDisappearing()
-        {
-            base.OnDisappearing();
-
-            AppManager.GetInstance.RemoveCaller(this);
-        }
-
-        public override bool QueryFinished(string query, int value, string result)
-        {
-            return false;
         }
     }
 }
