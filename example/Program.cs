@@ -82,7 +82,8 @@ namespace Example
             Show();
         }
 
-        // Does the action on the UI thread, then runs the UI queue until no reply is pending and nothing ran for 600 ms (CalendarPage polls a busy DataManager every 500 ms).
+        // Does the action on the UI thread, then runs the UI queue until no reply is pending and nothing ran for 600 ms (CalendarPage polls a busy DataManager every 500 ms);
+        // like a user, it waits a few seconds more while the page shows its loading popup.
         static void Run(Action action)
         {
             try
@@ -107,7 +108,8 @@ namespace Example
                     Console.WriteLine("[error] " + e);
                     ran = true;
                 }
-                if (ran || (bool)s_pendingRequest.GetValue(DataManager.GetInstance) || AppManager.GetInstance.AreTherePendingRequests())
+                if (ran || (bool)s_pendingRequest.GetValue(DataManager.GetInstance) || AppManager.GetInstance.AreTherePendingRequests()
+                    || (total.ElapsedMilliseconds < 5000 && Shown(Application.Current?.MainPage).OfType<LoadingPopup>().Any()))
                 {
                     quiet.Restart();
                 }
@@ -303,6 +305,15 @@ namespace Example
                     Print(child, indent);
                 }
             }
+        }
+
+        static IEnumerable<Element> Shown(Element element)
+        {
+            if (element == null || (element is VisualElement visual && !visual.IsVisible))
+            {
+                return Enumerable.Empty<Element>();
+            }
+            return new[] { element }.Concat(element.LogicalChildren.SelectMany(Shown));
         }
 
         static string Describe(Element element)

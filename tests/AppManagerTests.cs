@@ -86,11 +86,11 @@ namespace Ixreza.Tests
             AppManager.GetInstance.AddCaller(other);
             AppManager.GetInstance.SetUserInfo(CLIENT, CLIENT_PASS);
 
-            // The page's own request keeps DataManager busy while the lists are queued
+            // The lists queue behind the page's own request; one already waiting is not queued twice, and none starts until the reply before it reaches the callers
             Pump(() => DataManager.GetInstance.StartRequest("user_login", LoginJson(CLIENT, CLIENT_PASS), page));
             Assert.True(AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_RESERVATIONS, true));
             Assert.True(AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_NOTIFICATIONS, true));
-            Assert.True(AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_RESERVATIONS, true));
+            Assert.True(AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_NOTIFICATIONS, true));
             Assert.True(AppManager.GetInstance.AreTherePendingRequests());
 
             Pump(() => !AppManager.GetInstance.AreTherePendingRequests());
