@@ -182,7 +182,8 @@ namespace Ixreza.Tests
             calendar.reservations.AddRange(new[] { today.AddDays(-1).AddHours(10), today, tomorrow.AddHours(12), tomorrow.AddHours(10), tomorrow.AddHours(11), tomorrow.AddHours(17), today.AddDays(40).AddHours(10) });
             calendar.holidays.Add(new HolidayInfo { start_date = tomorrow.AddHours(11), end_date = tomorrow.AddHours(12) });
             calendar.holidays.Add(new HolidayInfo { classroom = 99, start_date = tomorrow.AddHours(12), end_date = tomorrow.AddHours(13) });
-            calendar.holidays.Add(new HolidayInfo { repeat = true, start_date = tomorrow.AddYears(-3).AddHours(17), end_date = tomorrow.AddYears(-3).AddHours(18) });
+            // Four years back, so that a 29 February repeats on one
+            calendar.holidays.Add(new HolidayInfo { repeat = true, start_date = tomorrow.AddYears(-4).AddHours(17), end_date = tomorrow.AddYears(-4).AddHours(18) });
             AppManager.GetInstance.SetCalendarInfo(calendar);
 
             Assert.Equal(new[] { new TimeSpan(10, 0, 0), new TimeSpan(12, 0, 0) }, AppManager.GetInstance.GetReservationsResume(tomorrow, 5));

@@ -41,6 +41,19 @@ namespace Ixreza.Tests
             return Store.Handle(q);
         }
 
+        // Books the client's first free 10:00 session from 'from' on, as the client's own device would
+        DateTime Reserve(User user, DateTime from, string comments)
+        {
+            for (DateTime d = from.Date.AddHours(10); ; d = d.AddDays(1))
+            {
+                JObject q = new JObject { ["email"] = user.email, ["password"] = user.md5, ["class_id"] = Store.Data.classrooms[0].unique_id, ["date"] = d.ToString("yyyy-MM-dd HH:mm:ss"), ["duration"] = 0, ["amount"] = 1, ["comments"] = comments };
+                if (Request("user_reserve_session_reg", q).Item1 == 0)
+                {
+                    return d;
+                }
+            }
+        }
+
         string LastCode(string email)
         {
             lock (m_server.Host.Mails)
@@ -88,6 +101,13 @@ namespace Ixreza.Tests
         public void RegisterChecksItsFieldsThenConfirmsWithTheMailedCode()
         {
             string email = "r" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@ixreza.test";
+            // The client before on this device had a reservation
+            User before = NewClient("p1");
+            string booked = Reserve(before, DateTime.Today.AddDays(40), "").ToString("dd-MM-yyyy HH:mm");
+            Menu(before.email, "p1");
+            Assert.Contains(booked, Tap("Mis citas"));
+            Tap("< Volver");
+            Tap("Cerrar sesión");
             Tap("Registrarse");
             Type("(Nombre)", "Ana");
             Type("(Apellidos)", "Ruiz Gil");
@@ -107,6 +127,7 @@ namespace Ixreza.Tests
             Tap("Aceptar");
             Type("(Código)", LastCode(email));
             Assert.Contains("== OptionsPage", Tap("Enviar"));
+            Assert.DoesNotContain(booked, Tap("Mis citas"));
         }
 
         [Fact]
@@ -208,16 +229,8 @@ namespace Ixreza.Tests
         public void MyReservationsListDetailsAndCancelAFutureOne()
         {
             User user = NewClient("r1");
-            int classroom = Store.Data.classrooms[0].unique_id;
-            List<DateTime> booked = new List<DateTime>();
-            for (DateTime d = DateTime.Today.AddDays(40).AddHours(10); booked.Count < 2; d = d.AddDays(1))
-            {
-                JObject q = new JObject { ["email"] = user.email, ["password"] = user.md5, ["class_id"] = classroom, ["date"] = d.ToString("yyyy-MM-dd HH:mm:ss"), ["duration"] = 0, ["amount"] = 1, ["comments"] = "Cita " + booked.Count };
-                if (Request("user_reserve_session_reg", q).Item1 == 0)
-                {
-                    booked.Add(d);
-                }
-            }
+            List<DateTime> booked = new List<DateTime> { Reserve(user, DateTime.Today.AddDays(40), "Cita 0") };
+            booked.Add(Reserve(user, booked[0].AddDays(1), "Cita 1"));
             Menu(user.email, "r1");
             string list = Tap("Mis citas");
             string first = booked[0].ToString("dd-MM-yyyy HH:mm"), second = booked[1].ToString("dd-MM-yyyy HH:mm");
@@ -252,8 +265,8 @@ namespace Ixreza.Tests
             Assert.Contains("La sesión seleccionada ha sido reservada por otro usuario.", Tap("Aceptar"));
             string calendar = Tap("Aceptar", 1);
             Assert.Contains("== CalendarPage", calendar);
-            Assert.Contains(" " + day.Groups[1].Value + "  " + (int.Parse(day.Groups[2].Value) - 1) + " H\"", calendar);
-            ask = Tap(" " + day.Groups[1].Value + "  ");
+            Assert.Contains(Cell(date) + " " + (int.Parse(day.Groups[2].Value) - 1) + " H\"", calendar);
+            ask = TapDay(date);
             Assert.DoesNotContain(slot + " - ", ask);
             string free = Regex.Match(ask, "\"(\\d\\d:\\d\\d) - ").Groups[1].Value;
             Tap(free + " - ");

@@ -61,6 +61,17 @@ namespace Ixreza.Tests
             return Do("tap " + Line(text, nth));
         }
 
+        // A calendar cell, by the day number at its start
+        protected static string Cell(DateTime day)
+        {
+            return "Layout \" " + day.Day.ToString("00") + " ";
+        }
+
+        protected string TapDay(DateTime day)
+        {
+            return Tap(Cell(day));
+        }
+
         protected string Type(string field, string value)
         {
             return Do("text " + Line(field) + " " + value);

@@ -46,8 +46,9 @@ namespace Xamarin.Forms
         private int m_maxLines = -1;
         private Thickness m_padding;
 
-        public string Text { get { return m_text; } set { Set(ref m_text, value); } }
-        public FormattedString FormattedText { get { return m_formattedText; } set { Set(ref m_formattedText, value); } }
+        // As in Xamarin.Forms, setting one of Text and FormattedText clears the other
+        public string Text { get { return m_text; } set { if (Set(ref m_text, value) && value != null) FormattedText = null; } }
+        public FormattedString FormattedText { get { return m_formattedText; } set { if (Set(ref m_formattedText, value) && value != null) Text = null; } }
         public Color TextColor { get { return m_textColor; } set { Set(ref m_textColor, value); } }
         public double FontSize { get { return m_fontSize; } set { Set(ref m_fontSize, value); } }
         public string FontFamily { get { return m_fontFamily; } set { Set(ref m_fontFamily, value); } }

@@ -129,6 +129,9 @@ namespace Ixreza
             m_userId = email ?? "";
             m_userPass = password ?? "";
             m_temporalPass = "";
+            // The lists fetched for the last user are not this one's
+            ForceUpdate(GET_USER_RESERVATIONS);
+            ForceUpdate(GET_USER_NOTIFICATIONS);
         }
 
         public string GetUserId() { return m_userId; }
