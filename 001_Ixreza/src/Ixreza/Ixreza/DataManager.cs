@@ -167,6 +167,11 @@ namespace Ixreza
                     Thread.Sleep(m_instance.m_iRetryTimeoutSecs);
                 }
             }
+
+            if (!success)
+            {
+                m_instance.m_pendingRequest = false;
+            }
         }
 
         public bool StartRequest(string action, string json, IWebQueryCallable caller)
@@ -239,11 +244,11 @@ namespace Ixreza
                 }
             }
 
-            if (!success && caller != null)
+            if (!success)
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    caller.QueryFinished(action, -100, "");
+                    caller?.QueryFinished(action, -100, "");
                     m_instance.m_pendingRequest = false;
                 });
             }
@@ -296,11 +301,11 @@ namespace Ixreza
                 }
             }
 
-            if (!success && caller != null)
+            if (!success)
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    caller.QueryFinished(action, -100, "");
+                    caller?.QueryFinished(action, -100, "");
                     m_instance.m_pendingRequest = false;
                 });
             }
