@@ -289,11 +289,11 @@ namespace Ixreza
             string request = "{\"action\":\"" + name + "\", \"app\":\"" + m_globalConfig.appName + "\",\"pass\":\"" + m_globalConfig.pass1 + "\"";
             if (name.StartsWith("get_user_"))
             {
-                request += ", \"email\":\"" + m_userId + "\", \"password\":\"" + Base.CalculateMD5Hash(m_userPass) + "\", \"device_id\":\"" + m_deviceId + "\"}";
+                request += ", \"email\":" + JsonConvert.ToString(m_userId) + ", \"password\":\"" + Base.CalculateMD5Hash(m_userPass) + "\", \"device_id\":\"" + m_deviceId + "\"}";
             }
             else
             {
-                request += ", \"identification\":\"" + m_employeeName + "\",\"session\":\"" + m_employeeCode + "\"}";
+                request += ", \"identification\":" + JsonConvert.ToString(m_employeeName) + ",\"session\":\"" + m_employeeCode + "\"}";
             }
             return request;
         }
@@ -313,6 +313,7 @@ namespace Ixreza
                 }
                 catch (Exception)
                 {
+                    value = (int)ErrorCode.EXCEPTION;
                 }
             }
             lock (m_lock)
