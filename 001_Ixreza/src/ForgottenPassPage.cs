@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 using static Ixreza.Base;
 
@@ -96,7 +97,7 @@ namespace Ixreza.Views
                     SetLoadingVisible(true);
                     AppManager.GetInstance.SetUserInfo(m_mailEntry.Text, "");
                     //Means that the user is checking MailCode in the server
-                    String json = "{\"action\":\"send_password_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + m_mailEntry.Text + "\"}";
+                    String json = "{\"action\":\"send_password_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(m_mailEntry.Text) + "}";
                     DataManager.GetInstance.StartRequest("send_password_code", json, this);
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using Xamarin.Forms;
 using Ixreza.Models;
+using Newtonsoft.Json;
 
 namespace Ixreza.Views
 {
@@ -208,7 +209,7 @@ namespace Ixreza.Views
 				{
 					m_bRequestInProcess = true;
 					SetLoadingVisible(true, null);
-					string request = "{\"action\":\"user_cancel_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"reservation_id\":" + AppManager.GetInstance.GetCurrentReservationId().ToString() + "}";
+					string request = "{\"action\":\"user_cancel_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ", \"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"reservation_id\":" + AppManager.GetInstance.GetCurrentReservationId().ToString() + "}";
 					DataManager.GetInstance.StartRequest("user_cancel_reservation", request, this);
 				}
 				HideConfirmPopup();
@@ -231,7 +232,7 @@ namespace Ixreza.Views
 			{
 				m_bRequestInProcess = true;
 				SetLoadingVisible(true, null);
-				string request = "{\"action\":\"user_cancel_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"reservation_id\":" + AppManager.GetInstance.GetCurrentReservationId().ToString() + "}";
+				string request = "{\"action\":\"user_cancel_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ", \"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"reservation_id\":" + AppManager.GetInstance.GetCurrentReservationId().ToString() + "}";
 				DataManager.GetInstance.StartRequest("user_cancel_reservation", request, this);
 			}
 		}

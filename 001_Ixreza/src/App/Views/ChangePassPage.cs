@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 
 using Xamarin.Forms;
 
@@ -189,7 +190,7 @@ namespace Ixreza.Views
                     m_loadingImage.IsVisible = true;
                     m_pass = m_pass1Entry.Text;
                     string request = "{\"action\":\"change_password\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", " +
-                    "\"email\":\"" + AppManager.GetInstance.GetUserId() + "\",\"password\":\"" + Base.CalculateMD5Hash(m_oldPassEntry.Text) + "\",\"new_pass\":\"" + Base.CalculateMD5Hash(m_pass1Entry.Text) + "\"}";
+                    "\"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ",\"password\":\"" + Base.CalculateMD5Hash(m_oldPassEntry.Text) + "\",\"new_pass\":\"" + Base.CalculateMD5Hash(m_pass1Entry.Text) + "\"}";
                     DataManager.GetInstance.StartRequest("change_password", request, this);
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 
 using Xamarin.Forms;
 
@@ -98,8 +99,8 @@ namespace Ixreza.Views
                     {
                         password = AppManager.GetInstance.GetUserPass();
                     }
-                    string request = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\",\"password\":\"" + Base.CalculateMD5Hash(password) + "\", " +
-                        "\"code\":\"" + m_codeEntry.Text + "\"}";
+                    string request = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ",\"password\":\"" + Base.CalculateMD5Hash(password) + "\", " +
+                        "\"code\":" + JsonConvert.ToString(m_codeEntry.Text) + "}";
                     DataManager.GetInstance.StartRequest("confirm_user_code", request, this);
                 }
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using Ixreza.Models;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 
 namespace Ixreza.Views
@@ -269,8 +270,8 @@ namespace Ixreza.Views
                 string jsonStr = "{\"action\":\"user_reserve_session_reg\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"device_id\":\"" + AppManager.GetInstance.GetDeviceId() + "\"";
                 jsonStr += ",\"class_id\":" + AppManager.GetInstance.GetSelectedClassroom().ToString() +
                     ",\"date\":\"" + time.ToString(Base.s_JSON_DateTimeFormat) +
-                    "\",\"email\":\"" + AppManager.GetInstance.GetUserId() +
-                    "\",\"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) +
+                    "\",\"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) +
+                    ",\"password\":\"" + Base.CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) +
                     "\",\"duration\":" + duration.ToString() + ",\"amount\":1,\"comments\":\"" +
                 comments.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"}";
                 DataManager.GetInstance.StartRequest("user_reserve_session_reg", jsonStr, this);

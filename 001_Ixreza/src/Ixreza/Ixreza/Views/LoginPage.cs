@@ -205,14 +205,14 @@ namespace Ixreza.Views
                     if (AppManager.GetInstance.GetGlobalConfig ().globalLogin)
                     {
                         jsonData = "{\"action\":\"global_user_login\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig ().appName + "\",\"pass\":\"" +
-                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":\"" + m_mailEntry.Text + "\",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
+                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":" + JsonConvert.ToString (m_mailEntry.Text) + ",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
                         jsonData += ",\"device_id\":\"" + AppManager.GetInstance.GetDeviceId () + "\",\"model\":\"" + AppManager.GetInstance.GetDeviceModel () + "\",\"type\":\"" +
                             AppManager.GetInstance.GetNotificationType ().ToString () + "\",\"notification_token\":\"" + AppManager.GetInstance.GetPushConfig ().token + "\"}";
                     }
                     else
                     {
                         jsonData = "{\"action\":\"user_login\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig ().appName + "\",\"pass\":\"" +
-                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":\"" + m_mailEntry.Text + "\",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
+                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":" + JsonConvert.ToString (m_mailEntry.Text) + ",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
                         jsonData += ",\"device_id\":\"" + AppManager.GetInstance.GetDeviceId () + "\",\"model\":\"" + AppManager.GetInstance.GetDeviceModel () + "\",\"type\":\"" +
                             AppManager.GetInstance.GetNotificationType ().ToString () + "\",\"notification_token\":\"" + AppManager.GetInstance.GetPushConfig ().token + "\"}";
                     }

@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 using static Ixreza.Base;
 
@@ -133,7 +134,7 @@ namespace Ixreza.Views
                     m_bRequestInProcess = true;
                     SetLoadingVisible(true);
                     //Send the code and the new password to the server
-                    String json = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\",\"password\":\"" + Base.CalculateMD5Hash(m_pass1Entry.Text) + "\", \"code\":\"" + m_codeEntry.Text + "\"}";
+                    String json = "{\"action\":\"confirm_user_code\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ",\"password\":\"" + Base.CalculateMD5Hash(m_pass1Entry.Text) + "\", \"code\":" + JsonConvert.ToString(m_codeEntry.Text) + "}";
                     DataManager.GetInstance.StartRequest("confirm_user_code", json, this);
                 }
             }
