@@ -162,6 +162,11 @@ namespace Ixreza.Views
         {
             base.OnAppearing();
             AppManager.GetInstance.AddCaller(this);
+            m_loadingTaskCancelled = false;
+            if (m_loadingTask.IsCompleted)
+            {
+                m_loadingTask = Task.Run(() => RotateImageContinously());
+            }
         }
 
         private void AcceptButton_SizeChanged(object sender, EventArgs e)
@@ -200,6 +205,7 @@ namespace Ixreza.Views
         {
             base.OnDisappearing();
             AppManager.GetInstance.RemoveCaller(this);
+            m_loadingTaskCancelled = true;
         }
 
         public override void OnLoadFinished()

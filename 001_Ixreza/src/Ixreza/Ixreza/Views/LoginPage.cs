@@ -150,6 +150,11 @@ namespace Ixreza.Views
 
             PageFactory.GetInstance.TapManagement (this, "StatusBarColor:#FFFFFFFF");
             AppManager.GetInstance.AddCaller (this);
+            m_loadingTaskCancelled = false;
+            if (m_loadingTask.IsCompleted)
+            {
+                m_loadingTask = Task.Run (() => RotateImageContinously ());
+            }
             if (!m_bSettingsLoaded)
             {
                 DataManager.GetInstance.GetCompanySettings ();
@@ -240,6 +245,7 @@ namespace Ixreza.Views
         {
             base.OnDisappearing ();
             AppManager.GetInstance.RemoveCaller (this);
+            m_loadingTaskCancelled = true;
             m_loadingImage.IsVisible = false;
             m_bRequestInProcess = false;
             InputTransparent = false;

@@ -227,6 +227,11 @@ namespace Ixreza.Views
 
             RefreshFieldsSize();
             AppManager.GetInstance.AddCaller(this);
+            m_loadingTaskCancelled = false;
+            if (m_loadingTask.IsCompleted)
+            {
+                m_loadingTask = Task.Run(() => { return RotateImageContinously(); });
+            }
         }
 
         static string JsonEscape(string value)
@@ -291,6 +296,7 @@ namespace Ixreza.Views
         {
             base.OnDisappearing();
             AppManager.GetInstance.RemoveCaller(this);
+            m_loadingTaskCancelled = true;
         }
 
         public override void OnLoadFinished()
