@@ -89,7 +89,8 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(true);
                 m_taskCancelled = false;
-                m_task = Task.Run(() => { return DownloadCalendarData(); });
+                if (m_task == null || m_task.IsCompleted)
+                    m_task = Task.Run(() => { return DownloadCalendarData(); });
             }
             else
             {
@@ -105,7 +106,8 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(true);
                 m_taskCancelled = false;
-                m_task = Task.Run(() => { return DownloadCalendarData(); });
+                if (m_task == null || m_task.IsCompleted)
+                    m_task = Task.Run(() => { return DownloadCalendarData(); });
             }
             else
             {
@@ -140,7 +142,7 @@ namespace Ixreza.Views
                 {
                     m_classrooms = JsonConvert.DeserializeObject<List<ClassroomInfo>>(result);
 
-                    if (m_classrooms.Count == 1)
+                    if (m_classrooms.Count > 0)
                     {
                         AppManager.GetInstance.SetSelectedClassroom(m_classrooms[0].unique_id);
 
@@ -181,7 +183,8 @@ namespace Ixreza.Views
                                  + AppManager.GetInstance.GetSelectedClassroom().ToString() + ",\"date\":\""
                                  + m_currentDate.ToString(Base.s_JSON_DateTimeFormat) + "\"}";
 
-                m_taskCancelled = DataManager.GetInstance.StartRequest("user_get_calendar", body, this);
+                if (DataManager.GetInstance.StartRequest("user_get_calendar", body, this))
+                    m_taskCancelled = true;
                 // Wait 0.5 seconds
                 if (!m_taskCancelled)
                     await Task.Delay(500);
