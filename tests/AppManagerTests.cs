@@ -99,6 +99,24 @@ namespace Ixreza.Tests
 
             Assert.Equal(new[] { "user_login:0:pending", "get_user_reservations:0:pending", "get_user_notifications:0:done" }, page.replies);
             Assert.Equal(new[] { "get_user_reservations:0:pending", "get_user_notifications:0:done" }, other.replies);
+
+            // A request and a file send with no caller that fail every retry free DataManager; the next caller hears -100
+            GlobalConfig config = AppManager.GetInstance.GetGlobalConfig();
+            string server = config.server, file = Path.GetTempFileName();
+            config.server = "http://127.0.0.1:1/";
+            try
+            {
+                Pump(() => DataManager.GetInstance.StartRequest("user_login", LoginJson(CLIENT, CLIENT_PASS), null));
+                Pump(() => DataManager.GetInstance.SendFile("upload_image", file, null));
+                Pump(() => DataManager.GetInstance.StartRequest("user_login", LoginJson(CLIENT, CLIENT_PASS), page));
+                Pump(() => page.replies.Count == 4);
+            }
+            finally
+            {
+                config.server = server;
+                File.Delete(file);
+            }
+            Assert.Equal("user_login:-100:done", page.replies.Last());
         }
 
         [Fact]

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Ixreza.Droid;
 using IxrezaServer;
 using Newtonsoft.Json;
@@ -69,6 +71,19 @@ namespace Ixreza.Tests
             return screen;
         }
 
+        // The spinner loop of the page on top
+        static Task Spinner()
+        {
+            Xamarin.Forms.Page page = ((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage;
+            return (Task)page.GetType().GetField("m_loadingTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+        }
+
+        // An e-mail whose local part is quoted (RFC 5321 allows it)
+        static string Quoted(string email)
+        {
+            return "\"" + email.Replace("@", "\"@");
+        }
+
         [Fact]
         public void StartShowsLoginAndLoginReachesTheMenu()
         {
@@ -76,7 +91,15 @@ namespace Ixreza.Tests
             Assert.Contains("Por favor, rellene los datos para iniciar sesión.", Tap("Iniciar Sesión"));
             Assert.Contains("Los datos introducidos no son válidos", Login("cliente@ixreza.test", "mala"));
             Tap("Aceptar");
+            Task spinner = Spinner();
             Assert.Contains("== OptionsPage", Login("cliente@ixreza.test", "cliente123"));
+            // Away, the page's spinner loop ends; back, it runs again
+            Assert.True(SpinWait.SpinUntil(() => spinner.IsCompleted, 5000));
+            Tap("Cerrar sesión");
+            Assert.False(Spinner().IsCompleted);
+            User user = NewClient("q1");
+            user.email = Quoted(user.email);
+            Assert.Contains("Mis citas", Menu(user.email, "q1"));
         }
 
         [Fact]
@@ -100,7 +123,7 @@ namespace Ixreza.Tests
         [Fact]
         public void RegisterChecksItsFieldsThenConfirmsWithTheMailedCode()
         {
-            string email = "r" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@ixreza.test";
+            string email = Quoted("r" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@ixreza.test");
             // The client before on this device had a reservation
             User before = NewClient("p1");
             string booked = Reserve(before, DateTime.Today.AddDays(40), "").ToString("dd-MM-yyyy HH:mm");
@@ -109,6 +132,7 @@ namespace Ixreza.Tests
             Tap("< Volver");
             Tap("Cerrar sesión");
             Tap("Registrarse");
+            Task spinner = Spinner();
             Type("(Nombre)", "Ana");
             Type("(Apellidos)", "Ruiz Gil");
             Type("(Teléfono)", "600111222");
@@ -122,6 +146,7 @@ namespace Ixreza.Tests
             Tap("Aceptar", 1);
             Type("(Email)", email);
             Assert.Contains("== ConfirmAccountPage", Tap("Aceptar"));
+            Assert.True(SpinWait.SpinUntil(() => spinner.IsCompleted, 5000));
             Type("(Código)", "000000");
             Assert.Contains("El código introducido no es correcto. Hemos enviado un nuevo código a tu email.", Tap("Enviar"));
             Tap("Aceptar");
@@ -143,6 +168,7 @@ namespace Ixreza.Tests
         public void ForgottenPasswordSetsANewOneThroughTheMailedCode()
         {
             User user = NewClient("vieja1");
+            user.email = Quoted(user.email);
             Tap("He olvidado");
             Type("(Correo electrónico)", user.email);
             Assert.Contains("== EnterCodePage", Tap("Enviar"));
@@ -160,8 +186,10 @@ namespace Ixreza.Tests
         public void ChangePasswordRefusesAWrongCurrentOne()
         {
             User user = NewClient("actual1");
+            user.email = Quoted(user.email);
             Menu(user.email, "actual1");
             Tap("Cambiar contraseña");
+            Task spinner = Spinner();
             Type("(Contraseña actual)", "mala");
             Type("(Nueva contraseña)", "nueva1");
             Type("(Repetir contraseña)", "nueva1");
@@ -169,6 +197,7 @@ namespace Ixreza.Tests
             Tap("Aceptar", 1);
             Type("(Contraseña actual)", "actual1");
             Assert.Contains("== LoginPage", Tap("Aceptar"));
+            Assert.True(SpinWait.SpinUntil(() => spinner.IsCompleted, 5000));
             Menu(user.email, "nueva1");
         }
 
@@ -247,8 +276,28 @@ namespace Ixreza.Tests
         public void BookASessionFromTheCalendarAndAFullSlotShowsTaken()
         {
             User user = NewClient("b1"), other = NewClient("b2");
+            user.email = Quoted(user.email);
             Menu(user.email, "b1");
-            Assert.Contains(Base.s_MonthNames[DateTime.Today.Month - 1] + " DE " + DateTime.Today.Year, Tap("Pedir cita"));
+            // With a second classroom the calendar shows the first one's
+            Classroom second = new Classroom { unique_id = Interlocked.Increment(ref s_ids), name = "Sala 2" };
+            lock (Store.Lock)
+            {
+                Store.Data.classrooms.Add(second);
+            }
+            AppManager.GetInstance.ForceUpdate(AppManager.GET_USER_CLASSROOMS);
+            string month;
+            try
+            {
+                month = Tap("Pedir cita");
+            }
+            finally
+            {
+                lock (Store.Lock)
+                {
+                    Store.Data.classrooms.Remove(second);
+                }
+            }
+            Assert.Contains(Base.s_MonthNames[DateTime.Today.Month - 1] + " DE " + DateTime.Today.Year, month);
             DateTime next = DateTime.Today.AddMonths(1);
             Assert.Contains(Base.s_MonthNames[next.Month - 1] + " DE " + next.Year, Tap("ic_flecha_cal_next.png"));
             Match day = Regex.Match(m_screen, "CustomAbsoluteLayout \" (\\d\\d)  ([2-9]) H\"");
@@ -273,6 +322,7 @@ namespace Ixreza.Tests
             Type("(Añadir Comentarios)", "Primera visita");
             Assert.Contains("== OptionsPage", Tap("Aceptar"));
             Assert.Contains(date.ToString("dd-MM-yyyy ") + free + " Confirmada", Tap("Mis citas"));
+            AppManager.GetInstance.ForceUpdate(AppManager.GET_USER_CLASSROOMS);
         }
 
         [Fact]
