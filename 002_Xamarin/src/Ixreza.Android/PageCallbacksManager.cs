@@ -223,7 +223,7 @@ namespace Ixreza.Droid
                     }
                     else
                     {
-                        MainPage popToRootPage = page.m_prevPage;
+                        MainPage popToRootPage = page;
                         while(popToRootPage.m_prevPage != null)
                         {
                             popToRootPage = popToRootPage.m_prevPage;
