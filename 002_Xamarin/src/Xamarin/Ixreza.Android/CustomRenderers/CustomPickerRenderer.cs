@@ -27,7 +27,10 @@ namespace Ixreza.Droid
 
         protected override void Dispose(bool disposing)
         {
-            Control.Click -= Control_Click;
+            if (Control != null)
+            {
+                Control.Click -= Control_Click;
+            }
             base.Dispose(disposing);
         }
 
@@ -40,6 +43,7 @@ namespace Ixreza.Droid
                 Control.SetBackgroundResource(Resource.Drawable.edittext);
 
                 Control.Gravity = GravityFlags.CenterVertical | GravityFlags.Start;
+                Control.Click -= Control_Click;
                 Control.Click += Control_Click;
             }
         }
