@@ -133,10 +133,10 @@ namespace Firebase.Messaging
     {
         private readonly Notification m_notification;
 
-        // Device side: an FCM message with a notification body and its data.
+        // Device side: an FCM message with a notification body and its data (no body: a data-only message, without a notification part).
         public RemoteMessage(string body, IDictionary<string, string> data)
         {
-            m_notification = new Notification(body);
+            m_notification = body == null ? null : new Notification(body);
             Data = data;
         }
 

@@ -13,7 +13,7 @@ using Resource = Ixreza.Droid.Resource;
 [assembly: ExportRenderer(typeof(CustomStackLayout), typeof(CustomStackLayoutRenderer))]
 namespace Ixreza.Droid
 {
-    [Service(Exported = true, Name = "com.app.p7252IC.MyFirebaseMessagingService")]
+    [Service(Exported = false, Name = "com.app.p7252IC.MyFirebaseMessagingService")]
     [IntentFilter(new[] { "com.google.firebase.MESSAGING_EVENT" })]
     public class MyFirebaseMessagingService : FirebaseMessagingService
     {
@@ -28,7 +28,7 @@ namespace Ixreza.Droid
         {
             base.OnMessageReceived(remoteMessage);
 
-            string messageBody = remoteMessage.GetNotification().Body;
+            string messageBody = remoteMessage.GetNotification()?.Body;
 
             SendNotification(messageBody, remoteMessage.Data);
         }
