@@ -220,6 +220,11 @@ namespace Android.Provider
             return Uri.Parse("content://" + authority + "/document/" + System.Uri.EscapeDataString(documentId));
         }
 
+        public static bool IsDocumentUri(Content.Context context, Uri uri)
+        {
+            return uri != null && uri.ToString().Contains("/document/");
+        }
+
         public static string GetDocumentId(Uri documentUri)
         {
             string text = documentUri.ToString();

@@ -143,6 +143,7 @@ namespace Ixreza.Droid
                 {
                     Android.Net.Uri uri = intent.Data;
                     Stream stream = ContentResolver.OpenInputStream(uri);
+                    stream.Dispose();
                     var _pathImage = GetFilePath(uri);
                     GetImagePathAsync.SetResult(_pathImage);
                 }
@@ -154,7 +155,11 @@ namespace Ixreza.Droid
         private string GetFilePath(Android.Net.Uri uri)
         {
             string result = "";
-            string wholeID = DocumentsContract.GetDocumentId(uri);
+            string wholeID = DocumentsContract.IsDocumentUri(this, uri) ? DocumentsContract.GetDocumentId(uri) : "";
+            if (!wholeID.Contains(":"))
+            {
+                return result;
+            }
             string id = wholeID.Split(':')[1];
             string[] column = { MediaStore.Images.Media.InterfaceConsts.Data };
             string sel = MediaStore.Images.Media.InterfaceConsts.Id + "=?";
