@@ -16,8 +16,10 @@ namespace Ixreza.Droid
         public string LoadTextFile(string sFilename)
         {
             AssetManager assets = Android.App.Application.Context.Assets;
-            StreamReader input = new StreamReader(assets.Open(sFilename));
-            return input.ReadToEnd();
+            using (StreamReader input = new StreamReader(assets.Open(sFilename)))
+            {
+                return input.ReadToEnd();
+            }
         }
     }
 }
