@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Firebase.Messaging;
 using Ixreza.Droid;
 using IxrezaServer;
 using Newtonsoft.Json;
@@ -283,6 +284,8 @@ namespace Ixreza.Tests
             Menu("cliente@ixreza.test", "cliente123");
             Assert.Equal(token, Store.Data.users.Find(u => u.email == "cliente@ixreza.test").notification_token);
             Assert.Contains("NOTIFICATION \"FCM Message\" \"Su cita está confirmada\"", Do("push Su cita está confirmada"));
+            new MyFirebaseMessagingService().OnMessageReceived(new RemoteMessage(null, new Dictionary<string, string> { { "id", "7" } }));
+            Assert.Contains("NOTIFICATION \"FCM Message\" \"\"", Do("wait"));
         }
 
         [Fact]
@@ -312,6 +315,8 @@ namespace Ixreza.Tests
             Assert.Contains("== LoginPage", login);
             Assert.Contains("ALERT \"Sesión Cerrada por inactividad\"", login);
             Do("ok 1");
+            PageFactory.GetInstance.TapManagement(PageFactory.GetInstance.GetCurrentPage(), "Navigate:PopToRoot:-1");
+            Assert.Contains("== LoginPage", Do("wait"));
         }
     }
 }
