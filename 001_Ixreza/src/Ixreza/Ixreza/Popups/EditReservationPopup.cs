@@ -446,14 +446,14 @@ namespace Ixreza.Popups
             m_userCommentsEditor.Text = m_currentInfo.comments.Replace("\\n", "\n").Replace("\\r", "\r");
             m_internalNotesEditor.Text = m_currentInfo.notes.Replace("\\n", "\n").Replace("\\r", "\r");
 
-            if (classroomInfo != null && m_userAmountPicker != null)
+            if (m_currentClassroomInfo != null && m_userAmountPicker != null)
             {
                 m_userAmountPicker.ClearItems();
-                for (int i = 1; i <= classroomInfo.max_number; i++)
+                for (int i = 1; i <= m_currentClassroomInfo.max_number; i++)
                 {
                     m_userAmountPicker.AddItem(i, i.ToString());
                 }
-                m_userAmountPicker.SetSelectedId(1);
+                m_userAmountPicker.SetSelectedId(m_currentInfo.amount > 0 ? m_currentInfo.amount : 1);
             }
 
             m_buttonsGrid.Children.Clear();
@@ -462,7 +462,6 @@ namespace Ixreza.Popups
             if (m_bCanEditReservation)
             {
                 AddPopupButton(iColumn++, "ic_cancel_cita.png", "Cancelar Reserva", DeleteButton_Clicked);
-                m_buttonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             }
 
             IsVisible = true;
@@ -600,8 +599,8 @@ namespace Ixreza.Popups
                     m_currentInfo.notes = m_internalNotesEditor.Text.Replace("\n", "\\n").Replace("\r", "\\r");
                     m_currentInfo.amount = m_userAmountPicker != null ? m_userAmountPicker.GetSelectedId() : 1;
 
-                    string jsonData = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
-                    string param = "{\"action\":\"create_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string jsonData = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                    string param = "{\"action\":\"create_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     param += ",\"info\":\"" + jsonData + "\"}";
 
                     m_parent.OptionsCallback("create_reservation", param, -1);
@@ -633,8 +632,8 @@ namespace Ixreza.Popups
                     m_currentInfo.notes = m_internalNotesEditor.Text.Replace("\n", "\\n").Replace("\r", "\\r");
                     m_currentInfo.amount = m_userAmountPicker != null ? m_userAmountPicker.GetSelectedId() : 1;
 
-                    string jsonData = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
-                    string param = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string jsonData = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                    string param = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     param += ",\"info\":\"" + jsonData + "\"}";
 
                     m_parent.OptionsCallback("update_reservation", param, -1);
