@@ -411,11 +411,11 @@ namespace Ixreza.Views
                     AdminReservationInfo info = m_reservationInfoPopup.GetReservationInfo();
                     info.status = 8;
 
-                    string restr = JsonConvert.SerializeObject(info).Replace("\"", "\\\"");
+                    string restr = JsonConvert.SerializeObject(info).Replace("\\", "\\\\").Replace("\"", "\\\"");
 
                     string query = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\"";
                     query += ",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\"";
-                    query += ", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\"";
+                    query += ", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName());
                     query += ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     query += ",\"info\":\"" + restr + "\"}";
 

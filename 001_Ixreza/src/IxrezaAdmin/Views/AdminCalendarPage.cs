@@ -382,6 +382,7 @@ namespace Ixreza.Views
                                 {
                                     dayLayout.Children.Add(freeLabel, new Rectangle(0.5, lines[0], 0.975, 0.5), AbsoluteLayoutFlags.All);
                                 }
+                                iLineCount = 1;
                             }
 
                             if (AppManager.GetInstance.CheckCompanySettings(CompanySettings.CALENDAR_SHOW_MONTHLY_RESERVATIONS) && iReservations > 0)
@@ -418,6 +419,7 @@ namespace Ixreza.Views
                                 {
                                     dayLayout.Children.Add(reservLabel, new Rectangle(0.5, lines[1], 0.95, 0.25), AbsoluteLayoutFlags.All);
                                 }
+                                iLineCount = 2;
                             }
 
                             if(AppManager.GetInstance.CheckCompanySettings(CompanySettings.CALENDAR_SHOW_MONTHLY_PENDING))
@@ -790,6 +792,7 @@ namespace Ixreza.Views
             if (m_currentClassroomInfo != null)
             {
                 Dictionary<System.TimeSpan, int> reservationTimes = new Dictionary<System.TimeSpan, int>();
+                HashSet<int> pendingIds = new HashSet<int>();
                 List<ClassroomSessionInfo> sessions = new List<ClassroomSessionInfo>(AppManager.GetInstance.GetAvailableSessions(checkDay, m_iSelectedClassroom, false));
 
                 foreach (ClassroomSessionInfo session in sessions)
@@ -798,7 +801,7 @@ namespace Ixreza.Views
                     {
                         if (reservationInfo.classroom_id.HasValue && reservationInfo.classroom_id.Value == m_iSelectedClassroom && reservationInfo.date <= checkDay.Date + session.time
                             && reservationInfo.date + new System.TimeSpan(reservationInfo.duration / 60, reservationInfo.duration % 60, 0) > checkDay.Date + session.time
-                            && reservationInfo.status == 1)
+                            && reservationInfo.status == 1 && pendingIds.Add(reservationInfo.unique_id))
                         {
                             iPending += 1;
                         }
@@ -863,7 +866,7 @@ namespace Ixreza.Views
             else
             {
                 dateReservationsInfo = AppManager.GetInstance.GetAdminReservationList()
-                    .Where(r => r.date == m_selectedDate && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom)
+                    .Where(r => r.date <= m_selectedDate && r.date + new System.TimeSpan(r.duration / 60, r.duration % 60, 0) > m_selectedDate && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom)
                     .ToList();
             }
 
@@ -1095,10 +1098,10 @@ namespace Ixreza.Views
                 {
                     AdminReservationInfo resInfo = m_reservationInfoPopup.GetReservationInfo();
                     resInfo.status = 8;
-                    string reservationInfo = JsonConvert.SerializeObject(resInfo).Replace("\"", "\\\"");
+                    string reservationInfo = JsonConvert.SerializeObject(resInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
                     string dataBuffer = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName
-                            + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName()
-                            + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                            + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName())
+                            + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     dataBuffer = dataBuffer + ",\"info\":\"" + reservationInfo + "\"}";
 
                     OptionsCallback(@"update_reservation", dataBuffer, -1);
