@@ -57,6 +57,7 @@ namespace Ixreza.Models
             session_id = info.session_id;
             status = info.status;
             user_id = info.user_id;
+            priority = info.priority;
             coupon_id = info.coupon_id;
             creation_date = info.creation_date;
             name = info.name;
@@ -66,7 +67,11 @@ namespace Ixreza.Models
             comments = info.comments;
             amount = info.amount;
             reminder_status = info.reminder_status;
+            reservation_id = info.reservation_id;
+            extra_1 = info.extra_1;
+            extra_2 = info.extra_2;
             code = info.code;
+            class_name = info.class_name;
         }
 
         //-----------------------------------------------------------------------------

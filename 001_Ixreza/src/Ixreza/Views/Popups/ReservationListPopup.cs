@@ -162,10 +162,10 @@ namespace Ixreza.Popups
 						RowId = resInfo.unique_id,
                         WidthRequest = PageFactory.GetInstance.GetDeviceWidth() * ComplexDataGrid.s_bodyWidthScale
 					};
-					grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(3, GridUnitType.Star) });
-					grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(5, GridUnitType.Star) });
 					if (m_bListMode)
 					{
+						grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(3, GridUnitType.Star) });
+						grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(5, GridUnitType.Star) });
 						int labelCount = 0;
 						grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 						grid.Children.Add(new TableLabel("Fecha", TextAlignment.Start), 0, labelCount);
@@ -210,23 +210,24 @@ namespace Ixreza.Popups
 		protected void RefreshTableWidths(double width, double height)
 		{
 			m_bListMode = height > width && (width / height) < 0.7;
+			List<int> widths = new List<int>(m_designWidths);
 			if (!m_bListMode)
 			{
-				int originalWidth = m_designWidths.Sum();
+				int originalWidth = widths.Sum();
 				if (width >= originalWidth)
 				{
-					for (int i = 0; i < m_designWidths.Count; ++i)
-						m_designWidths[i] = (int)(m_designWidths[i] * width) / originalWidth;		//Scale header width to fit the devide width
+					for (int i = 0; i < widths.Count; ++i)
+						widths[i] = (int)(widths[i] * width) / originalWidth;		//Scale header width to fit the devide width
 
 					//Add rest to the last column
-					originalWidth = m_designWidths.Sum();
+					originalWidth = widths.Sum();
 					if (width > originalWidth)
-						m_designWidths[m_designWidths.Count - 1] += (int)width - originalWidth;
+						widths[widths.Count - 1] += (int)width - originalWidth;
 				}
 			}
 
 			m_vTableWidths.Clear();
-			foreach (int i in m_designWidths)
+			foreach (int i in widths)
 				m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(i, GridUnitType.Absolute));
 			if (m_grid != null)
 			{
