@@ -462,6 +462,7 @@ namespace Ixreza.Popups
             if (m_bCanEditReservation)
             {
                 AddPopupButton(iColumn++, "ic_cancel_cita.png", "Cancelar Reserva", DeleteButton_Clicked);
+                m_buttonsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             }
 
             IsVisible = true;
