@@ -488,13 +488,13 @@ namespace Ixreza.Popups
 			{
 				string data = JsonConvert.SerializeObject(new NotificationData {
 					title = m_titleEntry.Text,
-					message = m_messageEditor.Text.Replace("\r", @"\r").Replace("\n", @"\n"),
+					message = m_messageEditor.Text,
 					html = ""
-				}).Replace("\"", "\\\"");
+				}).Replace("\\", "\\\\").Replace("\"", "\\\"");
 				
 				string js = "{\"action\":\"add_fav_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 +
-					"\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() +
-					"\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+					"\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) +
+					",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
 				js += ",\"notification\":\"" + data + "\"}";
 				m_parent.OptionsCallback("add_fav_notification", js);
 			}
@@ -542,7 +542,7 @@ namespace Ixreza.Popups
 			{
 				SendNotificationInfo sendInfo = new SendNotificationInfo {
 					title = m_titleEntry.Text,
-					message = m_messageEditor.Text.Replace("\r", @"\r").Replace("\n", @"\n"),
+					message = m_messageEditor.Text,
 					html = m_selectedImagePath ?? "",
 					date = m_datePicker.Date + m_timePicker.Time,
 					email = m_emailSwitch.IsToggled,
@@ -557,15 +557,24 @@ namespace Ixreza.Popups
 					sendInfo.type = (int)NotificationType.USERS_LIST;
 					sendInfo.users = new List<int>(m_usersList);
 					break;
+				case (int)NotificationType.CLASS_LIST:
+					sendInfo.type = (int)NotificationType.CLASS_LIST;
+					sendInfo.class_id = m_iClassroomId;
+					break;
+				case (int)NotificationType.CLASS_SESSION_LIST:
+					sendInfo.type = (int)NotificationType.CLASS_SESSION_LIST;
+					sendInfo.class_id = m_iClassroomId;
+					sendInfo.class_session_id = m_iSessionId;
+					break;
 				}
 
 				if (valid)
 				{
-					string notificationInfo = JsonConvert.SerializeObject(sendInfo).Replace("\"", "\\\"");
+					string notificationInfo = JsonConvert.SerializeObject(sendInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
 				
 					string js = "{\"action\":\"send_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 +
-						"\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() +
-						"\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+						"\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) +
+						",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
 					js += ",\"notification\":\"" + notificationInfo + "\"}";
 					m_parent.OptionsCallback("send_notification", js);
 				}
