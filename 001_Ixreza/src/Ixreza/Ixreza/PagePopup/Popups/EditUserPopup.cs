@@ -311,8 +311,8 @@ namespace Ixreza.Popups
                 m_currentInfo.created = DateTime.Now.Date;
                 m_currentInfo.active = true;
 
-                string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
-                string json = "{\"action\":\"create_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                string json = "{\"action\":\"create_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                 json += ",\"profile\":\"" + userJson + "\"}";
                 m_parent.OptionsCallback("create_user", json);
             }
@@ -336,8 +336,8 @@ namespace Ixreza.Popups
                 m_currentInfo.tickets = 0;
                 m_currentInfo.active = true;
 
-                string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
-                string json = "{\"action\":\"update_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                string json = "{\"action\":\"update_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                 json += ",\"profile\":\"" + userJson + "\"}";
                 m_parent.OptionsCallback("update_user", json);
             }
@@ -354,8 +354,8 @@ namespace Ixreza.Popups
             m_currentInfo.tickets = 0;
             m_currentInfo.active = true;
 
-            string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
-            string json = "{\"action\":\"update_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+            string userJson = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+            string json = "{\"action\":\"update_user\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
             json += ",\"profile\":\"" + userJson + "\"}";
             m_parent.OptionsCallback("update_user", json);
         }
