@@ -242,6 +242,7 @@ namespace Ixreza.Views
                     if (query == "get_fav_notifications")
                     {
                         m_notificationPopup.RefreshFavoritesList();
+                        m_requestProcess = false;
 
                         if (!m_bDataLoaded)
                         {
@@ -413,7 +414,7 @@ namespace Ixreza.Views
             {
                 if (param == "accept")
                 {
-                    string options = "{\"action\":\"delete_user_note\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string options = "{\"action\":\"delete_user_note\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     options += ",\"info\":\"{\\\"unique_id\\\":" + id.ToString() + "}\"}";
                     OptionsCallback("delete_user_note", options);
                 }
@@ -423,7 +424,7 @@ namespace Ixreza.Views
             {
                 if (param == "accept")
                 {
-                    string options = "{\"action\":\"delete_user_with_reservations\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string options = "{\"action\":\"delete_user_with_reservations\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     options += ",\"profile\":\"{\\\"unique_id\\\":" + id.ToString() + "}\"}";
                     OptionsCallback("delete_user", options);
                 }
@@ -442,7 +443,7 @@ namespace Ixreza.Views
                 if (param == "accept")
                 {
                     string notification = "{\\\"unique_id\\\":" + id.ToString() + "}";
-                    string options = "{\"action\":\"delete_fav_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string options = "{\"action\":\"delete_fav_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     options += ",\"notification\":\"" + notification + "\"}";
                     OptionsCallback("delete_fav_notification", options);
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixreza.Popups;
+using Newtonsoft.Json;
 using static Ixreza.Base;
 using Xamarin.Forms;
 
@@ -334,7 +335,7 @@ namespace Ixreza.Views
                 if (param == "accept")
                 {
                     string strParams = "{\\\"unique_id\\\":" + id + "}";
-                    string json = "{\"action\":\"delete_fav_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                    string json = "{\"action\":\"delete_fav_notification\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     json += ",\"notification\":\"" + strParams + "\"}";
                     OptionsCallback("delete_fav_notification", json, -1);
                 }
