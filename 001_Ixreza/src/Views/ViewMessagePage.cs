@@ -3,6 +3,7 @@ using Ixreza.Models;
 using Xamarin.Forms;
 using System.Linq;
 using Xamarin.Essentials;
+using Newtonsoft.Json;
 using static Ixreza.Base;
 
 namespace Ixreza.Views
@@ -94,7 +95,7 @@ namespace Ixreza.Views
                 if (m_notification.status == (int)NotificationStatus.QUEUED || m_notification.status == (int)NotificationStatus.SENT)
                 {
                     // Marcarlo como leído
-                    string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.READED).ToString() + "}";
+                    string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.READED).ToString() + "}";
                     DataManager.GetInstance.StartRequest("set_notification_readed", request_string, this);
                 }
             }
@@ -123,7 +124,7 @@ namespace Ixreza.Views
             else if (callback == "confirm_delete_notification")
             {
                 SetLoadingVisible(true, "BORRANDO");
-                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
+                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
                 DataManager.GetInstance.StartRequest("set_notification_deleted", request_string, this);
             }
         }
@@ -155,8 +156,11 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(false);
 
-                AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
-                UpdateMessagesCount();
+                if (value == 0)
+                {
+                    AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
+                    UpdateMessagesCount();
+                }
             }
 
             return false;
@@ -168,7 +172,7 @@ namespace Ixreza.Views
             if (option == "confirm_delete_notification" && param == "accept")
             {
                 SetLoadingVisible(true, "BORRANDO");
-                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":\"" + AppManager.GetInstance.GetUserId() + "\", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
+                string request_string = "{\"action\":\"set_notification_status\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"email\":" + JsonConvert.ToString(AppManager.GetInstance.GetUserId()) + ", \"password\":\"" + CalculateMD5Hash(AppManager.GetInstance.GetUserPass()) + "\",\"notification_id\":" + m_notification.notification_id.ToString() + ",\"status\":" + ((int)NotificationStatus.DELETED).ToString() + "}";
                 DataManager.GetInstance.StartRequest("set_notification_deleted", request_string, this);
             }
         }
