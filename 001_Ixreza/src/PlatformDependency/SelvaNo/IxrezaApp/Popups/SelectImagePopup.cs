@@ -127,8 +127,21 @@ namespace Ixreza.Popups
             HidePopup();
         }
 
-        public void RefreshImagesGrid()
+        public async void RefreshImagesGrid()
         {
+            string images = null;
+            try
+            {
+                using (WebClient wc = new WebClient())
+                {
+                    images = await wc.DownloadStringTaskAsync(AppManager.GetInstance.GetGlobalConfig().images_server + "images.dict");
+                }
+            }
+            catch
+            {
+                m_parent.ShowErrorPopup("Error", "Ha ocurrido un error");
+            }
+
             m_imagesGrid.Children.Clear();
             m_imagesGrid.RowDefinitions.Clear();
             m_imagesGrid.ColumnDefinitions.Clear();
@@ -140,10 +153,7 @@ namespace Ixreza.Popups
 
             try
             {
-
-                WebClient wc = new WebClient();
-
-                StreamReader sr = new StreamReader(wc.OpenRead(AppManager.GetInstance.GetGlobalConfig().images_server + "images.dict"));
+                StringReader sr = new StringReader(images ?? "");
                 string line;
                 int i = 0;
                 while ((line = sr.ReadLine()) != null)
@@ -175,7 +185,7 @@ namespace Ixreza.Popups
             }
             catch
             {
-                m_selectedImage = null;
+                m_parent.ShowErrorPopup("Error", "Ha ocurrido un error");
             }
 
         }
