@@ -108,6 +108,9 @@ namespace Ixreza.Popups
       m_employeeEntry = new CustomEntry() {  FontFamily = s_defaultFontFamily, TextColor = Color.Gray, InputTransparent = true, BackgroundColor = Color.Transparent, VerticalOptions = LayoutOptions.CenterAndExpand, UnderLine = false };
       PageFactory.GetInstance.GetElementFactory().AddSizeElement(m_employeeEntry, TextGroup.PopupItem);
 
+      m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1.5, GridUnitType.Star) });
+      m_grid.Children.Add(new FramedLayout(m_employeeEntry, null, null) { Padding = new Thickness(10, 0, 0, 0) }, 0, iRow++);
+
       // Estado
       m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1.0, GridUnitType.Star) });
       m_grid.Children.Add(new FormLabel()
