@@ -57,7 +57,7 @@ namespace Ixreza.Views
                 m_addressLabel.Text = contactInfo.addr;
                 m_phoneButton.TapAction = "URI:tel:+34" + contactInfo.tel;
                 m_mailButton.TapAction = "URI:mailto:" + contactInfo.email;
-                m_mapButton.TapAction = "URI:geo:?q=" + System.Web.HttpUtility.UrlEncode(contactInfo.addr.Replace(" ","+"));
+                m_mapButton.TapAction = "URI:geo:?q=" + System.Web.HttpUtility.UrlEncode(contactInfo.addr);
             }
 
             UpdateContactLabels();
