@@ -179,7 +179,7 @@ namespace Ixreza.Tests
             Assert.Contains("CustomLabel \"912345678\"", Tap("Contacto"));
             Assert.Contains("OPENED tel:+34912345678", Tap("Llamar"));
             Assert.Contains("OPENED mailto:info@ixreza.test", Tap("Enviar correo"));
-            Assert.Contains("OPENED http://maps.google.com/?q=Calle", Tap("Ver en el mapa"));
+            Assert.Contains("OPENED http://maps.google.com/?q=Calle+Mayor+1%2c+28013+Madrid\n", Tap("Ver en el mapa"));
         }
 
         [Fact]
