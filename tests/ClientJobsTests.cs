@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Firebase.Messaging;
 using Ixreza.Droid;
 using IxrezaServer;
 using Newtonsoft.Json;
@@ -208,7 +209,7 @@ namespace Ixreza.Tests
             Assert.Contains("CustomLabel \"912345678\"", Tap("Contacto"));
             Assert.Contains("OPENED tel:+34912345678", Tap("Llamar"));
             Assert.Contains("OPENED mailto:info@ixreza.test", Tap("Enviar correo"));
-            Assert.Contains("OPENED http://maps.google.com/?q=Calle", Tap("Ver en el mapa"));
+            Assert.Contains("OPENED http://maps.google.com/?q=Calle+Mayor+1%2c+28013+Madrid\n", Tap("Ver en el mapa"));
         }
 
         [Fact]
@@ -333,6 +334,8 @@ namespace Ixreza.Tests
             Menu("cliente@ixreza.test", "cliente123");
             Assert.Equal(token, Store.Data.users.Find(u => u.email == "cliente@ixreza.test").notification_token);
             Assert.Contains("NOTIFICATION \"FCM Message\" \"Su cita está confirmada\"", Do("push Su cita está confirmada"));
+            new MyFirebaseMessagingService().OnMessageReceived(new RemoteMessage(null, new Dictionary<string, string> { { "id", "7" } }));
+            Assert.Contains("NOTIFICATION \"FCM Message\" \"\"", Do("wait"));
         }
 
         [Fact]
@@ -362,6 +365,8 @@ namespace Ixreza.Tests
             Assert.Contains("== LoginPage", login);
             Assert.Contains("ALERT \"Sesión Cerrada por inactividad\"", login);
             Do("ok 1");
+            PageFactory.GetInstance.TapManagement(PageFactory.GetInstance.GetCurrentPage(), "Navigate:PopToRoot:-1");
+            Assert.Contains("== LoginPage", Do("wait"));
         }
     }
 }

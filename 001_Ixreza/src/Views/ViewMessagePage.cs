@@ -1,9 +1,9 @@
 using System;
 using Ixreza.Models;
-using Newtonsoft.Json;
 using Xamarin.Forms;
 using System.Linq;
 using Xamarin.Essentials;
+using Newtonsoft.Json;
 using static Ixreza.Base;
 
 namespace Ixreza.Views
@@ -156,8 +156,11 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(false);
 
-                AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
-                UpdateMessagesCount();
+                if (value == 0)
+                {
+                    AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
+                    UpdateMessagesCount();
+                }
             }
 
             return false;
