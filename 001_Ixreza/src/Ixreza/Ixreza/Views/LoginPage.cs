@@ -150,6 +150,11 @@ namespace Ixreza.Views
 
             PageFactory.GetInstance.TapManagement (this, "StatusBarColor:#FFFFFFFF");
             AppManager.GetInstance.AddCaller (this);
+            m_loadingTaskCancelled = false;
+            if (m_loadingTask.IsCompleted)
+            {
+                m_loadingTask = Task.Run (() => RotateImageContinously ());
+            }
             if (!m_bSettingsLoaded)
             {
                 DataManager.GetInstance.GetCompanySettings ();
@@ -205,14 +210,14 @@ namespace Ixreza.Views
                     if (AppManager.GetInstance.GetGlobalConfig ().globalLogin)
                     {
                         jsonData = "{\"action\":\"global_user_login\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig ().appName + "\",\"pass\":\"" +
-                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":\"" + m_mailEntry.Text + "\",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
+                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":" + JsonConvert.ToString (m_mailEntry.Text) + ",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
                         jsonData += ",\"device_id\":\"" + AppManager.GetInstance.GetDeviceId () + "\",\"model\":\"" + AppManager.GetInstance.GetDeviceModel () + "\",\"type\":\"" +
                             AppManager.GetInstance.GetNotificationType ().ToString () + "\",\"notification_token\":\"" + AppManager.GetInstance.GetPushConfig ().token + "\"}";
                     }
                     else
                     {
                         jsonData = "{\"action\":\"user_login\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig ().appName + "\",\"pass\":\"" +
-                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":\"" + m_mailEntry.Text + "\",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
+                                    AppManager.GetInstance.GetGlobalConfig ().pass1 + "\", \"email\":" + JsonConvert.ToString (m_mailEntry.Text) + ",\"password\":\"" + Base.CalculateMD5Hash (m_passEntry.Text) + "\"";
                         jsonData += ",\"device_id\":\"" + AppManager.GetInstance.GetDeviceId () + "\",\"model\":\"" + AppManager.GetInstance.GetDeviceModel () + "\",\"type\":\"" +
                             AppManager.GetInstance.GetNotificationType ().ToString () + "\",\"notification_token\":\"" + AppManager.GetInstance.GetPushConfig ().token + "\"}";
                     }
@@ -240,6 +245,7 @@ namespace Ixreza.Views
         {
             base.OnDisappearing ();
             AppManager.GetInstance.RemoveCaller (this);
+            m_loadingTaskCancelled = true;
             m_loadingImage.IsVisible = false;
             m_bRequestInProcess = false;
             InputTransparent = false;
