@@ -69,6 +69,7 @@ namespace Ixreza.Models
             min_gender_to_check = other.min_gender_to_check;
             mapX = other.mapX;
             mapY = other.mapY;
+            unregistered_ids = other.unregistered_ids;
 
 
             sessions = new List<ClassroomSessionInfo>();
