@@ -487,9 +487,9 @@ namespace Ixreza.Views
 			} else if (callback == "update_classroom") {
 
 				string strInfo = JsonConvert.SerializeObject(m_currentInfo);
-				strInfo = strInfo.Replace("\"", "\\\"");
+				strInfo = strInfo.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
-			    string postData = "{" + "\"action\":\"update_classroom\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+			    string postData = "{" + "\"action\":\"update_classroom\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
 			    postData += ",\"info\":\"" + strInfo + "\"}";
 
 				m_requestProcess = true;
