@@ -446,9 +446,9 @@ namespace Ixreza.Popups
                 m_currentInfo.end_date = finalEndDate;
                 m_currentInfo.repeat = m_repeatSwitch.IsToggled;
 
-                serializedData = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
+                serializedData = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
 
-                jsonBase = "{\"action\":\"create_holiday\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                jsonBase = "{\"action\":\"create_holiday\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                 jsonBase += ",\"info\":\"" + serializedData + "\"}";
                 m_parent.OptionsCallback("create_holiday", jsonBase);
             }
@@ -472,9 +472,9 @@ namespace Ixreza.Popups
                 m_currentInfo.end_date = finalEndDate;
                 m_currentInfo.repeat = m_repeatSwitch.IsToggled;
 
-                serializedData = JsonConvert.SerializeObject(m_currentInfo).Replace("\"", "\\\"");
+                serializedData = JsonConvert.SerializeObject(m_currentInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
 
-                jsonBase = "{\"action\":\"update_holiday\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() + "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                jsonBase = "{\"action\":\"update_holiday\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                 jsonBase += ",\"info\":\"" + serializedData + "\"}";
                 m_parent.OptionsCallback("update_holiday", jsonBase);
             }
