@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixreza.Models;
 using Ixreza.Popups;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
@@ -329,8 +330,8 @@ namespace Ixreza.Views
                 {
                     string request = "{\"action\":\"delete_holiday\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName +
                         "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 +
-                        "\", \"identification\":\"" + AppManager.GetInstance.GetEmployeeName() +
-                        "\",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
+                        "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName()) +
+                        ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
                     request += ",\"info\":\"{\\\"unique_id\\\":" + id.ToString() + "}\"}";
                     OptionsCallback("delete_holiday", request, 0);
                 }
