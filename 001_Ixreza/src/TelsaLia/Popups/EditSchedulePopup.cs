@@ -38,6 +38,7 @@ namespace Ixreza.Popups
         protected AbsoluteLayout m_emptyEditLayout;
 
         protected string m_schedulesName;
+        protected Models.ClassroomInfo m_editedInfo; //copy of the current info with the new name and dates, kept until the change is confirmed
         protected List<Models.ClassroomSessionInfo> m_sessions; //sessions of the current schedules
         protected TimeSpan? m_editTime; //if null m_bEdittingSession() means adding a new session
         protected Dictionary<int, Switch> m_sessionDaySwitches = new Dictionary<int, Switch>();
@@ -664,7 +665,8 @@ namespace Ixreza.Popups
                 m_parent.ShowErrorPopup("Error", "Si se quiere establecer un horario para un periodo es necesario indicar el inicio y el fin.");
                 return;
             }
-            foreach (Models.ClassroomSessionInfo s in m_currentInfo.sessions.Where(s => s.name == m_schedulesName))
+            m_editedInfo = new Models.ClassroomInfo(m_currentInfo);
+            foreach (Models.ClassroomSessionInfo s in m_editedInfo.sessions.Where(s => s.name == m_schedulesName))
             {
                 s.name = m_nameEntry.Text;
                 s.start_date = m_startDatePicker.GetValue()?.Date;
@@ -678,7 +680,7 @@ namespace Ixreza.Popups
             foreach (Models.AdminReservationInfo info in AppManager.GetInstance.GetAdminReservationList().Where(r => r.date >= DateTime.Now && r.status == 2))
             {
                 List<Models.ClassroomSessionInfo> sessionCandidates = new List<Models.ClassroomSessionInfo>();
-                foreach (Models.ClassroomSessionInfo schedule in m_currentInfo.sessions)
+                foreach (Models.ClassroomSessionInfo schedule in m_editedInfo.sessions)
                 {
                     if (schedule.start_date.HasValue && schedule.end_date.HasValue)
                     {
@@ -690,7 +692,7 @@ namespace Ixreza.Popups
                 }
                 if (sessionCandidates.Count == 0)
                 {
-                    foreach (Models.ClassroomSessionInfo schedule in m_currentInfo.sessions)
+                    foreach (Models.ClassroomSessionInfo schedule in m_editedInfo.sessions)
                     {
                         if (!schedule.start_date.HasValue && !schedule.end_date.HasValue)
                         {
@@ -731,6 +733,7 @@ namespace Ixreza.Popups
 
         public void UpdateClassroom()
         {
+            m_currentInfo.sessions = m_editedInfo.sessions;
             m_parent.CustomCallback("update_classroom", "");
             HidePopup();
         }
