@@ -368,6 +368,7 @@ namespace Ixreza
             if (!m_bFilterActive && !string.IsNullOrEmpty(fieldName))
             {
                 m_bFilterActive = true;
+                UpdateRowDefinitions();
 
                 var filterLabelMap = new AbsoluteLayout();
                 var filterLabel = new TableLabel(fieldName, TextAlignment.Start) {CheckSize = true};
