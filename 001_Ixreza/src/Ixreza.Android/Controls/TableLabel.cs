@@ -16,6 +16,11 @@ namespace Ixreza
                 this.HorizontalOptions = LayoutOptions.CenterAndExpand;
                 this.HorizontalTextAlignment = hAligment;
             }
+            else if (hAligment == TextAlignment.End)
+            {
+                this.HorizontalOptions = LayoutOptions.EndAndExpand;
+                this.HorizontalTextAlignment = hAligment;
+            }
 
             this.VerticalTextAlignment = TextAlignment.Center;
             this.VerticalOptions = LayoutOptions.CenterAndExpand;
