@@ -400,7 +400,10 @@ namespace Ixreza
                             {
                                 PageFactory.GetInstance.TapManagement(node.PageParent, node.TapAction);
                             }
-                            catch (Exception) { }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine(ex);
+                            }
                         };
                         node.m_visualElement.GestureRecognizers.Add(node.m_tapper);
                     }
@@ -495,11 +498,16 @@ namespace Ixreza
             {
                 for (int i = 1; i <= 6; i++)
                 {
-                    if (node.m_visualElement.Rotation >= 360)
+                    int rotation = i * 60;
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        node.m_visualElement.Rotation = 0.0;
-                    }
-                    await node.m_visualElement.RotateTo(i * 60, 250u, Easing.Linear);
+                        if (node.m_visualElement.Rotation >= 360)
+                        {
+                            node.m_visualElement.Rotation = 0.0;
+                        }
+                        await node.m_visualElement.RotateTo(rotation, 250u, Easing.Linear);
+                    });
+                    await Task.Delay(250);
                 }
             }
         }
@@ -784,7 +792,10 @@ namespace Ixreza
                     else
                     {
                         size = m_resizeGroupSizes[groupId];
-                        m_resizeGroupViews[groupId].Add(label);
+                        if (!(m_resizeGroupViews[groupId].Contains(label)))
+                        {
+                            m_resizeGroupViews[groupId].Add(label);
+                        }
                     }
                 }
                 else
