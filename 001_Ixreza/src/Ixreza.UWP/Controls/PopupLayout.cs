@@ -15,6 +15,7 @@ namespace Ixreza
         protected Image m_loadingImage;
         protected bool m_loadingTaskCancelled;
         protected Task m_loadingTask;
+        protected int m_loadingTaskId;
 
         public LoadingPopup(MainPage parent)
         {
@@ -80,17 +81,22 @@ namespace Ixreza
             m_popupLayout.Children.Add(m_loadingImage, new Rectangle(0.5, 0.75, 0.25, 0.25), AbsoluteLayoutFlags.All);
         }
 
-        protected async Task RotateImageContinously()
+        protected async Task RotateImageContinously(int taskId)
         {
-            while (m_loadingImage != null && !m_loadingTaskCancelled)
+            while (m_loadingImage != null && !m_loadingTaskCancelled && taskId == m_loadingTaskId)
             {
                 for (int i = 1; i < 7; i++)
                 {
-                    if (m_loadingImage.Rotation >= 360)
+                    int rotation = i * 60;
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        m_loadingImage.Rotation = 0;
-                    }
-                    await m_loadingImage.RotateTo(i * 60, 250, Xamarin.Forms.Easing.Linear);
+                        if (m_loadingImage.Rotation >= 360)
+                        {
+                            m_loadingImage.Rotation = 0;
+                        }
+                        await m_loadingImage.RotateTo(rotation, 250, Xamarin.Forms.Easing.Linear);
+                    });
+                    await Task.Delay(250);
                 }
             }
         }
@@ -109,9 +115,10 @@ namespace Ixreza
             {
                 m_loadingTaskCancelled = false;
                 m_loadingImage.Rotation = 0;
+                int taskId = ++m_loadingTaskId;
                 m_loadingTask = Task.Run(() =>
                 {
-                    return RotateImageContinously();
+                    return RotateImageContinously(taskId);
                 });
             }
             m_titleLabel.Text = String.IsNullOrEmpty(sText) ? "CARGANDO" : sText;
