@@ -499,13 +499,13 @@ namespace Ixreza
                 for (int i = 1; i <= 6; i++)
                 {
                     int rotation = i * 60;
-                    Device.BeginInvokeOnMainThread(async () =>
+                    Device.BeginInvokeOnMainThread(() =>
                     {
                         if (node.m_visualElement.Rotation >= 360)
                         {
                             node.m_visualElement.Rotation = 0.0;
                         }
-                        await node.m_visualElement.RotateTo(rotation, 250u, Easing.Linear);
+                        node.m_visualElement.RotateTo(rotation, 250u, Easing.Linear);
                     });
                     await Task.Delay(250);
                 }

@@ -88,13 +88,13 @@ namespace Ixreza
                 for (int i = 1; i < 7; i++)
                 {
                     int rotation = i * 60;
-                    Device.BeginInvokeOnMainThread(async () =>
+                    Device.BeginInvokeOnMainThread(() =>
                     {
                         if (m_loadingImage.Rotation >= 360)
                         {
                             m_loadingImage.Rotation = 0;
                         }
-                        await m_loadingImage.RotateTo(rotation, 250, Xamarin.Forms.Easing.Linear);
+                        m_loadingImage.RotateTo(rotation, 250, Xamarin.Forms.Easing.Linear);
                     });
                     await Task.Delay(250);
                 }
