@@ -87,16 +87,11 @@ namespace Ixreza
             {
                 for (int i = 1; i < 7; i++)
                 {
-                    int rotation = i * 60;
-                    Device.BeginInvokeOnMainThread(() =>
+                    if (m_loadingImage.Rotation >= 360)
                     {
-                        if (m_loadingImage.Rotation >= 360)
-                        {
-                            m_loadingImage.Rotation = 0;
-                        }
-                        m_loadingImage.RotateTo(rotation, 250, Xamarin.Forms.Easing.Linear);
-                    });
-                    await Task.Delay(250);
+                        m_loadingImage.Rotation = 0;
+                    }
+                    await m_loadingImage.RotateTo(i * 60, 250, Xamarin.Forms.Easing.Linear);
                 }
             }
         }
