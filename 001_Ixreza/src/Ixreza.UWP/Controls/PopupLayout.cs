@@ -15,6 +15,7 @@ namespace Ixreza
         protected Image m_loadingImage;
         protected bool m_loadingTaskCancelled;
         protected Task m_loadingTask;
+        protected int m_loadingTaskId;
 
         public LoadingPopup(MainPage parent)
         {
@@ -80,9 +81,9 @@ namespace Ixreza
             m_popupLayout.Children.Add(m_loadingImage, new Rectangle(0.5, 0.75, 0.25, 0.25), AbsoluteLayoutFlags.All);
         }
 
-        protected async Task RotateImageContinously()
+        protected async Task RotateImageContinously(int taskId)
         {
-            while (m_loadingImage != null && !m_loadingTaskCancelled)
+            while (m_loadingImage != null && !m_loadingTaskCancelled && taskId == m_loadingTaskId)
             {
                 for (int i = 1; i < 7; i++)
                 {
@@ -109,9 +110,10 @@ namespace Ixreza
             {
                 m_loadingTaskCancelled = false;
                 m_loadingImage.Rotation = 0;
+                int taskId = ++m_loadingTaskId;
                 m_loadingTask = Task.Run(() =>
                 {
-                    return RotateImageContinously();
+                    return RotateImageContinously(taskId);
                 });
             }
             m_titleLabel.Text = String.IsNullOrEmpty(sText) ? "CARGANDO" : sText;
