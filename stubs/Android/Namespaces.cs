@@ -1,4 +1,4 @@
-// Stands in for namespaces of Xamarin.Android and AndroidX that 002_Xamarin's files import but whose members they never
+// Stands in for namespaces of Xamarin.Android and AndroidX that Ixreza.Android's files import but whose members they never
 // call (Android.Animation, Android.Views.Animations, Android.Media, Android.Gms.Extensions, AndroidX.AppCompat.Widget)
 // and for the two classes its `using static` lines name: one empty type each so that the usings resolve.
 namespace Android.Animation
