@@ -38,7 +38,7 @@ namespace Ixreza
         public static readonly string s_USER_TimeFormat = "HH:mm";
         public static readonly string s_USER_DateTimeFormat = "dd/MM/yyyy HH:mm:ss";
         public static readonly string s_USER_DateTimeMinutesFormat = "dd/MM/yyyy HH:mm";
-        public static readonly string s_TimesPanFormat = @"hh\:mm";
+        public static readonly string s_TimeSpanFormat = @"hh\:mm";
 
         // Monday first, indexed by GetDayOfWeek and ClassroomSessionInfo.day
         public static readonly List<string> DaysOfWeek = new List<string> { "Lunes", "Martes", "Miércoles", "Jueves", "Viernes", "Sábado", "Domingo" };

@@ -25,8 +25,8 @@ namespace Ixreza.Tests
         public void TimeSpanFormatParsesBack()
         {
             TimeSpan time = new TimeSpan(9, 5, 0);
-            Assert.Equal("09:05", time.ToString(Base.s_TimesPanFormat));
-            Assert.Equal(time, TimeSpan.Parse(time.ToString(Base.s_TimesPanFormat)));
+            Assert.Equal("09:05", time.ToString(Base.s_TimeSpanFormat));
+            Assert.Equal(time, TimeSpan.Parse(time.ToString(Base.s_TimeSpanFormat)));
         }
 
         [Fact]

@@ -26,13 +26,13 @@ namespace Ixreza.Models
 
     public string GetSessionDayAndTime()
     {
-      return (Base.DaysOfWeekMin[this.day] + " " + this.time.ToString(Base.s_TimesPanFormat));
+      return (Base.DaysOfWeekMin[this.day] + " " + this.time.ToString(Base.s_TimeSpanFormat));
     }
     public string GetSessionNameDayAndTime()
     {
       if(name != null && name.Length > 0)
       {
-        return (name + " " + Base.DaysOfWeekMin[this.day] + " " + this.time.ToString(Base.s_TimesPanFormat));
+        return (name + " " + Base.DaysOfWeekMin[this.day] + " " + this.time.ToString(Base.s_TimeSpanFormat));
       }
 
       return (this.GetSessionDayAndTime());

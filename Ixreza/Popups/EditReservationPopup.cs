@@ -418,7 +418,7 @@ namespace Ixreza.Popups
             // Set correct time id
             if (m_sessionPicker != null)
             {
-                m_sessionPicker.SetSelectedValue(m_currentInfo.date.TimeOfDay.ToString(Base.s_TimesPanFormat));
+                m_sessionPicker.SetSelectedValue(m_currentInfo.date.TimeOfDay.ToString(Base.s_TimeSpanFormat));
             }
 
             if (m_userButton != null)
@@ -683,7 +683,7 @@ namespace Ixreza.Popups
                     {
                         if (currentReservationsList.Count(r => r.date.TimeOfDay <= session.time && (r.date.TimeOfDay + new TimeSpan(r.duration / 60, r.duration % 60, 0)) > session.time) < m_currentClassroomInfo.max_number)
                         {
-                            m_sessionPicker.AddItem(session.unique_id, session.time.ToString(Base.s_TimesPanFormat));
+                            m_sessionPicker.AddItem(session.unique_id, session.time.ToString(Base.s_TimeSpanFormat));
                         }
                     }
                 }
@@ -691,7 +691,7 @@ namespace Ixreza.Popups
                 {
                         foreach (ClassroomSessionInfo session in sessionsList)
                         {
-                    m_sessionPicker.AddItem(session.unique_id, session.time.ToString(Base.s_TimesPanFormat));
+                    m_sessionPicker.AddItem(session.unique_id, session.time.ToString(Base.s_TimeSpanFormat));
                         }
                     }
                 m_sessionPicker.SetSelectedId(-1);

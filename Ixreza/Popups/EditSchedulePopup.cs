@@ -385,7 +385,7 @@ namespace Ixreza.Popups
                         TextColor = AppManager.GetInstance.GetAppConfig().buttonColor,
                         VerticalTextAlignment = TextAlignment.Center,
                         HorizontalTextAlignment = TextAlignment.Start,
-                        Text = r.start.ToString(s_TimesPanFormat),
+                        Text = r.start.ToString(s_TimeSpanFormat),
                         ResizeGroup = TextGroup.PopupItem,
                         CheckSize = false
                     };
@@ -394,14 +394,14 @@ namespace Ixreza.Popups
                     FramedButton editBtn = new FramedButton("ic_lista_editar_gris.png", "", Color.Transparent, EditButton_Clicked, TextGroup.Buttons, true)
                     {
                         Margin = new Thickness(0, 0),
-                        CustomValue = r.start.ToString(s_TimesPanFormat),
+                        CustomValue = r.start.ToString(s_TimeSpanFormat),
                     };
                     sessionGrid.Children.Add(editBtn, 2, 0);
                     
                     FramedButton deleteBtn = new FramedButton("ic_eliminar_campos_form.png", "", Color.Transparent, DeleteButton_Clicked, TextGroup.Buttons, true)
                     {
                         Margin = new Thickness(0, 0),
-                        CustomValue = r.start.ToString(s_TimesPanFormat),
+                        CustomValue = r.start.ToString(s_TimeSpanFormat),
                     };
                     sessionGrid.Children.Add(deleteBtn, 3, 0);
 

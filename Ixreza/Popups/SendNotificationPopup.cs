@@ -454,7 +454,7 @@ namespace Ixreza.Popups
 					break;
 				case NotificationType.CLASS_SESSION_LIST:
 					ClassroomSessionInfo session = AppManager.GetInstance.GetClassroomInfo(m_iClassroomId).GetSessionInfo(m_iSessionId);
-					destinyName = destinyName + AppManager.GetInstance.GetClassroomInfo(m_iClassroomId).name + " " + session.time.ToString(Base.s_TimesPanFormat);
+					destinyName = destinyName + AppManager.GetInstance.GetClassroomInfo(m_iClassroomId).name + " " + session.time.ToString(Base.s_TimeSpanFormat);
 					break;
 				}
 				m_destinyEntry.Text = destinyName;

@@ -605,7 +605,7 @@ namespace Ixreza.Views
 
                             CustomLabel timeLabel = new CustomLabel
                             {
-                                Text = time.ToString(Base.s_TimesPanFormat),
+                                Text = time.ToString(Base.s_TimeSpanFormat),
                                 FontFamily = Base.s_defaultFontFamily,
                                 FontSize = 12,
                                 TextColor = AppManager.GetInstance.GetAppConfig().buttonColor,

@@ -411,7 +411,7 @@ namespace Ixreza.Views
 							daysString += Base.DaysOfWeekLetter[i];
 						}
 
-						string rangeString = resume.start.ToString(Base.s_TimesPanFormat) + " - " + resume.end.ToString(Base.s_TimesPanFormat);
+						string rangeString = resume.start.ToString(Base.s_TimeSpanFormat) + " - " + resume.end.ToString(Base.s_TimeSpanFormat);
 
 						mainRow.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
 

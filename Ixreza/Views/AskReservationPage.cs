@@ -98,7 +98,7 @@ namespace Ixreza.Views
                 {
                     FramedButton button = new FramedButton("", AppManager.GetInstance.GetAppConfig().cancelColor, TimeBtn_Clicked, Base.TextGroup.PopupItem)
                     {
-                        CustomValue = time.ToString(Base.s_TimesPanFormat),
+                        CustomValue = time.ToString(Base.s_TimeSpanFormat),
                         HeightRequest = PageFactory.GetInstance.GetDeviceHeight(false) * 0.04
                     };
                     button.GetFrame().CornerRadius = 0;
@@ -107,11 +107,11 @@ namespace Ixreza.Views
                     button.SetColor(Color.LightGray);
                     if (duration > 0)
                     {
-                        button.SetText(time.ToString(Base.s_TimesPanFormat) + " - " + time.Add(TimeSpan.FromMinutes(duration)).ToString(Base.s_TimesPanFormat));
+                        button.SetText(time.ToString(Base.s_TimeSpanFormat) + " - " + time.Add(TimeSpan.FromMinutes(duration)).ToString(Base.s_TimeSpanFormat));
                     }
                     else
                     {
-                        button.SetText(time.ToString(Base.s_TimesPanFormat));
+                        button.SetText(time.ToString(Base.s_TimeSpanFormat));
                     }
                     if (i % 2 == 0)
                     {
