@@ -23,8 +23,8 @@ namespace Ixreza.Droid
 
             if (Control != null && e.NewElement != null)
             {
-                CustomEditor entry = e.NewElement as CustomEditor;
-                if(entry != null && entry.UnderLine)
+                CustomEditor editor = e.NewElement as CustomEditor;
+                if(editor != null && editor.UnderLine)
                 {
                     Control.SetBackgroundResource(Resource.Drawable.edittext);
                 }

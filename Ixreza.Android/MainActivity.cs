@@ -61,7 +61,7 @@ namespace Ixreza.Droid
 
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
 
-                if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.R)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.R)
                 {
                     Window.DecorView.SetFitsSystemWindows(false);
                 }
@@ -73,7 +73,7 @@ namespace Ixreza.Droid
                 Window.SetStatusBarColor(Android.Graphics.Color.Transparent);
             }
 
-            if((int)Android.OS.Build.VERSION.SdkInt >= 28)
+            if(Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
             {
                 Window.Attributes.LayoutInDisplayCutoutMode = LayoutInDisplayCutoutMode.Default;
             }
@@ -131,7 +131,7 @@ namespace Ixreza.Droid
             }
         }
 
-        public TaskCompletionSource<string> GetImagePathAsync { get; set; }
+        public TaskCompletionSource<string> PickImageTaskCompletionSource { get; set; }
 
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent intent)
         {
@@ -144,11 +144,10 @@ namespace Ixreza.Droid
                     Android.Net.Uri uri = intent.Data;
                     Stream stream = ContentResolver.OpenInputStream(uri);
                     stream.Dispose();
-                    var _pathImage = GetFilePath(uri);
-                    GetImagePathAsync.SetResult(_pathImage);
+                    PickImageTaskCompletionSource.SetResult(GetFilePath(uri));
                 }
                 else
-                    GetImagePathAsync.SetResult(null);
+                    PickImageTaskCompletionSource.SetResult(null);
             }
         }
 
