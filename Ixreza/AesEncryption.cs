@@ -1,4 +1,4 @@
-// AesEncryption: DataManager's cipher (missing from the repo), written from DataManager's calls.
+// AesEncryption: DataManager's cipher.
 // Encrypt returns the ASCII bytes of Base64(IV + AES-CBC/PKCS7 cipher text); the AES key is the first
 // 16 bytes (for 128 bits) of SHA-256 of the key string. No Xamarin dependency: the server stand-in links this file.
 using System;

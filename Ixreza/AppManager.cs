@@ -193,7 +193,7 @@ namespace Ixreza
                 m_companySettings = settings ?? new List<CompanySettingInfo>();
             }
             string result = JsonConvert.SerializeObject(settings);
-            Device.BeginInvokeOnMainThread(() => PassOn("company_settings", 0, result));
+            Device.BeginInvokeOnMainThread(() => PassOn("company_settings", (int)ErrorCode.OK, result));
         }
 
         public string GetCompanySettings(string name)
@@ -301,7 +301,7 @@ namespace Ixreza
         // The reply of a list request (on the UI thread)
         public bool QueryFinished(string query, int value, string result)
         {
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 try
                 {

@@ -370,11 +370,11 @@ namespace Ixreza
                 m_bFilterActive = true;
                 UpdateRowDefinitions();
 
-                var filterLabelMap = new AbsoluteLayout();
+                var filterLabelLayout = new AbsoluteLayout();
                 var filterLabel = new TableLabel(fieldName, TextAlignment.Start) {CheckSize = true};
-                filterLabelMap.Children.Add(filterLabel, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+                filterLabelLayout.Children.Add(filterLabel, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-                FooterGrid.Children.Add(filterLabelMap, 0, 3, 1, 2);
+                FooterGrid.Children.Add(filterLabelLayout, 0, 3, 1, 2);
 
                 var filterLogo = new Image 
                 {

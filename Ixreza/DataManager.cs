@@ -100,7 +100,7 @@ namespace Ixreza
                 }
                 catch (Exception)
                 {
-                    Thread.Sleep(m_instance.m_iRetryTimeoutSecs);
+                    Thread.Sleep(m_instance.m_iRetryTimeoutMs);
                 }
             }
         }
@@ -164,7 +164,7 @@ namespace Ixreza
                 catch (Exception exc)
                 {
                     string msg = exc.Message;
-                    Thread.Sleep(m_instance.m_iRetryTimeoutSecs);
+                    Thread.Sleep(m_instance.m_iRetryTimeoutMs);
                 }
             }
 
@@ -240,7 +240,7 @@ namespace Ixreza
                 catch (Exception exc)
                 {
                     string message = exc.Message;
-                    Thread.Sleep(m_instance.m_iRetryTimeoutSecs);
+                    Thread.Sleep(m_instance.m_iRetryTimeoutMs);
                 }
             }
 
@@ -248,7 +248,7 @@ namespace Ixreza
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    caller?.QueryFinished(action, -100, "");
+                    caller?.QueryFinished(action, (int)ErrorCode.CONNECTION_ERROR, "");
                     m_instance.m_pendingRequest = false;
                 });
             }
@@ -297,7 +297,7 @@ namespace Ixreza
                 catch (Exception exc)
                 {
                     string message = exc.Message;
-                    Thread.Sleep(m_instance.m_iRetryTimeoutSecs);
+                    Thread.Sleep(m_instance.m_iRetryTimeoutMs);
                 }
             }
 
@@ -305,7 +305,7 @@ namespace Ixreza
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    caller?.QueryFinished(action, -100, "");
+                    caller?.QueryFinished(action, (int)ErrorCode.CONNECTION_ERROR, "");
                     m_instance.m_pendingRequest = false;
                 });
             }
@@ -333,7 +333,7 @@ namespace Ixreza
         IWebQueryCallable m_lastCaller;
         static DataManager m_instance;
         readonly int m_iMaxRetries = 4;
-        readonly int m_iRetryTimeoutSecs = 300;
+        readonly int m_iRetryTimeoutMs = 300;
         readonly Mutex m_mutex = new Mutex();
         string m_sOSInfo = "";
     }

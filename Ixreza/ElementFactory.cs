@@ -181,7 +181,7 @@ namespace Ixreza
             }
             if (node.FontName.Length > 0)
             {
-                (node.m_visualElement as Picker).FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                (node.m_visualElement as Picker).FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
             }
             if (node.FontSize.HasValue)
             {
@@ -206,7 +206,7 @@ namespace Ixreza
             ApplyCommonConfiguration(node, page);
             if (node.FontName.Length > 0)
             {
-                (node.m_visualElement as DatePicker).FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                (node.m_visualElement as DatePicker).FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
             }
             if (node.FontSize.HasValue)
             {
@@ -231,7 +231,7 @@ namespace Ixreza
             ApplyCommonConfiguration(node, page);
             if (node.FontName.Length > 0)
             {
-                (node.m_visualElement as TimePicker).FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                (node.m_visualElement as TimePicker).FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
             }
             if (node.FontSize.HasValue)
             {
@@ -297,7 +297,7 @@ namespace Ixreza
             }
             if (node.FontName.Length > 0)
             {
-                (node.m_visualElement as Button).FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                (node.m_visualElement as Button).FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
             }
             (node.m_visualElement as Button).TextColor = Base.GetColor(node.TextColor);
             return node.m_visualElement;
@@ -558,7 +558,7 @@ namespace Ixreza
                 label.LineBreakMode = LineBreakMode.WordWrap;
                 if (node.FontName.Length > 0)
                 {
-                    label.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                    label.FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
                 }
                 if (node.FontSize.HasValue)
                 {
@@ -630,7 +630,7 @@ namespace Ixreza
                 Entry entry = node.m_visualElement as Entry;
                 if (node.FontName.Length > 0)
                 {
-                    entry.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources[node.FontName];
+                    entry.FontFamily = (OnPlatform<string>)Application.Current.Resources[node.FontName];
                 }
                 if (node.FontSize.HasValue)
                 {
@@ -712,27 +712,27 @@ namespace Ixreza
             double size = 0;
             if (label.CheckSize)
             {
-                var page = label.Parent as AbsoluteLayout;
-                if (page == null || page.Width <= 0 || page.Height <= 0)
+                var parentLayout = label.Parent as AbsoluteLayout;
+                if (parentLayout == null || parentLayout.Width <= 0 || parentLayout.Height <= 0)
                 {
                     return;
                 }
-                var mid = new FontCalc(label, 1, page.Width * label.ParentWidthMargin);
-                var max = new FontCalc(label, 100, page.Width * label.ParentWidthMargin);
-                while (max.FontSize - mid.FontSize > 1)
+                var min = new FontCalc(label, 1, parentLayout.Width * label.ParentWidthMargin);
+                var max = new FontCalc(label, 100, parentLayout.Width * label.ParentWidthMargin);
+                while (max.FontSize - min.FontSize > 1)
                 {
-                    var next = (mid.FontSize + max.FontSize) / 2;
-                    var prob = new FontCalc(label, next, page.Width * label.ParentWidthMargin);
-                    if (prob.TextHeight > page.Height * label.ParentHeightMargin)
+                    var next = (min.FontSize + max.FontSize) / 2;
+                    var prob = new FontCalc(label, next, parentLayout.Width * label.ParentWidthMargin);
+                    if (prob.TextHeight > parentLayout.Height * label.ParentHeightMargin)
                     {
                         max = prob;
                     }
                     else
                     {
-                        mid = prob;
+                        min = prob;
                     }
                 }
-                size = mid.FontSize * Base.TextScaleFactor;
+                size = min.FontSize * Base.TextScaleFactor;
             }
             else if (label.ResizeGroup.HasValue && m_resizeGroupSizes.ContainsKey(label.ResizeGroup.Value))
             {

@@ -45,7 +45,7 @@ namespace Ixreza
             m_popupLayout.Children.Add(errorAppLayout, new Rectangle(.5, .2, 1, .125), AbsoluteLayoutFlags.All);
             errorAppLayout.Children.Add(m_titleLabel, new Rectangle(.5, .5, 1, 1), AbsoluteLayoutFlags.All);
 
-            AbsoluteLayout consLayout = new AbsoluteLayout();
+            AbsoluteLayout messageLayout = new AbsoluteLayout();
             m_messageLabel = new CustomLabel
             {
                 FontFamily = Base.s_defaultFontFamily,
@@ -57,8 +57,8 @@ namespace Ixreza
                 ResizeGroup = Base.TextGroup.ErrorLabel,
                 CheckSize = false
             };
-            m_popupLayout.Children.Add(consLayout, new Rectangle(.5, .25, .9, .6), AbsoluteLayoutFlags.All);
-            consLayout.Children.Add(m_messageLabel, new Rectangle(.5, .5, 1, 1), AbsoluteLayoutFlags.All);
+            m_popupLayout.Children.Add(messageLayout, new Rectangle(.5, .25, .9, .6), AbsoluteLayoutFlags.All);
+            messageLayout.Children.Add(m_messageLabel, new Rectangle(.5, .5, 1, 1), AbsoluteLayoutFlags.All);
 
             FramedButton acceptButton = new FramedButton("Aceptar",
                                                         AppManager.GetInstance.GetAppConfig().buttonColor,

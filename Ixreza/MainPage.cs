@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xamarin.Forms;
+using Ixreza.Models;
 using Ixreza.Popups;
 
 namespace Ixreza
@@ -143,7 +144,7 @@ namespace Ixreza
 
         public void UpdateMessagesCount()
         {
-            int count = AppManager.GetInstance.GetUserNotificationsList().Count(n => n.status == 1 || n.status == 2);
+            int count = AppManager.GetInstance.GetUserNotificationsList().Count(n => n.status == (int)NotificationStatus.QUEUED || n.status == (int)NotificationStatus.SENT);
             OnUpdateMessages?.Invoke(this, new OnUpdateMessagesEventArgs { count = count });
         }
 

@@ -27,7 +27,7 @@ namespace Ixreza
                 OnColor = AppManager.GetInstance.GetAppConfig().buttonColor
             };
 
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 m_activeSwitch.ThumbColor = Color.White;
             }

@@ -32,8 +32,8 @@ namespace Ixreza.Models
     {
       switch(id)
       {
-        case 1: return "Tiempo";
-        case 2: return "Cancelación";
+        case (int)RemiderType.REMINDER_TIME: return "Tiempo";
+        case (int)RemiderType.REMINDER_CANCEL: return "Cancelación";
       }
       return "---";
     }
