@@ -44,14 +44,14 @@ namespace Ixreza.Popups
                 };
                 Children.Add(m_popupLayout, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-                Frame catchBackgroundFrame = new Frame
+                Frame backgroundFrame = new Frame
                 {
                     BackgroundColor = new Color(0.957, 0.957, 0.957),
                     Padding = new Thickness(0),
                     Margin = new Thickness(0),
                     CornerRadius = 20,
                 };
-                m_popupLayout.Children.Add(catchBackgroundFrame, new Rectangle(0.5, -0.075, 1, 0.2), AbsoluteLayoutFlags.All);
+                m_popupLayout.Children.Add(backgroundFrame, new Rectangle(0.5, -0.075, 1, 0.2), AbsoluteLayoutFlags.All);
 
                 // TITLE ICON AND NAME
                 {
@@ -114,9 +114,8 @@ namespace Ixreza.Popups
 
                 // NAME
                 {
-                    int topSpace = rowId;
                     infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                    infoGrid.Children.Add(new FormLabel { Text = "Nombre", VerticalTextAlignment = TextAlignment.End }, 0, 2, topSpace, topSpace + 1);
+                    infoGrid.Children.Add(new FormLabel { Text = "Nombre", VerticalTextAlignment = TextAlignment.End }, 0, 2, rowId, rowId + 1);
                     rowId++;
 
                     m_nameEntry = new CustomEntry
@@ -138,10 +137,8 @@ namespace Ixreza.Popups
                     // CLASSROOM
                     if (AppManager.GetInstance.CheckCompanySettings(CompanySettings.MULTI_CLASSROOMS_MODE))
                     {
-                        int topSpaceRight = rowId;
-
                         infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                        infoGrid.Children.Add(new FormLabel { Text = "Clase", VerticalTextAlignment = TextAlignment.End }, 0, 2, topSpaceRight, topSpaceRight + 1);
+                        infoGrid.Children.Add(new FormLabel { Text = "Clase", VerticalTextAlignment = TextAlignment.End }, 0, 2, rowId, rowId + 1);
                         rowId++;
 
                         m_classroomPicker = new CustomPicker
@@ -160,11 +157,9 @@ namespace Ixreza.Popups
                 }
 
                 // START DATE
-                int topSpaceStart = rowId;
-
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                infoGrid.Children.Add(new FormLabel { Text = "Fecha Inicio", VerticalTextAlignment = TextAlignment.End }, 0, topSpaceStart);
-                infoGrid.Children.Add(new FormLabel { Text = "Hora Inicio", VerticalTextAlignment = TextAlignment.End }, 1, topSpaceStart);
+                infoGrid.Children.Add(new FormLabel { Text = "Fecha Inicio", VerticalTextAlignment = TextAlignment.End }, 0, rowId);
+                infoGrid.Children.Add(new FormLabel { Text = "Hora Inicio", VerticalTextAlignment = TextAlignment.End }, 1, rowId);
                 rowId++;
 
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -196,11 +191,9 @@ namespace Ixreza.Popups
                 rowId++;
 
                 // END DATE
-                int topSpaceEnd = rowId;
-
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                infoGrid.Children.Add(new FormLabel { Text = "Fecha Fin", VerticalTextAlignment = TextAlignment.End }, 0, topSpaceEnd);
-                infoGrid.Children.Add(new FormLabel { Text = "Hora Fin", VerticalTextAlignment = TextAlignment.End }, 1, topSpaceEnd);
+                infoGrid.Children.Add(new FormLabel { Text = "Fecha Fin", VerticalTextAlignment = TextAlignment.End }, 0, rowId);
+                infoGrid.Children.Add(new FormLabel { Text = "Hora Fin", VerticalTextAlignment = TextAlignment.End }, 1, rowId);
                 rowId++;
 
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -232,9 +225,8 @@ namespace Ixreza.Popups
                 rowId++;
 
                 // REPEAT
-                int topSpaceRepeat = rowId;
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                infoGrid.Children.Add(new FormLabel { Text = "Repetir anualmente", VerticalTextAlignment = TextAlignment.End }, 0, 2, topSpaceRepeat, topSpaceRepeat + 1);
+                infoGrid.Children.Add(new FormLabel { Text = "Repetir anualmente", VerticalTextAlignment = TextAlignment.End }, 0, 2, rowId, rowId + 1);
                 rowId++;
 
                 infoGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -360,16 +352,16 @@ namespace Ixreza.Popups
             TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += callback;
 
-            Image trashButton = new Image
+            Image image = new Image
             {
                 Aspect = Aspect.AspectFit,
                 Source = imageSource,
             };
-            m_buttonsGrid.Children.Add(trashButton, columnId, 0);
-            trashButton.GestureRecognizers.Add(tapGestureRecognizer);
+            m_buttonsGrid.Children.Add(image, columnId, 0);
+            image.GestureRecognizers.Add(tapGestureRecognizer);
 
-            AbsoluteLayout trashLabelLayout = new AbsoluteLayout();
-            CustomLabel trashLabelText = new CustomLabel
+            AbsoluteLayout textLayout = new AbsoluteLayout();
+            CustomLabel textLabel = new CustomLabel
             {
                 FontSize = 12,
                 FontFamily = Base.s_defaultFontFamily,
@@ -380,9 +372,9 @@ namespace Ixreza.Popups
                 ResizeGroup = Base.TextGroup.PopupSubIcons,
                 ParentHeightMargin = 0.85,
             };
-            trashLabelText.GestureRecognizers.Add(tapGestureRecognizer);
-            trashLabelLayout.Children.Add(trashLabelText, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
-            m_buttonsGrid.Children.Add(trashLabelLayout, columnId, 1);
+            textLabel.GestureRecognizers.Add(tapGestureRecognizer);
+            textLayout.Children.Add(textLabel, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
+            m_buttonsGrid.Children.Add(textLayout, columnId, 1);
         }
 
         private void Holiday_DeleteButton_Clicked(object sender, EventArgs e)

@@ -75,13 +75,13 @@ namespace Ixreza.Popups
                 new Rectangle(0.5, 0, 1, 0.1),
                 AbsoluteLayoutFlags.All);
 
-            Image logo = new Image
+            Image backImage = new Image
             {
                 Aspect = Aspect.AspectFit,
                 Source = Base.GetPath("ic_flecha.png"),
                 HorizontalOptions = LayoutOptions.StartAndExpand
             };
-            titleAndIconLayout.Children.Add(logo, new Rectangle(0.1, 1.1, 0.3, 0.3),
+            titleAndIconLayout.Children.Add(backImage, new Rectangle(0.1, 1.1, 0.3, 0.3),
                 AbsoluteLayoutFlags.All);
 
             TapGestureRecognizer tapText = new TapGestureRecognizer();
@@ -89,7 +89,7 @@ namespace Ixreza.Popups
                 // handle the tap
                 m_parent.CustomCallback("Go_Back", "");
             };
-            logo.GestureRecognizers.Add(tapText);
+            backImage.GestureRecognizers.Add(tapText);
             
             m_titleLayout = new AbsoluteLayout();
             
@@ -668,8 +668,7 @@ namespace Ixreza.Popups
             if (m_sessionPicker != null)
             {
                 m_sessionPicker.ClearItems();
-                List<ClassroomSessionInfo> sessionsList = new List<ClassroomSessionInfo>();
-                sessionsList = AppManager.GetInstance.GetAvailableSessions(m_datePicker.Date, m_currentClassroomInfo != null ? m_currentClassroomInfo.unique_id : -1, true);
+                List<ClassroomSessionInfo> sessionsList = AppManager.GetInstance.GetAvailableSessions(m_datePicker.Date, m_currentClassroomInfo != null ? m_currentClassroomInfo.unique_id : -1, true);
                 
                     m_sessionPicker.AddItem(-1, "--:--");
                 if (AppManager.GetInstance.CheckCompanySettings(CompanySettings.RESERVATIONS_CHECK_COLLISIONS))

@@ -234,7 +234,7 @@ namespace Ixreza.Popups
 
                 for (int i = 0; i < Base.DaysOfWeekMin.Count; i++)
                 {
-                    Label l0 = new Label()
+                    Label dayLabel = new Label()
                     {
                         VerticalTextAlignment = TextAlignment.Center,
                         HorizontalTextAlignment = TextAlignment.Center,
@@ -243,13 +243,13 @@ namespace Ixreza.Popups
                         TextColor = Color.Black,
                         Text = Base.DaysOfWeekLetter[i]
                     };
-                    daysGrid.Children.Add(l0, i, 0);
+                    daysGrid.Children.Add(dayLabel, i, 0);
 
-                    Switch s1 = new Switch() { IsToggled = false, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, OnColor = AppManager.GetInstance.GetAppConfig().buttonColor };
+                    Switch daySwitch = new Switch() { IsToggled = false, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, OnColor = AppManager.GetInstance.GetAppConfig().buttonColor };
                     if (Device.RuntimePlatform == Device.Android)
-                        s1.ThumbColor = Color.White;
-                    m_sessionDaySwitches.Add(i, s1);
-                    daysGrid.Children.Add(s1, i, 1);
+                        daySwitch.ThumbColor = Color.White;
+                    m_sessionDaySwitches.Add(i, daySwitch);
+                    daysGrid.Children.Add(daySwitch, i, 1);
                 }
 
                 AbsoluteLayout buttons = new AbsoluteLayout();
@@ -620,7 +620,7 @@ namespace Ixreza.Popups
 
             AbsoluteLayout absolute = new AbsoluteLayout();
 
-            CustomLabel label0 = new CustomLabel
+            CustomLabel label = new CustomLabel
             {
                 FontSize = 12,
                 FontFamily = s_defaultFontFamily,
@@ -631,8 +631,8 @@ namespace Ixreza.Popups
                 ResizeGroup = TextGroup.PopupSubIcons,
                 ParentHeightMargin = 0.85
             };
-            label0.GestureRecognizers.Add(tap);
-            absolute.Children.Add(label0, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
+            label.GestureRecognizers.Add(tap);
+            absolute.Children.Add(label, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
 
             m_buttonsGrid.Children.Add(absolute, columnId, 1);
         }
@@ -677,7 +677,7 @@ namespace Ixreza.Popups
             }
 
             bool bAfectedReservations = false;
-            foreach (Models.AdminReservationInfo info in AppManager.GetInstance.GetAdminReservationList().Where(r => r.date >= DateTime.Now && r.status == 2))
+            foreach (Models.AdminReservationInfo info in AppManager.GetInstance.GetAdminReservationList().Where(r => r.date >= DateTime.Now && r.status == (int)Models.ReservationStatus.CONFIRMED))
             {
                 List<Models.ClassroomSessionInfo> sessionCandidates = new List<Models.ClassroomSessionInfo>();
                 foreach (Models.ClassroomSessionInfo schedule in m_editedInfo.sessions)

@@ -180,9 +180,9 @@ namespace Ixreza.Popups
                 m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                 m_grid.Children.Add(new FormLabel() { Text = "Estado", VerticalTextAlignment = TextAlignment.End }, 0, i++);
                 m_statusPicker = new CustomPicker { FontSize = 12, FontFamily = Base.s_defaultFontFamily, TextColor = Color.Black, BackgroundColor = Color.Transparent };
-                m_statusPicker.AddItem(1, "Registrado");
-                m_statusPicker.AddItem(2, "Confirmado");
-                m_statusPicker.AddItem(3, "Bloqueado");
+                m_statusPicker.AddItem((int)EUserStatus.ST_REGISTERED, "Registrado");
+                m_statusPicker.AddItem((int)EUserStatus.ST_CONFIRMED, "Confirmado");
+                m_statusPicker.AddItem((int)EUserStatus.ST_BLOCKED, "Bloqueado");
                 PageFactory.GetInstance.GetElementFactory().AddSizeElement(m_statusPicker, Base.TextGroup.PopupItem);
                 m_grid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1.5, GridUnitType.Star) });
                 m_grid.Children.Add(new FramedLayout(m_statusPicker) { Padding = new Thickness(10, 0, 0, 0) }, 0, i++);
@@ -215,18 +215,18 @@ namespace Ixreza.Popups
 
             if (m_statusPicker != null)
             {
-                if (m_currentInfo.status != 1)
+                if (m_currentInfo.status != (int)EUserStatus.ST_REGISTERED)
                 {
                     m_statusPicker.ClearItems();
-                    m_statusPicker.AddItem(2, "Confirmado");
-                    m_statusPicker.AddItem(3, "Bloqueado");
+                    m_statusPicker.AddItem((int)EUserStatus.ST_CONFIRMED, "Confirmado");
+                    m_statusPicker.AddItem((int)EUserStatus.ST_BLOCKED, "Bloqueado");
                 }
                 else
                 {
                     m_statusPicker.ClearItems();
-                    m_statusPicker.AddItem(1, "Registrado");
-                    m_statusPicker.AddItem(2, "Confirmado");
-                    m_statusPicker.AddItem(3, "Bloqueado");
+                    m_statusPicker.AddItem((int)EUserStatus.ST_REGISTERED, "Registrado");
+                    m_statusPicker.AddItem((int)EUserStatus.ST_CONFIRMED, "Confirmado");
+                    m_statusPicker.AddItem((int)EUserStatus.ST_BLOCKED, "Bloqueado");
                 }
             }
             if (m_statusPicker != null)
@@ -306,7 +306,7 @@ namespace Ixreza.Popups
                 m_currentInfo.surname = m_surnameEntry.Text;
                 m_currentInfo.phone = m_phoneEntry.Text;
                 m_currentInfo.email = m_emailEntry.Text;
-                m_currentInfo.status = 1;
+                m_currentInfo.status = (int)EUserStatus.ST_REGISTERED;
                 m_currentInfo.tickets = 0;
                 m_currentInfo.created = DateTime.Now.Date;
                 m_currentInfo.active = true;
@@ -318,7 +318,7 @@ namespace Ixreza.Popups
             }
             else
             {
-                if (m_currentInfo.status != m_statusPicker.GetSelectedId() && m_statusPicker.GetSelectedId() == 3)
+                if (m_currentInfo.status != m_statusPicker.GetSelectedId() && m_statusPicker.GetSelectedId() == (int)EUserStatus.ST_BLOCKED)
                 {
                     m_parent.ShowConfirmPopup("Bloquear cliente", "¿Estás seguro de bloquear a este cliente?\n Al bloquearlo no se cancelarán todas las citas futuras que pueda tener.", "confirm_block_user", m_selectedUserId, "No, Volver", "Si, Bloquear", AppManager.GetInstance.GetAppConfig().cancelColor);
                     return;
@@ -350,7 +350,7 @@ namespace Ixreza.Popups
             m_currentInfo.surname = m_surnameEntry.Text;
             m_currentInfo.phone = m_phoneEntry.Text;
             m_currentInfo.email = m_emailEntry.Text;
-            m_currentInfo.status = 3;
+            m_currentInfo.status = (int)EUserStatus.ST_BLOCKED;
             m_currentInfo.tickets = 0;
             m_currentInfo.active = true;
 

@@ -154,9 +154,9 @@ namespace Ixreza.Popups
         protected void RefreshTableWidths(double width, double height)
         {
             m_vTableWidths.Clear();
-            foreach (int width_percent in m_designWidths)
+            foreach (int designWidth in m_designWidths)
             {
-                m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(width_percent, GridUnitType.Absolute));
+                m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(designWidth, GridUnitType.Absolute));
             }
             if (m_grid != null)
             {

@@ -42,11 +42,11 @@ namespace Ixreza.Popups
 
 			m_popupLayout.Children.Add(vwFrame, new Rectangle(0.5, -0.075, 1.0, 0.2), AbsoluteLayoutFlags.All);
 
-			AbsoluteLayout mainLayout = new AbsoluteLayout
+			AbsoluteLayout topBar = new AbsoluteLayout
 			{
 				BackgroundColor = Color.Transparent
 			};
-			m_popupLayout.Children.Add(mainLayout, new Rectangle(0.5, 0.0, 1.0, 0.1), AbsoluteLayoutFlags.All);
+			m_popupLayout.Children.Add(topBar, new Rectangle(0.5, 0.0, 1.0, 0.1), AbsoluteLayoutFlags.All);
 
 			Image backButton = new Image
 			{
@@ -54,7 +54,7 @@ namespace Ixreza.Popups
 				Source = Base.GetPath("ic_flecha.png"),
 				HorizontalOptions = LayoutOptions.StartAndExpand
 			};
-			mainLayout.Children.Add(backButton, new Rectangle(0.1, 1.1, 0.3, 0.3), AbsoluteLayoutFlags.All);
+			topBar.Children.Add(backButton, new Rectangle(0.1, 1.1, 0.3, 0.3), AbsoluteLayoutFlags.All);
 
 			var tapGestureRecognizer = new TapGestureRecognizer();
 			tapGestureRecognizer.Tapped += (s, ex) =>
@@ -80,7 +80,7 @@ namespace Ixreza.Popups
 			};
 			m_titleLayout.Children.Add(m_titleLabel, new Rectangle(0.5, 0.5, 1.0, 1.0), AbsoluteLayoutFlags.All);
 
-			mainLayout.Children.Add(m_titleLayout, new Rectangle(0.6, 1.1, 0.8, 0.3), AbsoluteLayoutFlags.All);
+			topBar.Children.Add(m_titleLayout, new Rectangle(0.6, 1.1, 0.8, 0.3), AbsoluteLayoutFlags.All);
 
 			m_titleLabel.GestureRecognizers.Add(tapGestureRecognizer);
 

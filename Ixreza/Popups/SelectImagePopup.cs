@@ -25,19 +25,19 @@ namespace Ixreza.Popups
             m_popupLayout.Children.Add(bg, new Rectangle(.5, -0.075, 1, 0.2), AbsoluteLayoutFlags.All);
 
 
-            AbsoluteLayout orderPrintTitle = new AbsoluteLayout { BackgroundColor = Color.Transparent};
-            m_popupLayout.Children.Add(orderPrintTitle, new Rectangle(.5, 0, 1, .1), AbsoluteLayoutFlags.All);
+            AbsoluteLayout topBar = new AbsoluteLayout { BackgroundColor = Color.Transparent};
+            m_popupLayout.Children.Add(topBar, new Rectangle(.5, 0, 1, .1), AbsoluteLayoutFlags.All);
 
 
 
-            orderPrintTitle.Children.Add(new Image { Aspect = Aspect.AspectFit, Source = GetPath("ic_flecha.png"), HorizontalOptions = LayoutOptions.StartAndExpand }
+            topBar.Children.Add(new Image { Aspect = Aspect.AspectFit, Source = GetPath("ic_flecha.png"), HorizontalOptions = LayoutOptions.StartAndExpand }
                     , new Rectangle(.1, 1.1, .3, .3), AbsoluteLayoutFlags.All);
-            TapGestureRecognizer tapGestureRecognizer3 = new TapGestureRecognizer();
-            tapGestureRecognizer3.Tapped += (s, ex) =>
+            TapGestureRecognizer backTap = new TapGestureRecognizer();
+            backTap.Tapped += (s, ex) =>
             {
                 m_parent.CustomCallback("Go_Back", "");
             };
-            orderPrintTitle.Children[0].GestureRecognizers.Add(tapGestureRecognizer3);
+            topBar.Children[0].GestureRecognizers.Add(backTap);
 
             m_titleLayout = new AbsoluteLayout();
             m_titleLabel = new CustomLabel
@@ -55,8 +55,8 @@ namespace Ixreza.Popups
             };
             m_titleLayout.Children.Add(m_titleLabel, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-            orderPrintTitle.Children.Add(m_titleLayout, new Rectangle(.6, 1.1, .8, .3), AbsoluteLayoutFlags.All);
-            m_titleLabel.GestureRecognizers.Add(tapGestureRecognizer3);
+            topBar.Children.Add(m_titleLayout, new Rectangle(.6, 1.1, .8, .3), AbsoluteLayoutFlags.All);
+            m_titleLabel.GestureRecognizers.Add(backTap);
 
 
 

@@ -216,12 +216,12 @@ namespace Ixreza.Popups
 
                 int r = 0;
                 row.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                row.Children.Add(new TableLabel("Nombre", 0) { HorizontalOptions = LayoutOptions.FillAndExpand }, 0, r);
-                row.Children.Add(new TableLabel(client.name, 0) { HorizontalOptions = LayoutOptions.FillAndExpand }, 1, r++);
+                row.Children.Add(new TableLabel("Nombre", TextAlignment.Start) { HorizontalOptions = LayoutOptions.FillAndExpand }, 0, r);
+                row.Children.Add(new TableLabel(client.name, TextAlignment.Start) { HorizontalOptions = LayoutOptions.FillAndExpand }, 1, r++);
 
                 row.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                row.Children.Add(new TableLabel("Apellidos", 0) { HorizontalOptions = LayoutOptions.FillAndExpand }, 0, r);
-                row.Children.Add(new TableLabel(client.surname, 0) { HorizontalOptions = LayoutOptions.FillAndExpand }, 1, r++);
+                row.Children.Add(new TableLabel("Apellidos", TextAlignment.Start) { HorizontalOptions = LayoutOptions.FillAndExpand }, 0, r);
+                row.Children.Add(new TableLabel(client.surname, TextAlignment.Start) { HorizontalOptions = LayoutOptions.FillAndExpand }, 1, r++);
 
                 if (m_bMultiSelection)
                 {

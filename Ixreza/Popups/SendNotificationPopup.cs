@@ -86,15 +86,15 @@ namespace Ixreza.Popups
 			};
 			m_popupLayout.Children.Add(topRoundBorder, new Rectangle(0.5, -0.075, 1, 0.2), AbsoluteLayoutFlags.All);
 			
-			var lateralButtonsLayout = new AbsoluteLayout {BackgroundColor = Color.Transparent};
-			m_popupLayout.Children.Add(lateralButtonsLayout, new Rectangle(0.5f, 0, 1, 0.1f), AbsoluteLayoutFlags.All);
+			var topBar = new AbsoluteLayout {BackgroundColor = Color.Transparent};
+			m_popupLayout.Children.Add(topBar, new Rectangle(0.5f, 0, 1, 0.1f), AbsoluteLayoutFlags.All);
 
 			var backButton = new Image {
 				Aspect = Aspect.AspectFit,
 				Source = GetPath("ic_flecha.png"),
 				HorizontalOptions = LayoutOptions.StartAndExpand,
 			};
-			lateralButtonsLayout.Children.Add(backButton, new Rectangle(0.1f, 1.1f, 0.3f, 0.3f), AbsoluteLayoutFlags.All);
+			topBar.Children.Add(backButton, new Rectangle(0.1f, 1.1f, 0.3f, 0.3f), AbsoluteLayoutFlags.All);
 			var tapBackGesture = new TapGestureRecognizer();
 			tapBackGesture.Tapped += (s, ex) => {
 				m_parent.CustomCallback("Go_Back", "");
@@ -117,7 +117,7 @@ namespace Ixreza.Popups
 				CheckSize = true
 			};
 			m_titleLayout.Children.Add(m_titleLabel, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
-			lateralButtonsLayout.Children.Add(m_titleLayout, new Rectangle(0.6, 1.1, 0.8, 0.3), AbsoluteLayoutFlags.All);
+			topBar.Children.Add(m_titleLayout, new Rectangle(0.6, 1.1, 0.8, 0.3), AbsoluteLayoutFlags.All);
 			m_titleLabel.GestureRecognizers.Add(tapBackGesture);
 
 			m_grid = new Grid {Padding = new Thickness(0, 0), Margin = new Thickness(0, 0), BackgroundColor = Color.Transparent, RowSpacing = 2, VerticalOptions = LayoutOptions.StartAndExpand};
