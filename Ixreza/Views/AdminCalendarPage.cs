@@ -46,7 +46,7 @@ namespace Ixreza.Views
                 BackgroundColor = new Color(0.957, 0.957, 0.957),
                 Padding = new Thickness(0),
                 Margin = new Thickness(0),
-                CornerRadius = (float)20.0
+                CornerRadius = 20
             };
             m_mainLayout.Children.Add(panelFondo, new Rectangle(0.5, -0.075, 1.0, 0.2), AbsoluteLayoutFlags.All);
 
@@ -101,7 +101,7 @@ namespace Ixreza.Views
             m_prevMonthBtn.GetLabel().TextColor = Color.Gray;
             m_prevMonthBtn.GetLabel().HorizontalOptions = LayoutOptions.StartAndExpand;
             m_prevMonthBtn.GetLabel().HorizontalTextAlignment = TextAlignment.Start;
-            m_prevMonthBtn.GetFrame().CornerRadius = (float)20.0;
+            m_prevMonthBtn.GetFrame().CornerRadius = 20;
             m_prevMonthBtn.GetGrid().ColumnSpacing = 0;
             m_prevMonthBtn.GetGrid().ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             m_prevMonthBtn.GetGrid().ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
@@ -131,7 +131,7 @@ namespace Ixreza.Views
             m_nextMonthBtn.GetLabel().TextColor = Color.Gray;
             m_nextMonthBtn.GetLabel().HorizontalOptions = LayoutOptions.EndAndExpand;
             m_nextMonthBtn.GetLabel().HorizontalTextAlignment = TextAlignment.End;
-            m_nextMonthBtn.GetFrame().CornerRadius = (float)20.0;
+            m_nextMonthBtn.GetFrame().CornerRadius = 20;
             m_nextMonthBtn.GetGrid().ColumnSpacing = 0;
             m_nextMonthBtn.GetGrid().ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
             m_nextMonthBtn.GetGrid().ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -209,7 +209,7 @@ namespace Ixreza.Views
             RefreshCalendarView();
         }
         
-        private void UpdateClassroomPicker()
+        private void UpdateCurrentClassroomInfo()
         {
             m_currentClassroomInfo = AppManager.GetInstance.GetClassroomInfo(m_iSelectedClassroom);
         }
@@ -293,13 +293,13 @@ namespace Ixreza.Views
                     }
 
                     int iRow = 0;
-                    int iCol = 0;
+                    int iDay = 0;
                     bool bFirst = true;
                     System.DateTime firstDayOfMonth = new System.DateTime(m_currentDate.Year, m_currentDate.Month, 1);
-                    for (iCol = 0; iCol < System.DateTime.DaysInMonth(m_currentDate.Year, m_currentDate.Month); iCol++)
+                    for (iDay = 0; iDay < System.DateTime.DaysInMonth(m_currentDate.Year, m_currentDate.Month); iDay++)
                     {
-                        System.DateTime checkDay = firstDayOfMonth.AddDays(iCol);
-                        if(iCol > 0 && checkDay.DayOfWeek == DayOfWeek.Monday)
+                        System.DateTime checkDay = firstDayOfMonth.AddDays(iDay);
+                        if(iDay > 0 && checkDay.DayOfWeek == DayOfWeek.Monday)
                         {
                             iRow += 1;
                         }
@@ -311,7 +311,7 @@ namespace Ixreza.Views
 
                         Label dayLabel = new Label
                         {
-                            Text = @" " + (iCol + 1).ToString("00") + @" ",
+                            Text = @" " + (iDay + 1).ToString("00") + @" ",
                             FontFamily = Base.s_defaultFontFamily,
                             FontSize = 12,
                             TextColor = Color.White,
@@ -643,7 +643,7 @@ namespace Ixreza.Views
                                     dayLayout.GestureRecognizers.Add(recognizer);
 
                                     List<AdminReservationInfo> dateReservations = reservationsInfo.Where(r => r.date <= currentDate.Date + time && r.date + new System.TimeSpan(r.duration / 60, r.duration % 60, 0) > currentDate.Date + time
-                                        && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != 8).ToList();
+                                        && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != (int)ReservationStatus.CANCELLED).ToList();
                                     if (m_currentClassroomInfo.max_number == 1)
                                     {
                                         string strStatus = "";
@@ -713,7 +713,7 @@ namespace Ixreza.Views
                                                 TextColor = (m_currentClassroomInfo.max_number - dateReservations.Count == 0) ? AppManager.GetInstance.GetAppConfig().cancelColor : AppManager.GetInstance.GetAppConfig().buttonColor
                                             };
 
-                                            if (reservationInfo.status == 1)
+                                            if (reservationInfo.status == (int)ReservationStatus.PENDING_CONFIRMATION)
                                             {
                                                 userSpan.Text = reservationInfo.name + @" (Pendiente) " + "\n";
                                             }
@@ -801,7 +801,7 @@ namespace Ixreza.Views
                     {
                         if (reservationInfo.classroom_id.HasValue && reservationInfo.classroom_id.Value == m_iSelectedClassroom && reservationInfo.date <= checkDay.Date + session.time
                             && reservationInfo.date + new System.TimeSpan(reservationInfo.duration / 60, reservationInfo.duration % 60, 0) > checkDay.Date + session.time
-                            && reservationInfo.status == 1 && pendingIds.Add(reservationInfo.unique_id))
+                            && reservationInfo.status == (int)ReservationStatus.PENDING_CONFIRMATION && pendingIds.Add(reservationInfo.unique_id))
                         {
                             iPending += 1;
                         }
@@ -812,7 +812,7 @@ namespace Ixreza.Views
                 {
                     if (reservationInfo.classroom_id.HasValue && reservationInfo.classroom_id.Value == m_iSelectedClassroom && reservationInfo.date.Date == checkDay.Date)
                     {
-                        if (reservationInfo.status == 2 || reservationInfo.status == 4 || reservationInfo.status == 5)
+                        if (reservationInfo.status == (int)ReservationStatus.CONFIRMED || reservationInfo.status == (int)ReservationStatus.PENDING_SURVEY || reservationInfo.status == (int)ReservationStatus.SURVEY_CONFIRMED)
                         {
                             iReservations += 1;
 
@@ -884,7 +884,7 @@ namespace Ixreza.Views
                 if (m_iViewMode == EViewMode.Monthly_View)
                 {
                     List<AdminReservationInfo> dateReservationsInfo = AppManager.GetInstance.GetAdminReservationList()
-                        .Where(r => r.date.Date == m_selectedDate.Date && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != 8)
+                        .Where(r => r.date.Date == m_selectedDate.Date && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != (int)ReservationStatus.CANCELLED)
                         .ToList();
 
                     if (dateReservationsInfo.Count > 0)
@@ -906,7 +906,7 @@ namespace Ixreza.Views
                 {
                     List<AdminReservationInfo> dateReservationsInfo = AppManager.GetInstance.GetAdminReservationList()
                         .Where(r => r.date <= m_selectedDate && r.date + new System.TimeSpan(r.duration / 60, r.duration % 60, 0) > m_selectedDate
-                        && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != 8)
+                        && r.classroom_id.HasValue && r.classroom_id.Value == m_iSelectedClassroom && r.status != (int)ReservationStatus.CANCELLED)
                         .ToList();
 
                     if (dateReservationsInfo.Count > 0)
@@ -944,8 +944,7 @@ namespace Ixreza.Views
 
             AppManager.GetInstance.AddCaller(this);
 
-            bool bRefresh = false;
-            bRefresh = AppManager.GetInstance.EnqueueRequest(AppManager.GET_HOLIDAYS, false);
+            bool bRefresh = AppManager.GetInstance.EnqueueRequest(AppManager.GET_HOLIDAYS, false);
             bRefresh = AppManager.GetInstance.EnqueueRequest(AppManager.GET_USERS, false) || bRefresh;
             bRefresh = AppManager.GetInstance.EnqueueRequest(AppManager.GET_CLASSROOMS, false) || bRefresh;
             bRefresh = AppManager.GetInstance.EnqueueRequest(AppManager.GET_RESERVATIONS, false) || bRefresh;
@@ -959,7 +958,7 @@ namespace Ixreza.Views
             {
                 m_requestProcess = false;
                 m_bRefreshEnabled = true;
-                UpdateClassroomPicker();
+                UpdateCurrentClassroomInfo();
                 RefreshCalendarView();
                 m_mainLayout.InputTransparent = false;
                 SetLoadingVisible(false, null);
@@ -974,7 +973,7 @@ namespace Ixreza.Views
                 return bRes;
             }
 
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 if (query == @"create_reservation" || query == @"update_reservation")
                 {
@@ -990,7 +989,7 @@ namespace Ixreza.Views
                     {
                         m_requestProcess = false;
                         m_bRefreshEnabled = true;
-                        UpdateClassroomPicker();
+                        UpdateCurrentClassroomInfo();
                         RefreshCalendarView();
 
                         if(m_reservationListPopup.IsVisible)
@@ -1003,7 +1002,7 @@ namespace Ixreza.Views
                     }
                 }
             }
-            else if (value == -13)
+            else if (value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, @"Navigate:PopToRoot:-1");
 
@@ -1013,21 +1012,21 @@ namespace Ixreza.Views
                 m_mainLayout.InputTransparent = false;
                 SetLoadingVisible(false, null);
             }
-            else if(value == -9)
+            else if(value == (int)ErrorCode.SESSION_FULL)
             {
                 ShowErrorPopup("Error", "La clase está llena");
                 m_requestProcess = false;
                 m_mainLayout.InputTransparent = false;
                 SetLoadingVisible(false, null);
             }
-            else if(value == -12)
+            else if(value == (int)ErrorCode.INVALID_DATES)
             {
                 ShowErrorPopup("Error", "La fecha introducida no es válida.");
                 m_requestProcess = false;
                 m_mainLayout.InputTransparent = false;
                 SetLoadingVisible(false, null);
             }
-            else if(value == -4)
+            else if(value == (int)ErrorCode.INVALID_EMPLOYEE_DATA)
             {
                 m_requestProcess = false;
                 m_mainLayout.InputTransparent = false;
@@ -1097,12 +1096,12 @@ namespace Ixreza.Views
                 if(param == @"accept")
                 {
                     AdminReservationInfo resInfo = m_reservationInfoPopup.GetReservationInfo();
-                    resInfo.status = 8;
-                    string reservationInfo = JsonConvert.SerializeObject(resInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                    resInfo.status = (int)ReservationStatus.CANCELLED;
+                    string strInfo = JsonConvert.SerializeObject(resInfo).Replace("\\", "\\\\").Replace("\"", "\\\"");
                     string dataBuffer = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName
                             + "\",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName())
                             + ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
-                    dataBuffer = dataBuffer + ",\"info\":\"" + reservationInfo + "\"}";
+                    dataBuffer = dataBuffer + ",\"info\":\"" + strInfo + "\"}";
 
                     OptionsCallback(@"update_reservation", dataBuffer, -1);
                 }

@@ -186,7 +186,7 @@ namespace Ixreza.Views
                 return true;
             }
 
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 if (query == "create_holiday" || query == "update_holiday" || query == "delete_holiday")
                 {
@@ -208,7 +208,7 @@ namespace Ixreza.Views
             }
             else
             {
-                if (value == -13)
+                if (value == (int)ErrorCode.SESSION_EXPIRED)
                 {
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                     DisplayAlert("Sesión Cerrada por inactividad", "", "OK");

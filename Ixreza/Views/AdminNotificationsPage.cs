@@ -24,21 +24,21 @@ namespace Ixreza.Views
 
         public AdminNotificationsPage(MainPage prevPage) : base(prevPage)
         {
-            var mainLayout = (Content as ContentView).Children[0] as AbsoluteLayout;
+            var rootLayout = (Content as ContentView).Children[0] as AbsoluteLayout;
 
             m_mainLayout = new AbsoluteLayout { Padding = new Thickness(0), Margin = new Thickness(0), VerticalOptions = LayoutOptions.StartAndExpand, HorizontalOptions = LayoutOptions.StartAndExpand, HeightRequest = PageFactory.GetInstance.GetDeviceHeight(), WidthRequest = PageFactory.GetInstance.GetDeviceWidth() };
             var mainScrollView = new ScrollView { Padding = new Thickness(0), Margin = new Thickness(0), Content = m_mainLayout, Orientation = ScrollOrientation.Vertical, HeightRequest = PageFactory.GetInstance.GetDeviceHeight() };
-            mainLayout.Children.Add(mainScrollView, new Rectangle(0d, 0d, 1d, 1d), AbsoluteLayoutFlags.All);
+            rootLayout.Children.Add(mainScrollView, new Rectangle(0d, 0d, 1d, 1d), AbsoluteLayoutFlags.All);
 
             m_designWidths = new List<int>() { 100, 100, 50 };
             RefreshTableWidths(PageFactory.GetInstance.GetDeviceWidth(), PageFactory.GetInstance.GetDeviceHeight());
 
-            var buttonScale = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(), PageFactory.GetInstance.GetDeviceHeight());
+            var buttonHeight = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(), PageFactory.GetInstance.GetDeviceHeight());
 
             m_grid = new ComplexDataGrid(this, m_vTableWidths, "Filtro");
             m_grid.SetListMode(true);
             m_grid.RefreshOrientation(PageFactory.GetInstance.GetDeviceWidth(), PageFactory.GetInstance.GetDeviceHeight());
-            m_mainLayout.Children.Add(m_grid, new Rectangle(0.5, 0.6, ComplexDataGrid.s_bodyWidthScale, 0.8 - buttonScale), AbsoluteLayoutFlags.All);
+            m_mainLayout.Children.Add(m_grid, new Rectangle(0.5, 0.6, ComplexDataGrid.s_bodyWidthScale, 0.8 - buttonHeight), AbsoluteLayoutFlags.All);
 
             m_grid.AddHeaderView(new TableHeaderLabel("Título", 0, TextAlignment.Start), 0);
             m_grid.AddHeaderView(new TableHeaderLabel("Fecha de Envío", 1, TextAlignment.Start), 1);
@@ -46,7 +46,7 @@ namespace Ixreza.Views
 
             m_sendNotificationButton = new FramedButton("Enviar Notificación", AppManager.GetInstance.GetAppConfig().buttonColor, SendNotification_Clicked, Base.TextGroup.Buttons);
             m_sendNotificationButton.GetLabel().FontAttributes = FontAttributes.Bold;
-            m_mainLayout.Children.Add(m_sendNotificationButton, new Rectangle(0.5, 0.97, ComplexDataGrid.s_bodyWidthScale, buttonScale), AbsoluteLayoutFlags.All);
+            m_mainLayout.Children.Add(m_sendNotificationButton, new Rectangle(0.5, 0.97, ComplexDataGrid.s_bodyWidthScale, buttonHeight), AbsoluteLayoutFlags.All);
 
             var headerFrame = new Frame() { BackgroundColor = new Color(0.957, 0.957, 0.957), Padding = new Thickness(0), Margin = new Thickness(0), CornerRadius = 20 };
             m_mainLayout.Children.Add(headerFrame, new Rectangle(0.5, -0.075, 1.0, 0.2), AbsoluteLayoutFlags.All);
@@ -91,7 +91,7 @@ namespace Ixreza.Views
                 m_grid.SetListMode(true);
                 m_grid.RefreshOrientation(width, height);
                 
-                RefresNotificationsTable();
+                RefreshNotificationsTable();
             }
         }
 
@@ -117,7 +117,7 @@ namespace Ixreza.Views
             {
                 m_bDataLoaded = true;
                 m_requestProcess = false;
-                RefresNotificationsTable();
+                RefreshNotificationsTable();
                 m_mainLayout.InputTransparent = false;
                 SetLoadingVisible(false);
             }
@@ -135,7 +135,7 @@ namespace Ixreza.Views
             if (base.QueryFinished(query, value, result) == true)
                 return true;
 
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 if (query == "send_notification")
                 {
@@ -165,7 +165,7 @@ namespace Ixreza.Views
                 {
                     m_bDataLoaded = true;
                     m_requestProcess = false;
-                    RefresNotificationsTable();
+                    RefreshNotificationsTable();
                     m_mainLayout.InputTransparent = false;
                     SetLoadingVisible(false);
 
@@ -177,7 +177,7 @@ namespace Ixreza.Views
             }
             else
             {
-                if (value != -13)
+                if (value != (int)ErrorCode.SESSION_EXPIRED)
                 {
                     ShowErrorPopup("Error", "Ha ocurrido un error");
                 }
@@ -194,13 +194,13 @@ namespace Ixreza.Views
             return false;
         }
 
-        private void RefresNotificationsTable()
+        private void RefreshNotificationsTable()
         {
             if (m_bDataLoaded == true)
             {
                 List<Models.NotificationInfo> vTableList = AppManager.GetInstance.GetNotificationsList();
 
-                var vSortedList = vTableList.Where(request => request.title.ToLower().Contains(m_grid.GetFilterText().ToLower()) == true);
+                var vSortedList = vTableList.Where(n => n.title.ToLower().Contains(m_grid.GetFilterText().ToLower()) == true);
 
                 var iRow = 0;
 
@@ -242,9 +242,9 @@ namespace Ixreza.Views
                         break;
                 }
 
-                foreach (var row in vSortedList.Skip(m_grid.GetSkipCount()).Take(m_grid.GetRowsLimit()))
+                foreach (var notification in vSortedList.Skip(m_grid.GetSkipCount()).Take(m_grid.GetRowsLimit()))
                 {
-                    var gridContent = new TableRowGrid { Padding = new Thickness(0,0), Margin = new Thickness(0, 0), BackgroundColor = Color.Transparent, VerticalOptions = LayoutOptions.Center, RowId = row.unique_id, WidthRequest = PageFactory.GetInstance.GetDeviceWidth() * ComplexDataGrid.s_bodyWidthScale};
+                    var gridContent = new TableRowGrid { Padding = new Thickness(0,0), Margin = new Thickness(0, 0), BackgroundColor = Color.Transparent, VerticalOptions = LayoutOptions.Center, RowId = notification.unique_id, WidthRequest = PageFactory.GetInstance.GetDeviceWidth() * ComplexDataGrid.s_bodyWidthScale};
                     gridContent.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(2, GridUnitType.Star) });
                     gridContent.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(3, GridUnitType.Star) });
 
@@ -252,26 +252,26 @@ namespace Ixreza.Views
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                     gridContent.Children.Add(new TableLabel("Título", TextAlignment.Start), 0, elementIndex);
-                    gridContent.Children.Add(new TableLabel(row.title, TextAlignment.Start), 1, elementIndex++);
+                    gridContent.Children.Add(new TableLabel(notification.title, TextAlignment.Start), 1, elementIndex++);
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                     gridContent.Children.Add(new TableLabel("Fecha de Envío", TextAlignment.Start), 0, elementIndex);
-                    gridContent.Children.Add(new TableLabel(row.send_date.ToString(s_USER_DateTimeMinutesFormat), TextAlignment.Start), 1, elementIndex++);
+                    gridContent.Children.Add(new TableLabel(notification.send_date.ToString(s_USER_DateTimeMinutesFormat), TextAlignment.Start), 1, elementIndex++);
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                     gridContent.Children.Add(new TableLabel("Estado", TextAlignment.Start), 0, elementIndex);
-                    gridContent.Children.Add(new TableLabel(Models.NotificationInfo.GetNotificationStatusName(row.status), TextAlignment.Start), 1, elementIndex++);
+                    gridContent.Children.Add(new TableLabel(Models.NotificationInfo.GetNotificationStatusName(notification.status), TextAlignment.Start), 1, elementIndex++);
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                     gridContent.Children.Add(new TableLabel("Enviados", TextAlignment.Start), 0, elementIndex);
-                    gridContent.Children.Add(new TableLabel(row.devices_sent.ToString(), TextAlignment.Start), 1, elementIndex++);
+                    gridContent.Children.Add(new TableLabel(notification.devices_sent.ToString(), TextAlignment.Start), 1, elementIndex++);
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
                     gridContent.Children.Add(new TableLabel("Pendientes", TextAlignment.Start), 0, elementIndex);
-                    gridContent.Children.Add(new TableLabel(row.devices_pending.ToString(), TextAlignment.Start), 1, elementIndex++);
+                    gridContent.Children.Add(new TableLabel(notification.devices_pending.ToString(), TextAlignment.Start), 1, elementIndex++);
 
                     gridContent.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
-                    gridContent.Children.Add(new FramedButton("Reenviar", AppManager.GetInstance.GetAppConfig().buttonColor, ResendNotification_Clicked, Base.TextGroup.Buttons) { CustomId = row.unique_id }, 1, elementIndex++);
+                    gridContent.Children.Add(new FramedButton("Reenviar", AppManager.GetInstance.GetAppConfig().buttonColor, ResendNotification_Clicked, Base.TextGroup.Buttons) { CustomId = notification.unique_id }, 1, elementIndex++);
 
                     m_grid.AddBodyRow(iRow, gridContent, 0.6 * elementIndex);
 
@@ -308,7 +308,7 @@ namespace Ixreza.Views
                 else if (param == "notif_fav_grid")
                     m_sendPopup.RefreshFavoritesList();
                 else
-                    RefresNotificationsTable();
+                    RefreshNotificationsTable();
             }
             else if (option == "user_selected")
             {

@@ -188,11 +188,11 @@ namespace Ixreza.Views
 
             AppManager.GetInstance.AddCaller(this);
 
-            bool bValue = AppManager.GetInstance.EnqueueRequest(AppManager.GET_CLASSROOMS, false);
-            bValue |= AppManager.GetInstance.EnqueueRequest(AppManager.GET_USERS, false);
-            bValue |= AppManager.GetInstance.EnqueueRequest(AppManager.GET_RESERVATIONS, false);
+            bool bRequest = AppManager.GetInstance.EnqueueRequest(AppManager.GET_CLASSROOMS, false);
+            bRequest |= AppManager.GetInstance.EnqueueRequest(AppManager.GET_USERS, false);
+            bRequest |= AppManager.GetInstance.EnqueueRequest(AppManager.GET_RESERVATIONS, false);
 
-            if (bValue)
+            if (bRequest)
             {
                 m_requestProcess = true;
                 m_mainLayout.InputTransparent = true;
@@ -214,7 +214,7 @@ namespace Ixreza.Views
                 return true;
             }
 
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 if (query == "create_reservation" ||
                     query == "update_reservation")
@@ -245,13 +245,13 @@ namespace Ixreza.Views
             {
                 switch (value)
                 {
-                    case -12:
+                    case (int)ErrorCode.INVALID_DATES:
                         ShowErrorPopup("Error", "La fecha introducida no es válida.");
                         break;
-                    case -9:
+                    case (int)ErrorCode.SESSION_FULL:
                         ShowErrorPopup("Error", "La clase está llena para la hora y duración seleccionadas.");
                         break;
-                    case -13:
+                    case (int)ErrorCode.SESSION_EXPIRED:
                         PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                         DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
                         break;
@@ -308,7 +308,7 @@ namespace Ixreza.Views
             if (m_bDataLoaded)
             {
                 IEnumerable<AdminReservationInfo> reservationList = AppManager.GetInstance.GetAdminReservationList()
-                    .Where(r => r.unique_id >= 0 && r.status == 2 && r.date >= DateTime.Now);
+                    .Where(r => r.unique_id >= 0 && r.status == (int)ReservationStatus.CONFIRMED && r.date >= DateTime.Now);
 
                 reservationList = reservationList.Where(r => r.email.ToLower().Contains(m_grid.GetFilterText().ToLower()) ||
                     r.phone.ToLower().Contains(m_grid.GetFilterText().ToLower()) ||
@@ -409,15 +409,15 @@ namespace Ixreza.Views
                 if (param == "accept")
                 {
                     AdminReservationInfo info = m_reservationInfoPopup.GetReservationInfo();
-                    info.status = 8;
+                    info.status = (int)ReservationStatus.CANCELLED;
 
-                    string restr = JsonConvert.SerializeObject(info).Replace("\\", "\\\\").Replace("\"", "\\\"");
+                    string strInfo = JsonConvert.SerializeObject(info).Replace("\\", "\\\\").Replace("\"", "\\\"");
 
                     string query = "{\"action\":\"update_reservation\", \"app\":\"" + AppManager.GetInstance.GetGlobalConfig().appName + "\"";
                     query += ",\"pass\":\"" + AppManager.GetInstance.GetGlobalConfig().pass1 + "\"";
                     query += ", \"identification\":" + JsonConvert.ToString(AppManager.GetInstance.GetEmployeeName());
                     query += ",\"session\":\"" + AppManager.GetInstance.GetEmployeeCode() + "\"";
-                    query += ",\"info\":\"" + restr + "\"}";
+                    query += ",\"info\":\"" + strInfo + "\"}";
 
                     OptionsCallback("update_reservation", query, -1);
                 }
@@ -444,9 +444,9 @@ namespace Ixreza.Views
         {
             m_vTableWidths.Clear();
 
-            foreach (int table in m_designWidths)
+            foreach (int designWidth in m_designWidths)
             {
-                m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(table, GridUnitType.Absolute));
+                m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(designWidth, GridUnitType.Absolute));
             }
 
             if (m_grid != null)
@@ -503,14 +503,14 @@ namespace Ixreza.Views
 
             if (m_mainLayout != null && width > 0 && height > 0)
             {
-                double iWidth = PageFactory.GetInstance.GetDeviceWidth(false) - (PageFactory.GetInstance.GetLeftMargin() + PageFactory.GetInstance.GetRightMargin());
-                double iHeight = PageFactory.GetInstance.GetDeviceHeight(false) - PageFactory.GetInstance.GetBottomMargin();
+                double availableWidth = PageFactory.GetInstance.GetDeviceWidth(false) - (PageFactory.GetInstance.GetLeftMargin() + PageFactory.GetInstance.GetRightMargin());
+                double availableHeight = PageFactory.GetInstance.GetDeviceHeight(false) - PageFactory.GetInstance.GetBottomMargin();
 
-                m_mainLayout.HeightRequest = iHeight;
+                m_mainLayout.HeightRequest = availableHeight;
 
                 if (m_grid != null)
                 {
-                    m_grid.WidthRequest = iWidth;
+                    m_grid.WidthRequest = availableWidth;
                 }
             }
         }

@@ -99,7 +99,7 @@ namespace Ixreza.Views
 
 			m_createButton = new FramedButton("Añadir Nuevo Horario", 
 											  AppManager.GetInstance.GetAppConfig().buttonColor,
-											  new EventHandler(CreateButton_Clicked),
+											  CreateButton_Clicked,
 											  TextGroup.Buttons);
 			m_createButton.GetLabel().FontAttributes = FontAttributes.Bold;
 
@@ -131,7 +131,7 @@ namespace Ixreza.Views
 			};
 
 			m_mainLayout.Children.Add(titleLayout, 
-									  new Rectangle(0.5, 0f, 1, 0.1),
+									  new Rectangle(0.5, 0, 1, 0.1),
 									  AbsoluteLayoutFlags.All);
 
 			var backButtonImage = new Image
@@ -192,9 +192,9 @@ namespace Ixreza.Views
 
 			m_vTableWidths.Clear();
 
-			foreach (int m_designWidth in m_designWidths) {
+			foreach (int designWidth in m_designWidths) {
 
-				m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(m_designWidth, GridUnitType.Absolute));
+				m_vTableWidths.Add(new KeyValuePair<int, GridUnitType>(designWidth, GridUnitType.Absolute));
 			}
 
 			if (m_grid != null) {
@@ -255,7 +255,7 @@ namespace Ixreza.Views
 				return true;
 			}
 
-			if (value == 0)
+			if (value == (int)ErrorCode.OK)
 			{
 				if (query == "update_classroom") {
 
@@ -291,7 +291,7 @@ namespace Ixreza.Views
             }
             else
             {
-                if (value == -13)
+                if (value == (int)ErrorCode.SESSION_EXPIRED)
                 {
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
 
@@ -323,13 +323,13 @@ namespace Ixreza.Views
 
 				m_grid.CleanBody();
 
-				foreach (string m_sessionName in m_sessionNames)
+				foreach (string sessionName in m_sessionNames)
 				{
 					List<SessionResume> resumes = new List<SessionResume>();
 
 					foreach (ClassroomSessionInfo cs in m_currentInfo.sessions.OrderBy(s => s.day).ThenBy(s => s.time)) 
 					{
-						if (cs.name == m_sessionName) {
+						if (cs.name == sessionName) {
 
 							SessionResume resume = resumes.Find(r => (r.days.Count == 1) &&
 							                                    	r.days.Contains(cs.day) &&
@@ -388,16 +388,16 @@ namespace Ixreza.Views
 						WidthRequest = PageFactory.GetInstance.GetDeviceWidth() * ComplexDataGrid.s_bodyWidthScale,
 						RowSpacing = 0,
 						ColumnSpacing = 0,
-						RowId = m_sessionNames.IndexOf(m_sessionName)
+						RowId = m_sessionNames.IndexOf(sessionName)
 					};
 
-					int colCount = 0;
+					int rowIndex = 0;
 
 					mainRow.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
 
-					TableLabel reservationNameView = new TableLabel(m_sessionName){FontAttributes = FontAttributes.Bold};
+					TableLabel sessionNameView = new TableLabel(sessionName){FontAttributes = FontAttributes.Bold};
 
-					mainRow.Children.Add(reservationNameView, 0, colCount++);
+					mainRow.Children.Add(sessionNameView, 0, rowIndex++);
 
 					foreach (SessionResume resume in resumes) {
 
@@ -415,11 +415,11 @@ namespace Ixreza.Views
 
 						mainRow.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
 
-						mainRow.Children.Add(new TableLabel(daysString), 0, colCount);
-						mainRow.Children.Add(new TableLabel(rangeString), 1, colCount++);
+						mainRow.Children.Add(new TableLabel(daysString), 0, rowIndex);
+						mainRow.Children.Add(new TableLabel(rangeString), 1, rowIndex++);
 					}
 
-					m_grid.AddBodyRow(rowCount, mainRow, 0.6 * colCount);
+					m_grid.AddBodyRow(rowCount, mainRow, 0.6 * rowIndex);
 					rowCount++;
 				}
 

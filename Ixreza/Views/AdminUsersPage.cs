@@ -56,13 +56,13 @@ namespace Ixreza.Views
 
             RefreshTableWidths(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false));
 
-            double heightMargin = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false), 1.0);
+            double buttonHeight = GetButtonHeight(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false), 1.0);
 
             m_grid = new ComplexDataGrid(this, m_vTableWidths,
                 "Filtro", null, false);
             m_grid.SetListMode(true);
             m_grid.RefreshOrientation(PageFactory.GetInstance.GetDeviceWidth(false), PageFactory.GetInstance.GetDeviceHeight(false));
-            m_mainLayout.Children.Add(m_grid, new Rectangle(0.5, 0.6, ComplexDataGrid.s_bodyWidthScale, 0.8 - heightMargin), AbsoluteLayoutFlags.All);
+            m_mainLayout.Children.Add(m_grid, new Rectangle(0.5, 0.6, ComplexDataGrid.s_bodyWidthScale, 0.8 - buttonHeight), AbsoluteLayoutFlags.All);
 
             m_grid.AddHeaderView(new TableHeaderLabel(m_headers[0], 0), 0);
             m_grid.AddHeaderView(new TableHeaderLabel(m_headers[1], 1), 1);
@@ -72,7 +72,7 @@ namespace Ixreza.Views
 
             m_createButton = new FramedButton("Crear Cliente", AppManager.GetInstance.GetAppConfig().buttonColor, CreateButton_Clicked);
             m_createButton.GetLabel().FontAttributes = FontAttributes.Bold;
-            m_mainLayout.Children.Add(m_createButton, new Rectangle(0.5, 0.97, ComplexDataGrid.s_bodyWidthScale, heightMargin), AbsoluteLayoutFlags.All);
+            m_mainLayout.Children.Add(m_createButton, new Rectangle(0.5, 0.97, ComplexDataGrid.s_bodyWidthScale, buttonHeight), AbsoluteLayoutFlags.All);
 
             Frame roundedContainer = new Frame
             {
@@ -112,7 +112,7 @@ namespace Ixreza.Views
 
             AbsoluteLayout navbarContainer = new AbsoluteLayout();
 
-            CustomLabel profileTitle = new CustomLabel
+            CustomLabel titleLabel = new CustomLabel
             {
                 FontSize = 12,
                 FontFamily = Base.s_defaultFontFamily,
@@ -125,7 +125,7 @@ namespace Ixreza.Views
                 ParentWidthMargin = 1.0,
                 CheckSize = true
             };
-            navbarContainer.Children.Add(profileTitle, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+            navbarContainer.Children.Add(titleLabel, new Rectangle(0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
             headerLayout.Children.Add(navbarContainer, new Rectangle(0.6, 1.1, 0.8, 0.3),
                 AbsoluteLayoutFlags.All);
             navbarContainer.GestureRecognizers.Add(backButton_GestureRecognizer);
@@ -205,7 +205,7 @@ namespace Ixreza.Views
             if (base.QueryFinished(query, value, result))
                 return true;
 
-            if (value == 0)
+            if (value == (int)ErrorCode.OK)
             {
                 if (query == "send_notification")
                 {
@@ -263,7 +263,7 @@ namespace Ixreza.Views
             }
             else
             {
-                if (value == -13)
+                if (value == (int)ErrorCode.SESSION_EXPIRED)
                 {
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                     DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
