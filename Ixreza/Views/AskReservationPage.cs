@@ -285,19 +285,19 @@ namespace Ixreza.Views
 
             if (query == "user_reserve_session_reg")
             {
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_NOTIFICATIONS, true);
                     AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_RESERVATIONS, true);
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-2");
                 }
-                else if (value == -12)
+                else if (value == (int)ErrorCode.INVALID_DATES)
                 {
                     ShowErrorPopup("Error", "La sesión seleccionada ha sido reservada por otro usuario.");
                     AppManager.GetInstance.ForceUpdate(AppManager.GET_RESERVATIONS);
                     m_needRefresh = true;
                 }
-                else if (value == -13)
+                else if (value == (int)ErrorCode.SESSION_EXPIRED)
                 {
                     PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                     DisplayAlert("Sesión Cerrada por inactividad", "", "OK");

@@ -36,7 +36,7 @@ namespace Ixreza.Views
                 m_monthLayout = PageFactory.GetInstance.GetElement("MonthLayout").m_visualElement as AbsoluteLayout;
 
                 // Prev month button
-                m_prevMonthBtn = new FramedButton("ic_flecha_cal_prev.png", "ENE", Color.Transparent, new EventHandler(PrevMonthButton_Clicked), Base.TextGroup.PageButton, true);
+                m_prevMonthBtn = new FramedButton("ic_flecha_cal_prev.png", "ENE", Color.Transparent, PrevMonthButton_Clicked, Base.TextGroup.PageButton, true);
                 m_prevMonthBtn.GetLabel().TextColor = Color.Gray;
                 m_prevMonthBtn.GetLabel().HorizontalOptions = LayoutOptions.StartAndExpand;
                 m_prevMonthBtn.GetLabel().HorizontalTextAlignment = TextAlignment.Start;
@@ -53,7 +53,7 @@ namespace Ixreza.Views
                 m_monthLayout.Children.Add(innerLayout, new Xamarin.Forms.Rectangle(0.5, 0, 0.5, 0.075), AbsoluteLayoutFlags.All);
 
                 // Next Month button
-                m_nextMonthBtn = new FramedButton("ic_flecha_cal_next.png", "MAR", Color.Transparent, new EventHandler(NextMonthButton_Clicked), Base.TextGroup.PageButton, false);
+                m_nextMonthBtn = new FramedButton("ic_flecha_cal_next.png", "MAR", Color.Transparent, NextMonthButton_Clicked, Base.TextGroup.PageButton, false);
                 m_nextMonthBtn.GetLabel().TextColor = Color.Gray;
                 m_nextMonthBtn.GetLabel().HorizontalOptions = LayoutOptions.EndAndExpand;
                 m_nextMonthBtn.GetLabel().HorizontalTextAlignment = TextAlignment.End;
@@ -129,7 +129,7 @@ namespace Ixreza.Views
 
         public override bool QueryFinished(string query, int value, string result)
         {
-            if (value == -13)
+            if (value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
@@ -138,7 +138,7 @@ namespace Ixreza.Views
 
             if (query == AppManager.GET_USER_CLASSROOMS)
             {
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     m_classrooms = JsonConvert.DeserializeObject<List<ClassroomInfo>>(result);
 
@@ -157,7 +157,7 @@ namespace Ixreza.Views
             }
             else if (query == "user_get_calendar")
             {
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     UserCalendarInfo calendarInfo = JsonConvert.DeserializeObject<UserCalendarInfo>(result);
                     AppManager.GetInstance.SetCalendarInfo(calendarInfo);

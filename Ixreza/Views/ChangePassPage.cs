@@ -220,7 +220,7 @@ namespace Ixreza.Views
 
         public override bool QueryFinished(string query, int value, string result)
         {
-            if(value == -13)
+            if(value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
@@ -231,12 +231,12 @@ namespace Ixreza.Views
                 m_bRequestInProcess = false;
                 m_loadingImage.IsVisible = false;
 
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.SetUserInfo(AppManager.GetInstance.GetUserId(), m_pass);
                     AppManager.GetInstance.SaveUserInfo();
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Pop:-2");
-                } else if (value == -7)
+                } else if (value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     ShowErrorPopup("Error", "Los contraseña actual no es válida");
                 } else

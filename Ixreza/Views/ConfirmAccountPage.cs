@@ -132,7 +132,7 @@ namespace Ixreza.Views
 
         public override bool QueryFinished(string query, int value, string result)
         {
-            if(value == -13)
+            if(value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
@@ -143,13 +143,13 @@ namespace Ixreza.Views
                 m_bRequestInProcess = false;
                 SetLoadingVisible(false, null);
 
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.ApplyTemporalPassword();
                     AppManager.GetInstance.SetUserData(AppManager.GetInstance.GetUserName(), AppManager.GetInstance.GetUserSurname(), AppManager.GetInstance.GetUserPhone(), (int)Models.EUserStatus.ST_CONFIRMED);
                     AppManager.GetInstance.SaveUserInfo();
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Switch:OptionsPage");
-                } else if (value == -6 || value == -7)
+                } else if (value == (int)ErrorCode.INVALID_CODE || value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     ShowErrorPopup("Error", "El código introducido no es correcto. Hemos enviado un nuevo código a tu email.");
                 } else

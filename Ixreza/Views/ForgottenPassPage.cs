@@ -132,7 +132,7 @@ namespace Ixreza.Views
         }
         public override bool QueryFinished(string query, int value, string result)
         {
-            if (value == -13)
+            if (value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 DisplayAlert("Sesión Cerrada por inactividad", "", "OK");

@@ -64,7 +64,7 @@ namespace Ixreza.Views
             m_rememberSwitch.HorizontalOptions = LayoutOptions.Start;
             m_rememberSwitch.VerticalOptions = LayoutOptions.Center;
             m_rememberSwitch.OnColor = AppManager.GetInstance.GetAppConfig ().buttonColor;
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 m_rememberSwitch.ThumbColor = Color.White;
             }
@@ -280,7 +280,7 @@ namespace Ixreza.Views
         {
             if (query == "user_login")
             {
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     m_bUserLogged = true;
                     AppManager.GetInstance.StoreDeviceLogin ();
@@ -296,18 +296,18 @@ namespace Ixreza.Views
                                 AppManager.GetInstance.GetGlobalConfig ().pass2 = loginResult.pass2;
                                 AppManager.GetInstance.GetGlobalConfig ().contact = loginResult.contact;
                             }
-                            string bSuccess = !string.IsNullOrEmpty (loginResult.name) ? loginResult.name : result;
-                            AppManager.GetInstance.SetUserData (bSuccess, loginResult.surname, loginResult.phone, loginResult.status);
+                            string userName = !string.IsNullOrEmpty (loginResult.name) ? loginResult.name : result;
+                            AppManager.GetInstance.SetUserData (userName, loginResult.surname, loginResult.phone, loginResult.status);
                             AppManager.GetInstance.UpdateEmployeeData (loginResult.em_name, loginResult.em_code);
                         }
                     }
                     catch
                     {
-                        AppManager.GetInstance.SetUserData (result, "", "", 2);
+                        AppManager.GetInstance.SetUserData (result, "", "", (int)Models.EUserStatus.ST_CONFIRMED);
                         AppManager.GetInstance.UpdateEmployeeData ("", "");
                     }
 
-                    if (AppManager.GetInstance.GetUserStatus () == 1)
+                    if (AppManager.GetInstance.GetUserStatus () == (int)Models.EUserStatus.ST_REGISTERED)
                     {
                         PageFactory.GetInstance.TapManagement (this, "Navigate:CustomPush:ConfirmAccountPage");
                     }
@@ -317,7 +317,7 @@ namespace Ixreza.Views
                         AppManager.GetInstance.EnqueueRequest (AppManager.GET_USER_NOTIFICATIONS, true);
                     }
                 }
-                else if (value == -7)
+                else if (value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     m_bRequestInProcess = false;
                     InputTransparent = false;
@@ -347,7 +347,7 @@ namespace Ixreza.Views
                     m_bRequestInProcess = false;
                     InputTransparent = false;
                     m_loadingImage.IsVisible = false;
-                    if (AppManager.GetInstance.GetUserStatus () == 1)
+                    if (AppManager.GetInstance.GetUserStatus () == (int)Models.EUserStatus.ST_REGISTERED)
                     {
                         PageFactory.GetInstance.TapManagement (this, "Navigate:CustomPush:ConfirmAccountPage");
                     }

@@ -66,7 +66,7 @@ namespace Ixreza.Views
 
                     Image messageImage = new Image ()
                     {
-                        Source = userNotification.status == 1 || userNotification.status == 2 ? Base.GetPath ("ic_mensaje_nuevo.png") : Base.GetPath ("ic_mensaje_abierto.png"),
+                        Source = userNotification.status == (int)NotificationStatus.QUEUED || userNotification.status == (int)NotificationStatus.SENT ? Base.GetPath ("ic_mensaje_nuevo.png") : Base.GetPath ("ic_mensaje_abierto.png"),
                         Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Start
                     };
                     messageLayout.Children.Add (messageImage, new Rectangle (0.05, 0.5, 0.3, 0.3), AbsoluteLayoutFlags.All);
@@ -84,8 +84,8 @@ namespace Ixreza.Views
                     titleLayout.Children.Add (titleLabel, new Rectangle (0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
                     messageLayout.Children.Add (titleLayout, new Rectangle (0.5, 0.25, 0.7, 0.55), AbsoluteLayoutFlags.All);
 
-                    AbsoluteLayout contentLayout = new AbsoluteLayout ();
-                    CustomLabel contentLabel =
+                    AbsoluteLayout dateLayout = new AbsoluteLayout ();
+                    CustomLabel dateLabel =
                         new CustomLabel
                         {
                             HorizontalTextAlignment = TextAlignment.Start, VerticalTextAlignment = TextAlignment.End,
@@ -93,8 +93,8 @@ namespace Ixreza.Views
                             CheckSize = true,
                             ParentHeightMargin = 0.75
                         };
-                    contentLayout.Children.Add (contentLabel, new Rectangle (0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
-                    messageLayout.Children.Add (contentLayout, new Rectangle (0.5, 0.8, 0.7, 0.55), AbsoluteLayoutFlags.All);
+                    dateLayout.Children.Add (dateLabel, new Rectangle (0.5, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+                    messageLayout.Children.Add (dateLayout, new Rectangle (0.5, 0.8, 0.7, 0.55), AbsoluteLayoutFlags.All);
                 }
                 m_layout.Children.Add (new AbsoluteLayout () { WidthRequest = PageFactory.GetInstance.GetDeviceWidth (false) * 1, HeightRequest = PageFactory.GetInstance.GetDeviceHeight (false) * 0.2 });
             }
@@ -119,7 +119,7 @@ namespace Ixreza.Views
         }
         public override bool QueryFinished (string query, int value, string result)
         {
-            if (value == -13)
+            if (value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement (this, "Navigate:PopToRoot:-1");
                 DisplayAlert ("Sesión Cerrada por inactividad", "", "OK");

@@ -55,8 +55,7 @@ namespace Ixreza.Views
                 Orientation = StackOrientation.Vertical
             };
 
-            var scroll = new ScrollView() { VerticalOptions = LayoutOptions.StartAndExpand, BackgroundColor = Color.Transparent, Orientation = ScrollOrientation.Vertical, Content = m_layout };
-            m_scroll = scroll;
+            m_scroll = new ScrollView() { VerticalOptions = LayoutOptions.StartAndExpand, BackgroundColor = Color.Transparent, Orientation = ScrollOrientation.Vertical, Content = m_layout };
             m_mainLayout.Children.Add(m_scroll, new Rectangle(0.5, 0.5, 0.9, 0.65), AbsoluteLayoutFlags.All);
 
             // Nombre
@@ -185,10 +184,10 @@ namespace Ixreza.Views
             m_acceptButton.GetLabel().ParentHeightMargin = 0.5;
             m_mainLayout.Children.Add(m_acceptButton, new Rectangle(0.5, 0.85, 0.9, 0.06), AbsoluteLayoutFlags.All);
 
-            FramedButton m_cancelButton = new FramedButton("Volver", Color.White, CancelButton_Clicked, Base.TextGroup.Buttons, AppManager.GetInstance.GetAppConfig().cancelColor);
-            m_cancelButton.GetLabel().ParentHeightMargin = 0.5;
-            m_cancelButton.GetLabel().TextColor = AppManager.GetInstance.GetAppConfig().cancelColor;
-            m_mainLayout.Children.Add(m_cancelButton, new Rectangle(0.5, 0.925, 0.9, 0.06), AbsoluteLayoutFlags.All);
+            FramedButton cancelButton = new FramedButton("Volver", Color.White, CancelButton_Clicked, Base.TextGroup.Buttons, AppManager.GetInstance.GetAppConfig().cancelColor);
+            cancelButton.GetLabel().ParentHeightMargin = 0.5;
+            cancelButton.GetLabel().TextColor = AppManager.GetInstance.GetAppConfig().cancelColor;
+            m_mainLayout.Children.Add(cancelButton, new Rectangle(0.5, 0.925, 0.9, 0.06), AbsoluteLayoutFlags.All);
 
             // Loading image
             m_loadingImage = new Image()
@@ -308,7 +307,7 @@ namespace Ixreza.Views
         {
             if (!m_bRequestInProcess)
             {
-                PageFactory.GetInstance.TapManagement((MainPage)this, "Navigate:Pop:-1");
+                PageFactory.GetInstance.TapManagement(this, "Navigate:Pop:-1");
             }
         }
 
@@ -337,18 +336,18 @@ namespace Ixreza.Views
                 m_loadingImage.IsVisible = false;
 
                 // OK
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.SetUserInfo(m_emailEntry.Text, "");
                     AppManager.GetInstance.SetTemporalPassword(m_password1Entry.Text);
-                    AppManager.GetInstance.SetUserData(m_nameEntry.Text, m_surnameEntry.Text, m_phoneEntry.Text, 1);
+                    AppManager.GetInstance.SetUserData(m_nameEntry.Text, m_surnameEntry.Text, m_phoneEntry.Text, (int)Models.EUserStatus.ST_REGISTERED);
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Switch:ConfirmAccountPage");
                 }
-                else if (value == -5)
+                else if (value == (int)ErrorCode.ALREADY_REGISTERED_USER)
                 {
                     ShowErrorPopup("Error", "Ya existe un usuario con ese email.");
                 }
-                else if (value == -7)
+                else if (value == (int)ErrorCode.INVALID_USER_DATA)
                 {
                     ShowErrorPopup("Error", "Los contraseña actual no es válida.");
                 }

@@ -57,27 +57,27 @@ namespace Ixreza.Views
 
                 m_layout.Children.Add(new BoxView() { Color = Color.Gray, WidthRequest = PageFactory.GetInstance.GetDeviceWidth(false) * 1.0, HeightRequest = 1 });
 
-                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == 2).OrderBy(r => r.date).ToList())
+                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == (int)ReservationStatus.CONFIRMED).OrderBy(r => r.date).ToList())
                 {
                     AddReservationInfo(r);
                 }
 
-                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == 1).OrderByDescending(r => r.creation_date).ToList())
+                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == (int)ReservationStatus.PENDING_CONFIRMATION).OrderByDescending(r => r.creation_date).ToList())
                 {
                     AddReservationInfo(r);
                 }
 
-                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == 4).OrderBy(r => r.date).ToList())
+                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == (int)ReservationStatus.PENDING_SURVEY).OrderBy(r => r.date).ToList())
                 {
                     AddReservationInfo(r);
                 }
 
-                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == 5).OrderBy(r => r.date).ToList())
+                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == (int)ReservationStatus.SURVEY_CONFIRMED).OrderBy(r => r.date).ToList())
                 {
                     AddReservationInfo(r);
                 }
 
-                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == 3 || r.status == 8).OrderByDescending(r => r.creation_date).ToList())
+                foreach (ReservationInfo r in AppManager.GetInstance.GetDeviceReservationList().Where(r => r.status == (int)ReservationStatus.REJECTED || r.status == (int)ReservationStatus.CANCELLED).OrderByDescending(r => r.creation_date).ToList())
                 {
                     AddReservationInfo(r);
                 }

@@ -131,7 +131,7 @@ namespace Ixreza.Views
 
         public override bool QueryFinished(string query, int value, string result)
         {
-            if (value == -13)
+            if (value == (int)ErrorCode.SESSION_EXPIRED)
             {
                 PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
                 DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
@@ -142,7 +142,7 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(false);
 
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.ForceUpdate(AppManager.GET_USER_NOTIFICATIONS);
                     PageFactory.GetInstance.TapManagement(this, "Navigate:Pop:-1");
@@ -156,7 +156,7 @@ namespace Ixreza.Views
             {
                 SetLoadingVisible(false);
 
-                if (value == 0)
+                if (value == (int)ErrorCode.OK)
                 {
                     AppManager.GetInstance.GetUserNotificationInfo(m_notification.unique_id).status = (int)NotificationStatus.READED;
                     UpdateMessagesCount();

@@ -24,7 +24,7 @@ namespace Ixreza.Views
 
 				m_layout = PageFactory.GetInstance.GetElement("InfoLayout").m_visualElement as AbsoluteLayout;
 				m_cancelLayout = PageFactory.GetInstance.GetElement("CancelLayout").m_visualElement as AbsoluteLayout;
-				m_cancelLayout.IsVisible = (m_currentReservation.status == 1 || m_currentReservation.status == 2) && m_currentReservation.date >= DateTime.Now;
+				m_cancelLayout.IsVisible = (m_currentReservation.status == (int)ReservationStatus.PENDING_CONFIRMATION || m_currentReservation.status == (int)ReservationStatus.CONFIRMED) && m_currentReservation.date >= DateTime.Now;
 				AbsoluteLayout absolutePanelLayout = new AbsoluteLayout
 				{
 					WidthRequest = PageFactory.GetInstance.GetDeviceWidth(false) * 0.85,
@@ -65,14 +65,14 @@ namespace Ixreza.Views
 				string subtitleText;
 				switch (m_currentReservation.status)
 				{
-					case 1: subtitleText = "Cita Pendiente de asignar fecha"; break;
-					case 2: subtitleText = "Información de la cita"; break;
-					case 8: subtitleText = "Cita Cancelada"; break;
+					case (int)ReservationStatus.PENDING_CONFIRMATION: subtitleText = "Cita Pendiente de asignar fecha"; break;
+					case (int)ReservationStatus.CONFIRMED: subtitleText = "Información de la cita"; break;
+					case (int)ReservationStatus.CANCELLED: subtitleText = "Cita Cancelada"; break;
 					default: subtitleText = "Información de la cita"; break;
 				}
 
-				AbsoluteLayout timerLayout = new AbsoluteLayout();
-				CustomLabel time = new CustomLabel()
+				AbsoluteLayout subtitleLayout = new AbsoluteLayout();
+				CustomLabel subtitleLabel = new CustomLabel()
 				{
 					HorizontalTextAlignment = TextAlignment.Center,
 					VerticalTextAlignment = TextAlignment.Start,
@@ -83,19 +83,19 @@ namespace Ixreza.Views
 					ParentHeightMargin = 0.6
 				};
 
-				absolutePanelLayout.Children.Add(timerLayout,
+				absolutePanelLayout.Children.Add(subtitleLayout,
 				new Rectangle(0.5, 0.2, 0.9, 0.2),
 				AbsoluteLayoutFlags.All);
-				timerLayout.Children.Add(time, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+				subtitleLayout.Children.Add(subtitleLabel, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-				if (m_currentReservation.status == 2)
+				if (m_currentReservation.status == (int)ReservationStatus.CONFIRMED)
 				{
-					Image image = new Image
+					Image calendarImage = new Image
 					{
 						Source = Base.GetPath("ic_calendario.png"),
 						Aspect = Aspect.AspectFit
 					};
-					absolutePanelLayout.Children.Add(image,
+					absolutePanelLayout.Children.Add(calendarImage,
 					new Rectangle(0.125, 0.35, 0.1, 0.1),
 					AbsoluteLayoutFlags.All);
 
@@ -118,17 +118,17 @@ namespace Ixreza.Views
 					AbsoluteLayoutFlags.All);
 					dateLayout.Children.Add(date, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-					Image image1 = new Image
+					Image clockImage = new Image
 					{
 						Source = Base.GetPath("ic_reloj.png"),
 						Aspect = Aspect.AspectFit
 					};
-					absolutePanelLayout.Children.Add(image1,
+					absolutePanelLayout.Children.Add(clockImage,
 					new Rectangle(0.65, 0.35, 0.1, 0.1),
 					AbsoluteLayoutFlags.All);
 
-					AbsoluteLayout timeLayout1 = new AbsoluteLayout();
-					CustomLabel time1 = new CustomLabel
+					AbsoluteLayout timeLayout = new AbsoluteLayout();
+					CustomLabel timeLabel = new CustomLabel
 					{
 						HorizontalTextAlignment = TextAlignment.Start,
 						VerticalTextAlignment = TextAlignment.Center,
@@ -141,14 +141,14 @@ namespace Ixreza.Views
 						ParentWidthMargin = 1
 					};
 
-					absolutePanelLayout.Children.Add(timeLayout1,
+					absolutePanelLayout.Children.Add(timeLayout,
 					new Rectangle(0.875, 0.35, 0.2, 0.1),
 					AbsoluteLayoutFlags.All);
-					timeLayout1.Children.Add(time1, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+					timeLayout.Children.Add(timeLabel, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 				}
 
-				AbsoluteLayout reservationLayout = new AbsoluteLayout();
-				CustomLabel reservationNumber = new CustomLabel()
+				AbsoluteLayout commentsTitleLayout = new AbsoluteLayout();
+				CustomLabel commentsTitleLabel = new CustomLabel()
 				{
 					HorizontalTextAlignment = TextAlignment.Center,
 					VerticalTextAlignment = TextAlignment.Start,
@@ -159,12 +159,12 @@ namespace Ixreza.Views
 					FontAttributes = FontAttributes.Bold
 				};
 
-				absolutePanelLayout.Children.Add(reservationLayout,
+				absolutePanelLayout.Children.Add(commentsTitleLayout,
 				new Rectangle(0.5, 0.6, 0.9, 0.2),
 				AbsoluteLayoutFlags.All);
-				reservationLayout.Children.Add(reservationNumber, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
+				commentsTitleLayout.Children.Add(commentsTitleLabel, new Rectangle(0, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 
-				CustomLabel reservation = new CustomLabel
+				CustomLabel commentsLabel = new CustomLabel
 				{
 					HorizontalTextAlignment = TextAlignment.Center,
 					VerticalTextAlignment = TextAlignment.Start,
@@ -177,7 +177,7 @@ namespace Ixreza.Views
 				ScrollView scrollView = new ScrollView
 				{
 					Orientation = ScrollOrientation.Vertical,
-					Content = reservation
+					Content = commentsLabel
 				};
 
 				absolutePanelLayout.Children.Add(
@@ -239,7 +239,7 @@ namespace Ixreza.Views
 
 		public override bool QueryFinished(string query, int value, string result)
 		{
-			if (value == -13)
+			if (value == (int)ErrorCode.SESSION_EXPIRED)
 			{
 				PageFactory.GetInstance.TapManagement(this, "Navigate:PopToRoot:-1");
 				DisplayAlert("Sesión Cerrada por inactividad", "", "OK");
@@ -250,7 +250,7 @@ namespace Ixreza.Views
 			{
 				m_bRequestInProcess = false;
 				SetLoadingVisible(false, null);
-				if (value == 0)
+				if (value == (int)ErrorCode.OK)
 				{
 					AppManager.GetInstance.CancelReservation(AppManager.GetInstance.GetCurrentReservationId());
 					AppManager.GetInstance.EnqueueRequest(AppManager.GET_USER_RESERVATIONS, true);
